@@ -1,0 +1,3 @@
+namespace TorbeRex.Studio.Core.Engine;
+
+public sealed record LiveRowCounts(IReadOnlyDictionary<string, long> Tables, DateTime ReadUtc);

@@ -1,0 +1,19 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace TorbeRex.Studio.Core.Lakes;
+
+/// <summary>An error with its code, message and fix.</summary>
+public sealed record LakeError(string? Code, string? Message, string? Fix)
+{
+    /// <summary>The error as a JSON object: code, message, fix.</summary>
+    public System.Text.Json.Nodes.JsonObject? ToJson() => throw null!;
+}
+
+/// <summary>A failure the user can act on: carries what to do about it when one exists.</summary>
+public sealed class LakeException(string message, string code, string? fix = null, string? credentialKey = null, Exception? inner = null) : Exception(message, inner)
+{
+    public LakeError? Error => throw null!;
+
+    /// <summary>The address a credential is kept against, when the failure names one.</summary>
+    public string? CredentialKey => throw null!;
+}
