@@ -118,4 +118,23 @@ public sealed partial class QueryDependencyGraph
         result.Remove(id);
         return result;
     }
+
+    /// <summary>The node and every node it reads from, walking the edges against their direction.</summary>
+    HashSet<string> DfsUp(string id) => Walk(id, e => e.To, e => e.From);
+
+    /// <summary>The node and every node that reads from it, walking the edges along their direction.</summary>
+    HashSet<string> DfsDown(string id) => Walk(id, e => e.From, e => e.To);
+
+    HashSet<string> Walk(string id, Func<DependencyEdge, string> from, Func<DependencyEdge, string> to)
+    {
+        var seen = new HashSet<string> { id };
+        var stack = new Stack<string>([id]);
+        while (stack.Count > 0)
+        {
+            var at = stack.Pop();
+            foreach (var e in Edges)
+                if (from(e) == at && seen.Add(to(e))) stack.Push(to(e));
+        }
+        return seen;
+    }
 }

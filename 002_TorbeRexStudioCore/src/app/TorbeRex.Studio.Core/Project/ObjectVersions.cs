@@ -5,3 +5,6 @@ namespace TorbeRex.Studio.Core.Project;
 /// object again gives the same answer.
 /// </summary>
 public sealed record ObjectVersion(ProjectVersion? Version, string? Expression);
+
+/// <summary>A numbered version of the project.</summary>
+public sealed record ProjectVersion(int Number);

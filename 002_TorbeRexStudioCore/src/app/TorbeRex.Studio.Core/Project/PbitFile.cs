@@ -48,4 +48,14 @@ public static class PbitFile
         }
         catch (Exception error) when (error is IOException or InvalidDataException or JsonException) { return null; }
     }
+
+    /// <summary>A package's text: UTF-16 LE where it holds NUL bytes, as its DataModelSchema and layout do, else UTF-8.</summary>
+    internal static string DecodeAsUtf16(this Stream s)
+    {
+        using var raw = new MemoryStream();
+        using (s) s.CopyTo(raw);
+        var bytes = raw.ToArray();
+        var text = Array.IndexOf(bytes, (byte)0) >= 0 ? System.Text.Encoding.Unicode.GetString(bytes) : System.Text.Encoding.UTF8.GetString(bytes);
+        return text.TrimStart('\uFEFF');
+    }
 }

@@ -193,5 +193,8 @@ public static partial class PickerColors
         return new(255, Channel(r + m), Channel(g + m), Channel(b + m));
     }
 
+    private static Argb ParseOrThrow(string color) =>
+        TryParse(color, out var c) ? c : throw new FormatException($"'{color}' is not a colour.");
+
     private static byte Channel(double value) => (byte)Math.Round(Math.Clamp(value, 0, 1) * 255);
 }

@@ -68,4 +68,8 @@ public sealed class MemoryMetrics
     public long Metadata { get; set; }
     public int LiveCacheEntries { get; set; }
     public long LiveCacheBytes { get; set; }
+    /// <summary>The model's size as the engine reports it; zero when it is not known.</summary>
+    public long ModelSize { get; set; }
+    /// <summary>What was measured here, summed.</summary>
+    public long MeasuredSize => BuiltOnUse + EngineCaches + CompiledDax + Metadata;
 }

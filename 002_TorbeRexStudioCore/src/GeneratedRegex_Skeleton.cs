@@ -61,7 +61,7 @@ namespace TorbeRex.Studio.Core.Project
 namespace TorbeRex.Studio.Core.Queries
 {
     public enum DependencyDirection { TopToBottom, BottomToTop, LeftToRight, RightToLeft }
-    public enum DependencyKind { Source, Query }
+    public enum DependencyKind { Source, Query, Parameter, ConnectionOnly, Function }
 
     /// <summary>Как поле шага рисуется и как его проверяют.</summary>
     public enum FieldKind { File, Folder, Text, Url, Choice, Sql, Lines }
@@ -86,5 +86,5 @@ namespace TorbeRex.Studio.Core.Server
 
 namespace TorbeRex.Studio.Core.Updates
 {
-    public enum UpdateKind { None, Available, Required }
+    public enum UpdateKind { None, Available, Required, Invalid, Newer, Downgrade, Same }
 }

@@ -1,0 +1,21 @@
+using System.Text.RegularExpressions;
+
+namespace TorbeRex.Studio.Core;
+
+/// <summary>The names and places Studio gives things.</summary>
+public static partial class StudioPaths
+{
+    /// <summary>A query's name as a dependency label: trimmed, with each run of white space one space.</summary>
+    public static string NormalizeDependency(string name) => Spaces().Replace(name.Trim(), " ");
+
+    [GeneratedRegex(@"\s+")]
+    private static partial Regex Spaces();
+}
+
+/// <summary>The user's own folders.</summary>
+public static class AppPath
+{
+    /// <summary>The user's downloads folder.</summary>
+    public static string UserDownloads() =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+}
