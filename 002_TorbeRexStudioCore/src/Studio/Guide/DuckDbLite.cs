@@ -60,7 +60,7 @@ public sealed class DuckDbLite : IDisposable
         public static ValueVarcharFn ValueVarchar;
         public static FreeFn      Free;
         public static AppenderCreateFn AppenderCreate;
-        public static AppenderFn  AppenderEndRow, AppenderClose;
+        public static AppenderFn  AppenderEndRow, AppenderClose, AppendNull;
         public static AppenderDestroyFn AppenderDestroy;
         public static AppenderErrorFn AppenderError;
         public static AppendInt32Fn AppendInt32;
@@ -86,6 +86,7 @@ public sealed class DuckDbLite : IDisposable
             AppenderCreate = Get<AppenderCreateFn>("duckdb_appender_create");
             AppenderEndRow = Get<AppenderFn>(  "duckdb_appender_end_row");
             AppenderClose  = Get<AppenderFn>(  "duckdb_appender_close");
+            AppendNull     = Get<AppenderFn>(  "duckdb_append_null");
             AppenderDestroy= Get<AppenderDestroyFn>("duckdb_appender_destroy");
             AppenderError  = Get<AppenderErrorFn>("duckdb_appender_error");
             AppendInt32    = Get<AppendInt32Fn>("duckdb_append_int32");
@@ -149,9 +150,11 @@ public sealed class DuckDbLite : IDisposable
             int error = Api.Query(con, sql, ref result);
             if (error != 0) Throw(ref result, "Query failed");
             var rows = new List<string?[]>();
-            for (ulong row = 0; row < result.RowCount; row++) {
-                var cells = new string?[result.ColumnCount];
-                for (ulong col = 0; col < result.ColumnCount; col++) {
+            // DuckDB fills the struct's counts lazily: ask for them.
+            ulong rowCount = Api.RowCount(ref result), columnCount = Api.ColumnCount(ref result);
+            for (ulong row = 0; row < rowCount; row++) {
+                var cells = new string?[columnCount];
+                for (ulong col = 0; col < columnCount; col++) {
                     nint cell = Api.ValueVarchar(ref result, col, row);
                     if (cell == 0) continue;
                     cells[col] = Marshal.PtrToStringUTF8(cell);
@@ -200,7 +203,7 @@ public sealed class DuckDbLite : IDisposable
                 int col = 0;
                 foreach (object? value in row) {
                     int r = value switch {
-                        null => Api.AppendVarchar(app, ""),
+                        null => Api.AppendNull(app),
                         int i => Api.AppendInt32(app, i),
                         double d => Api.AppendDouble(app, d),
                         _ => Api.AppendVarchar(app, value.ToString() ?? ""),

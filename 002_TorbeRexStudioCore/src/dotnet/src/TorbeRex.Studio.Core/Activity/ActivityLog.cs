@@ -49,7 +49,7 @@ public sealed class ActivityRow
 public sealed class ActivityLog
 {
     /// <summary>The folder this log writes to and reads from.</summary>
-    public string Folder { get; } = DefaultRoot;
+    public string Folder { get; init; } = DefaultRoot;
 
     /// <summary>The activity folder for one project. `projectFolder` is the
     /// project folder relative to the root ("" when the project IS the root).</summary>
@@ -107,7 +107,7 @@ public sealed class ActivityLog
                 {
                     await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     return await ParquetSerializer.DeserializeAsync<ActivityRow>(stream).ConfigureAwait(false);
-                }).GetAwaiter().GetResult();
+                }).GetAwaiter().GetResult().Data;
             }
             catch { continue; }
             foreach (ActivityRow r in got)
