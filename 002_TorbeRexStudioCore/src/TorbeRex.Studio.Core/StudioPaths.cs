@@ -10,6 +10,16 @@ public static partial class StudioPaths
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();
+
+    /// <summary>A name as a plain identifier: each run of other characters one underscore, never empty, never led by a digit.</summary>
+    public static string GeneratedIdentifier(string name)
+    {
+        var id = NonWord().Replace(name, "_").Trim('_');
+        return id.Length == 0 || char.IsDigit(id[0]) ? "_" + id : id;
+    }
+
+    [GeneratedRegex(@"\W+")]
+    private static partial Regex NonWord();
 }
 
 /// <summary>The user's own folders.</summary>

@@ -61,7 +61,7 @@ public sealed class QueryDefinition
             {
                 if (def.ToM() == $"let{Environment.NewLine}{string.Join("," + Environment.NewLine,
                         list.Select(s => "    " + (Regex.IsMatch(s.Name, @"^\w+$") ? s.Name : "#" + PowerQuery.Quote(s.Name)) + " = " + s.Expression))}{Environment.NewLine}in    #\"{list[^1].Name}\""
-                    || def.ToM().EndsWith($"#\"{list[^1].Name}\""))
+                    || def.ToM().EndsWith(PowerQuery.Steps.Ident(list[^1].Name)))
                     return def;
             }
             catch { }
@@ -96,7 +96,7 @@ public sealed class QueryDefinition
     public string ToText()
     {
         var sb = new StringBuilder();
-        foreach (var step in Steps) sb.AppendLine(step.Body ?? $"{step.Op} {step.Args}");
+        foreach (var step in Steps) sb.AppendLine(step.Body ?? $"{step.Op} {step.Args?.ToJsonString()}");
         sb.Append("result ").Append(Result);
         return sb.ToString();
     }
@@ -124,8 +124,10 @@ public sealed class QueryDefinition
     public static QueryDefinition FromSource(string name, string sourceSql, JsonObject sourceArgs) => new()
     {
         Name = name,
-        Steps = { new QueryStep { Name = FirstStepName, Op = "source", Args = sourceArgs } },
+        Steps = { new QueryStep { Name = FirstStepName, Op = "source", Args = WithSql(sourceArgs, sourceSql) } },
     };
+
+    static JsonObject WithSql(JsonObject args, string sql) { args["sql"] = sql; return args; }
 
     public string ToSql(int upTo = -1)
     {
