@@ -10,6 +10,10 @@ public static partial class StudioPaths
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();
+
+    /// <summary>The folder on this machine where the user's lake catalogs are kept.</summary>
+    public static string LakeCatalogs =>
+        Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorbeRex", "Studio", "lakes");
 }
 
 /// <summary>The user's own folders.</summary>

@@ -6,14 +6,14 @@ namespace TorbeRex.Studio.Core.Lakes;
 public sealed record LakeError(string? Code, string? Message, string? Fix)
 {
     /// <summary>The error as a JSON object: code, message, fix.</summary>
-    public System.Text.Json.Nodes.JsonObject? ToJson() => throw null!;
+    public System.Text.Json.Nodes.JsonObject? ToJson() => new() { ["code"] = Code, ["message"] = Message, ["fix"] = Fix };
 }
 
 /// <summary>A failure the user can act on: carries what to do about it when one exists.</summary>
 public sealed class LakeException(string message, string code, string? fix = null, string? credentialKey = null, Exception? inner = null) : Exception(message, inner)
 {
-    public LakeError? Error => throw null!;
+    public LakeError? Error => new(code, Message, fix);
 
     /// <summary>The address a credential is kept against, when the failure names one.</summary>
-    public string? CredentialKey => throw null!;
+    public string? CredentialKey => credentialKey;
 }

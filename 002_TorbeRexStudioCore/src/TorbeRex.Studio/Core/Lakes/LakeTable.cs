@@ -11,7 +11,7 @@ public sealed record LakeTable(
     long Bytes,
     DateTimeOffset? Changed)
 {
-    public string? Name => throw null!;
+    public string? Name => string.IsNullOrEmpty(Schema) ? Table : Schema + "." + Table;
 }
 
 /// <summary>A version of the lake.</summary>
