@@ -11,9 +11,11 @@ public static partial class StudioPaths
     [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();
 
+    /// <summary>The user's Studio folder on this machine, outside every project.</summary>
+    public static string UserLocal => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorbeRex", "Studio");
+
     /// <summary>The folder on this machine where the user's lake catalogs are kept.</summary>
-    public static string LakeCatalogs =>
-        Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorbeRex", "Studio", "lakes");
+    public static string LakeCatalogs => Path.Join(UserLocal, "lakes");
 }
 
 /// <summary>The user's own folders.</summary>

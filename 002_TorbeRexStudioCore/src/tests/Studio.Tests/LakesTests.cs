@@ -101,6 +101,27 @@ public class LakesTests
         Assert.Equal("""{"code":"lake-key","message":"no key","fix":null}""", e.Error!.ToJson()!.ToJsonString());
     }
 
+    [Fact]
+    public void CredentialIsSealedStoredAndFound()
+    {
+        string store = Path.Join(Directory.CreateTempSubdirectory().FullName, "store.json");
+        Assert.Null(CredentialStore.Find("s3://b", store));
+        string sealedKey = CredentialStore.Seal("pw")!;
+        Assert.DoesNotContain("pw", sealedKey);
+        File.WriteAllText(store, "[" + string.Join(",",
+            Entry("s3://b", sealedKey), Entry("s3://b/lake", CredentialStore.Seal("deeper")!), Entry("gs://c", "AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA")) + "]");
+        Assert.Equal(new CredentialStore.Entry("s3://b", "key", "me", "pw", null), CredentialStore.Find("s3://b/other/", store));
+        Assert.Equal("deeper", CredentialStore.Find("s3://b/lake/t", store)!.Secret);
+        Assert.Null(CredentialStore.Find("s3://bb", store));
+        var broken = CredentialStore.Find("gs://c/x", store)!;
+        Assert.Null(broken.Secret);
+        Assert.NotNull(broken.Problem);
+        Assert.StartsWith(StudioPaths.UserLocal, CredentialStore.StorePath());
+    }
+
+    private static string Entry(string source, string secret) =>
+        $$"""{"source":"{{source}}","auth":"key","user":"me","secret":"{{secret}}"}""";
+
     [Theory]
     [InlineData("s3://b/x?region=r", "env:LAKE_KEY", "02:00 Europe/Berlin", "S3 s3://b/x on s3.r.amazonaws.com", "key from environment variable LAKE_KEY", "daily at 02:00 Europe/Berlin (W. Europe Standard Time)")]
     [InlineData("", "", "", "no target", "not encrypted", "no schedule")]
