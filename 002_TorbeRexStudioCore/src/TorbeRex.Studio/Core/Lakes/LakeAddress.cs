@@ -66,9 +66,9 @@ public static class LakeAddress
         if (at >= 0) rest = rest[..at];
         int slash = rest.IndexOf('/');
         string kind = slash < 0 ? "" : rest[..slash].ToLowerInvariant(), place = rest[(slash + 1)..];
-        string[] pg = place.Split('/');
         if (place == "") return null;
         if (kind is "folder" or "sqlite") return new(kind, place, null, null, null, null, kind == "sqlite" ? storage : null);
+        string[] pg = place.Split('/');
         if (kind != "postgres" || pg.Length != 3 || pg.Any(p => p == "")) return null;
         int colon = pg[0].LastIndexOf(':');
         int? port = colon > 0 && int.TryParse(pg[0][(colon + 1)..], out int n) ? n : null;
@@ -153,7 +153,7 @@ public static class LakeAddress
                 : Arg("region") is { } r ? "s3." + r + ".amazonaws.com" : "s3.amazonaws.com",
             "gs" => "storage.googleapis.com",
             "az" when !first.Contains('.') => null,
-            _ => first[(first.LastIndexOf('@') + 1)..].Split(':')[0],
+            _ => first[(first.LastIndexOf('@') + 1)..].Split(':')[0] is { Length: > 0 } h ? h : null,
         };
     }
 
