@@ -20,6 +20,12 @@ public static partial class StudioPaths
 
     [GeneratedRegex(@"\W+")]
     private static partial Regex NonWord();
+
+    /// <summary>The user's Studio folder on this machine, outside every project.</summary>
+    public static string UserLocal => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorbeRex", "Studio");
+
+    /// <summary>The folder on this machine where the user's lake catalogs are kept.</summary>
+    public static string LakeCatalogs => Path.Join(UserLocal, "lakes");
 }
 
 /// <summary>The user's own folders.</summary>
