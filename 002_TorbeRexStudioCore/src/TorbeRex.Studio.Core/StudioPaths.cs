@@ -22,7 +22,7 @@ public static partial class StudioPaths
     private static partial Regex NonWord();
 
     /// <summary>The user's Studio folder on this machine, outside every project.</summary>
-    public static string UserLocal => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorbeRex", "Studio");
+    public static string UserLocal => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "TorbeRex", "Studio");
 
     /// <summary>The folder on this machine where the user's lake catalogs are kept.</summary>
     public static string LakeCatalogs => Path.Join(UserLocal, "lakes");

@@ -27,8 +27,7 @@ public static class CredentialStore
         string? Problem);
 
     /// <summary>The store file: a JSON list of entries whose secrets are sealed; null when the user has no local folder.</summary>
-    public static string? StorePath() => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) == ""
-        ? null : Path.Join(StudioPaths.UserLocal, "lake-credentials.json");
+    public static string? StorePath() => Path.Join(StudioPaths.UserLocal, "lake-credentials.json");
 
     /// <summary>The entry kept against the address or the longest address above it, its secret unsealed.</summary>
     public static Entry? Find(string source, string? store = null)
