@@ -11,6 +11,7 @@ namespace TorbeRex.Studio.Core.Security;
 /// </summary>
 public static partial class UserSeal
 {
+    [SupportedOSPlatform("macos")]
     private static class Keychain
     {
         public static readonly nint Class = GetConstant("kSecClass"),
@@ -30,6 +31,7 @@ public static partial class UserSeal
     }
 
     /// <summary>A CFString the process owns, released when disposed.</summary>
+    [SupportedOSPlatform("macos")]
     private sealed class CFString(nint value) : IDisposable
     {
         public nint Ref { get; } = value;
