@@ -10,6 +10,12 @@ public static partial class StudioPaths
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex Spaces();
+
+    /// <summary>The sealed file of server sign-ins, in Studio's folder of the user's profile; the TORBEREX_HOME setting moves that folder.</summary>
+    public static string TokensFile => Path.Combine(
+        Environment.GetEnvironmentVariable("TORBEREX_HOME") is { Length: > 0 } home
+            ? home : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex"),
+        "server-tokens.sealed");
 }
 
 /// <summary>The user's own folders.</summary>

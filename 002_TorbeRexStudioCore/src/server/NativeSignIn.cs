@@ -49,10 +49,18 @@ public static class NativeSignIn
         using Loopback loopback = Loopback.Start(info.RedirectUri);
         string redirect = loopback.RedirectUri;
         using CancellationTokenSource watch = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        Task guard = Task.Delay(timeout, watch.Token);
 
         Task<HttpListenerContext> first = loopback.Listener.GetContextAsync();
+        // The browser is handed the authorize URL while the loopback listens, so one that follows the redirect itself is answered.
+        string url = new Uri(new Uri(info.Authority), oidc.Authorize).AbsoluteUri + (oidc.Authorize.Contains('?') ? "&" : "?")
+            + $"response_type=code&client_id={Uri.EscapeDataString(info.ClientId)}&redirect_uri={Uri.EscapeDataString(redirect)}"
+            + $"&scope={Uri.EscapeDataString(info.Scope)}&state={state}&code_challenge={challenge}&code_challenge_method=S256";
+        Task opening = browser.OpenAsync(url, watch.Token);
+        opened?.Invoke(url);
+        Task guard = Task.WhenAny(Task.Delay(timeout, watch.Token), FailedAsync(opening, watch.Token));
         Task done = await Task.WhenAny(first, guard);
+        if (opening.IsFaulted)
+            await opening;
         if (done != first)
             throw new OperationCanceledException("Вход в браузере отменён или истекло время ожидания.");
         HttpListenerContext context = await first;
@@ -105,6 +113,14 @@ public static class NativeSignIn
         {
             EngineLog.Instance.Warn("server.signout.revoke", ex.Message);
         }
+    }
+
+    /// <summary>Ends only when the browser failed, so that its error ends the wait.</summary>
+    private static async Task FailedAsync(Task opening, CancellationToken ct)
+    {
+        try { await opening; }
+        catch when (opening.IsFaulted) { return; }
+        await Task.Delay(Timeout.Infinite, ct);
     }
 
     private sealed record TokenAnswer(string Access, string Refresh, string IdToken, DateTimeOffset Expires);

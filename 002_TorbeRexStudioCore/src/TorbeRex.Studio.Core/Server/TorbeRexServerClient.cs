@@ -3,14 +3,15 @@ using System.Text.Json.Serialization;
 
 namespace TorbeRex.Studio.Core.Server;
 
-public class ServerException : Exception
+public class ServerException(string message, int? status = null, Exception? inner = null) : Exception(message, inner)
 {
-    public int? Status { get; }
+    public int? Status { get; } = status;
 }
 
-public sealed class ServerSignInNeededException : ServerException
+public sealed class ServerSignInNeededException(string server)
+    : ServerException($"Sign in to {server} first.", 401)
 {
-    public string Server { get; }
+    public string Server { get; } = server;
 }
 
 public readonly record struct PublishProgress(long Sent, long Total);

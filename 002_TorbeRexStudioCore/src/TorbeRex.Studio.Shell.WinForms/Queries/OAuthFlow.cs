@@ -183,3 +183,16 @@ public static class OAuthFlow
             ?? throw new InvalidOperationException("Token endpoint returned no tokens.");
     }
 }
+
+/// <summary>A connector's OAuth client: its loopback redirect, the service's endpoints, and a secret when it is confidential.</summary>
+public sealed record OAuthClient(string Name, int Port, string RedirectPath, string AuthorizeUrl, string TokenUrl,
+    string ClientId, string Scope, string? ClientSecret = null);
+
+/// <summary>The tokens a token endpoint answered.</summary>
+public sealed class OAuthTokens
+{
+    [System.Text.Json.Serialization.JsonPropertyName("access_token")] public string AccessToken { get; init; } = "";
+    [System.Text.Json.Serialization.JsonPropertyName("refresh_token")] public string? RefreshToken { get; init; }
+    [System.Text.Json.Serialization.JsonPropertyName("expires_in")] public int? ExpiresIn { get; init; }
+    [System.Text.Json.Serialization.JsonPropertyName("token_type")] public string? TokenType { get; init; }
+}
