@@ -13,7 +13,8 @@ using Amazon.Runtime.Internal.Auth;
 namespace AwsServices;
 
 /// <summary>A service's settings: its signing name and API version, with the region and URL the caller set.</summary>
-public abstract class AwsServiceConfig(string service, string version) : ClientConfig(new DefaultConfigurationProvider([]))
+public abstract class AwsServiceConfig(string service, string version)
+    : ClientConfig(new DefaultConfigurationProvider([new DefaultConfiguration { Name = DefaultConfigurationMode.Standard }]))
 {
     public override string RegionEndpointServiceName => service;
     public override string ServiceVersion => version;
