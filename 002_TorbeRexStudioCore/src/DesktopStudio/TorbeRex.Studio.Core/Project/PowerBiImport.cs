@@ -261,7 +261,7 @@ public static partial class PowerBiImport
         }
         else
         {
-            layoutText = pbix ? PbixText(source) : File.ReadAllText(source);
+            layoutText = layout ? PbixText(source) : File.ReadAllText(source);
 
             // The model is the one the report's .pbir names, kept as a model.bim.
             var found = SemanticModelOf(PbirName(PbirObject(Path.GetDirectoryName(source)!, pbit ? ".pbit" : ".pbix")));
@@ -319,7 +319,7 @@ public static partial class PowerBiImport
         }
 
         return Finish(source, project, summaries, origin, reportFolder: reportFolder, reportFile: reportFile,
-            reportPages: (from?.ReportPages) ?? pages);
+            reportPages: (from?.ReportPages) ?? pages ?? (reportFolder is null ? null : ReportPageCount(reportFolder)));
     }
 
     private static ImportResult Finish(string source, StudioProject project, List<ModelSummary> summaries,
