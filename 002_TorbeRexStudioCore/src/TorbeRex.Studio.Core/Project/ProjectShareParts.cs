@@ -38,10 +38,13 @@ public sealed partial class StudioProject
                 ? string.Format(entries, name, files.Where(f => f.EndsWith(".parquet", StringComparison.OrdinalIgnoreCase)).Sum(ParquetReader.Rows))
                 : name;
 
-            items.Add(new ShareItem(name, label, kind, files.Sum(f => new FileInfo(f).Length), files.Count, kind is ShareKind.Model)
+            // The model goes always, and the .pbip that opens it.
+            var required = kind is ShareKind.Model || name.EndsWith(".pbip", StringComparison.OrdinalIgnoreCase);
+
+            items.Add(new ShareItem(name, label, kind, files.Sum(f => new FileInfo(f).Length), files.Count, required)
             {
                 FullPath = entry,
-                Reason = kind is ShareKind.Model ? ProjectShare.AlwaysModel : null
+                Reason = required ? ProjectShare.AlwaysModel : null
             });
         }
 
