@@ -25,9 +25,14 @@ public static partial class PageImport
         {
             var folder = Path.Combine(holder, "pages", name);
 
-            if (Directory.Exists(folder) && !overwrite)
+            if (Directory.Exists(folder))
             {
-                continue;
+                if (!overwrite)
+                {
+                    continue;
+                }
+
+                Directory.Delete(folder, recursive: true);
             }
 
             CopyFolder(Path.Combine(from.Reports, "pages", from.Page), folder);

@@ -52,6 +52,19 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
+    public void Import_from_a_desktop_copy_records_its_rows_and_the_chosen_sources()
+    {
+        var rows = Path.GetDirectoryName(Write("rows/Sales.parquet", "rows"))!;
+        var from = new ImportFrom("Desktop") { TableSources = [("Extra", "https://host/extra.csv")], Rows = new DesktopCopy(rows) };
+
+        var project = PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), "Rows", from).Project;
+
+        Assert.True(File.Exists(Path.Combine(project.Directory!, "data", "Sales.parquet")));
+        Assert.Equal([("Extra", "https://host/extra.csv"), ("Sales", "Rows/data")], project.Sources);
+        Assert.Equal(["https://host/extra.csv"], ProjectShare.FileSources(project));
+    }
+
+    [Fact]
     public void Import_pbix_reads_its_utf16_layout_and_the_model_its_pbir_names()
     {
         Write("pbix/Sales.SemanticModel/model.bim",
