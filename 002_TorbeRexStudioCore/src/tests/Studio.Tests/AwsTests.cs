@@ -44,7 +44,7 @@ public sealed class MotoFixture : IDisposable
         Url = $"http://127.0.0.1:{port}";
         var start = new ProcessStartInfo("moto_server", $"-H 127.0.0.1 -p {port}") { RedirectStandardError = true, RedirectStandardOutput = true };
         // flask_cors unpacked from Debian's python3-flask-cors by .ci/run; the first three calls set up IAM unsigned.
-        start.Environment["PYTHONPATH"] = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+        start.Environment["PYTHONPATH"] = Path.Combine(TestHome.Real,
             ".cache/flask-cors/usr/lib/python3/dist-packages");
         start.Environment["INITIAL_NO_AUTH_ACTION_COUNT"] = "3";
         moto = Process.Start(start)!;
