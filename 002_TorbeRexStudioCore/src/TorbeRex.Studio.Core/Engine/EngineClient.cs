@@ -149,7 +149,7 @@ public sealed partial class EngineClient : IDisposable
             ElapsedMs = root.GetProperty("elapsed_ms").GetDouble(),
             Backend = root.TryGetProperty("backend", out var b) ? b.GetString() : null,
             Details = WithVertiPaqTrace(details, vertipaqTrace, 8),
-            Trace = root.TryGetProperty("trace", out var t) && t.ValueKind == JsonValueKind.Object ? Timing.Read(t, notes.Length == 0 && note == "safety") : null,
+            Trace = root.TryGetProperty("trace", out var t) && t.ValueKind == JsonValueKind.Object ? ServerTimings.From(t) : null,
             TraceError = root.TryGetProperty("trace_error", out var te) ? te.GetString() : null,
             Plan = root.TryGetProperty("plan", out var planElement) && planElement.ValueKind is JsonValueKind.Object or JsonValueKind.Array ? planElement : null,
         };

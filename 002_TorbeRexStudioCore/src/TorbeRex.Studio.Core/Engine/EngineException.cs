@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json.Nodes;
 
 namespace TorbeRex.Studio.Core.Engine;
 
@@ -15,13 +16,19 @@ public class EngineException : Exception
 
     public EngineException(string message) : base(message) { }
 
+    /// <param name="recoverable">a retry may succeed, as when the engine is still starting.</param>
+    public EngineException(string message, string engine, bool recoverable) : base(message) => (Engine, Recoverable) = (engine, recoverable);
+
+    public string? Engine { get; }
+    public bool Recoverable { get; }
+
     public string? Details { get; init; }
 }
 
 /// <summary>
-/// Excel open credentials. Empty fields leave the engine's default.
+/// What Excel needs to open the model: a shareable URL, the source bundle and the bundle's file name.
 /// </summary>
-public sealed record ExcelPass(string? User = null, string? Password = null, string? Catalog = null);
+public sealed record ExcelPass(string Url, string Bundle, string FileName);
 
 /// <summary>
 /// View-as state the host passes to connect: roles, user (DAX USERNAME())
@@ -34,12 +41,22 @@ public sealed record ViewAs(string? Roles = null, string? User = null, string? C
         (Roles ?? "").Trim().Length == 0
         && (User ?? "").Trim().Length == 0
         && (CustomData ?? "").Trim().Length == 0;
+
+    public JsonNode ToJson() => new JsonObject { ["roles"] = Roles, ["user"] = User, ["customData"] = CustomData };
 }
 
 /// <summary>
 /// Provider token handed into connect. Expires is metadata for status UI.
 /// </summary>
-public sealed record EntraToken(string Value, DateTimeOffset Expires, string? Account = null);
+public sealed record EntraToken(string Value, DateTimeOffset Expires, string? Account = null)
+{
+    /// <summary>Adds the token and when it runs out to a request body.</summary>
+    public static void StampTimeout(JsonObject body, EntraToken token)
+    {
+        body["token"] = token.Value;
+        body["expires"] = token.Expires.ToUnixTimeSeconds();
+    }
+}
 
 /// <summary>
 /// A source needs credentials the engine doesn't have. <see cref="SourceKey"/>

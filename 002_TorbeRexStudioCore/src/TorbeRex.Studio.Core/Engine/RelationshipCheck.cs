@@ -110,4 +110,29 @@ public sealed partial record RelationshipProblem(
         }
         return null;
     }
+
+    private static RelationshipProblem FromJson(JsonObject error) => new(
+        error["code"]?.GetValue<string>() ?? "",
+        error["message"]?.GetValue<string>() ?? "",
+        error["from"]?.GetValue<string>(),
+        error["to"]?.GetValue<string>(),
+        [.. (error["relationships"] as JsonArray ?? []).OfType<JsonObject>().Select(r => new RelationshipRef(
+            r["name"]?.GetValue<string>() ?? "", r["from"]?.GetValue<string>() ?? "", r["to"]?.GetValue<string>() ?? ""))],
+        new RelationshipFix(error["fix"]?["text"]?.GetValue<string>() ?? "",
+            [.. (error["fix"]?["deletable"] as JsonArray ?? []).Select(d => d?.GetValue<string>() ?? "")]));
+}
+
+/// <summary>the finding codes the engine's relationship check answers with.</summary>
+public static class RelationshipFindings
+{
+    public const string Code = "relationships";
+}
+
+/// <summary>one relationship to look at: its name and the columns it joins.</summary>
+public sealed record RelationshipRef(string Name, string From, string To);
+
+/// <summary>what would mend it, in words, and the relationships that may be deleted for it.</summary>
+public sealed record RelationshipFix(string Text, IReadOnlyList<string> Deletable)
+{
+    public override string ToString() => Text;
 }

@@ -8,5 +8,7 @@ namespace TorbeRex.Studio.Core.Engine;
 /// </summary>
 public sealed class RelationshipsRefusedException : EngineException
 {
+    public RelationshipsRefusedException(RelationshipProblem problem) : base(problem.DialogTitle) => (Problem, Details) = (problem, problem.DialogText);
+
     public RelationshipProblem Problem { get; }
 }

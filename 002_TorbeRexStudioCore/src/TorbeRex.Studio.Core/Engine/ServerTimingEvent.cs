@@ -51,11 +51,22 @@ public sealed partial record ServerTimingGroup(
 
     private sealed partial class Builder
     {
+        public ServerTimingEvent First = null!;
         public int Count;
         public int LastLine;
         public double Duration;
         public double Cpu;
         public double Wait;
         public double Max;
+
+        public void Add(ServerTimingEvent e)
+        {
+            if (Count++ == 0) First = e;
+            LastLine = e.Line;
+            Duration += e.DurationMs;
+            Cpu += e.CpuMs;
+            Wait += e.WaitMs;
+            Max = Math.Max(Max, e.DurationMs);
+        }
     }
 }

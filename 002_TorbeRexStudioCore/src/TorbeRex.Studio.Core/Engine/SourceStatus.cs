@@ -11,6 +11,14 @@ public sealed record SourceStatus(
     string Source, string Auth, string User, string Updated,
     string? CredentialFor)
 {
+    /// <summary>A source's load status: loaded, failed..., the engine's message and the path to fix.</summary>
+    public SourceStatus(string name, string status, string? message, string? fixPath)
+        : this(name, "", "", "", "", "", "", null) => (Status, Message, FixPath) = (status, message, fixPath);
+
+    public string Status { get; } = "";
+    public string? Message { get; }
+    public string? FixPath { get; }
+
     /// <summary>Credentials are stored or held by the session.</summary>
     public bool HasCredentials =>
         string.Equals(Source, "stored", StringComparison.OrdinalIgnoreCase) ||
@@ -22,8 +30,8 @@ public sealed record SourceStatus(
 }
 
 /// <summary>
-/// One credential as the engine knows it — source, auth, user, scope and
-/// last update — but never the value.
+/// One credential as the engine knows it — source, its key, kind of sign-in, user
+/// and whether a secret is held — but never the value.
 /// </summary>
-public sealed record StoredCredential(string Source, string Auth, string User,
-    string Scope, string Updated);
+public sealed record StoredCredential(string Source, string SourceKey, string Kind, string User,
+    bool HasSecret);

@@ -51,8 +51,8 @@ public static partial class ScoresLink
     /// Pick the one model column: named in scores_table (exact, both cases), else covering every scored key.
     public static ScoresEntity? Resolve(ModelInfo model, string scoresTable, string key, string keyColumn, PredictionDefinition def, out string? why)
     {
-        why = null; var hits = model?.Tables ?? new List<ModelTable>();
-        bool KeyOf(ModelTable m, ModelColumn c) => c.IsKey || (m.IsFact && c.Name.Equals("id", StringComparison.OrdinalIgnoreCase));
+        why = null; var hits = model?.Tables ?? new List<TableInfo>();
+        bool KeyOf(TableInfo m, ColumnInfo c) => c.IsKey || (m.IsFact && c.Name.Equals("id", StringComparison.OrdinalIgnoreCase));
         var scores = (scoresTable ?? "").Trim();
         if (scores.Length > 0)
         {
@@ -64,7 +64,7 @@ public static partial class ScoresLink
         var wanted = new HashSet<string>((def.ScoredValues().Select(s => s.Value) ?? Enumerable.Empty<string>()).Where(k => k != PredictionDefinition.MissingKey), StringComparer.Ordinal);
         // A key covers the scored if a sample confirms it, or, when the schema is unsampled, when its name holds
         // the column's name or the other way round: "material_id" for "material".
-        bool Covers(ModelTable t, ModelColumn c) => EntityCovers(t, c, key, wanted, model);
+        bool Covers(TableInfo t, ColumnInfo c) => EntityCovers(t, c, key, wanted, model);
         var cover = hits.SelectMany(m => m.Columns.Where(c => KeyOf(m, c)).Where(c => Covers(m, c)).Select(c => (m, c))).ToList();
         if (cover.Count == 1) return new ScoresEntity(cover[0].m.Name, cover[0].c.Name, "covers the scored");
         why = cover.Count == 0

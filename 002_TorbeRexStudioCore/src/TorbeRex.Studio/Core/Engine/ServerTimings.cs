@@ -18,6 +18,12 @@ public sealed record ServerTimingEvent(
     public bool Server { get; init; }
     public double WaitMs { get; init; }
     public string? Id { get; init; }
+    // What the event belongs to: the engine's job, the operation and step, and the object it worked on.
+    public string? Job { get; init; }
+    public string? Operation { get; init; }
+    public string? Step { get; init; }
+    public string? ObjectType { get; init; }
+    public string? ObjectName { get; init; }
     public double Parallelism => DurationMs <= 0 ? 0 : CpuMs / DurationMs;
 }
 
@@ -39,6 +45,13 @@ public sealed record MachineInfo(
     public long CommitInUse { get; init; }
     public long EnginePrivate { get; init; }
     public MachineLive? Live { get; init; }
+
+    /// <summary>The engine's connectors: progressive detection, the optional drivers and each driver's state.</summary>
+    public MachineInfo(bool progressiveConnectors, IReadOnlyList<OptionalDriverDefinition> optional, IReadOnlyList<DriverState> drivers)
+        : this("", "", 0, 0, [], "", "", "") => (ProgressiveConnectors, OptionalDrivers, Drivers) = (progressiveConnectors, optional, drivers);
+    public bool ProgressiveConnectors { get; }
+    public IReadOnlyList<OptionalDriverDefinition> OptionalDrivers { get; } = [];
+    public IReadOnlyList<DriverState> Drivers { get; } = [];
 }
 
 /// <summary>One engine process with its own footprint.</summary>

@@ -40,7 +40,12 @@ public sealed record ServerTimings(
                             ScanLine = e.TryGetProperty("scanLine", out var scan) ? scan.GetInt32() : 0,
                             Server = e.TryGetProperty("server", out var svr) && svr.GetBoolean(),
                             WaitMs = e.TryGetProperty("waitMs", out var wait) ? wait.GetDouble() : 0,
-                            Id = e.TryGetProperty("id", out var id) ? id.GetString() : null
+                            Id = e.TryGetProperty("id", out var id) ? id.GetString() : null,
+                            Job = e.TryGetProperty("job", out var job) ? job.ToString() : null,
+                            Operation = e.TryGetProperty("operation", out var op) ? op.GetString() : null,
+                            Step = e.TryGetProperty("step", out var step) ? step.GetString() : null,
+                            ObjectType = e.TryGetProperty("objectType", out var ot) ? ot.GetString() : null,
+                            ObjectName = e.TryGetProperty("objectName", out var on) ? on.GetString() : null
                         }).ToList()
                         : [])
             {

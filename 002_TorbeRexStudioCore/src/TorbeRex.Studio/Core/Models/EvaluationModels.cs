@@ -5,7 +5,7 @@ namespace TorbeRex.Studio.Core.Engine;
 /// <summary>The outcome of running one M query: its columns, decoded rows, and the engine's elapsed time.</summary>
 public sealed class MPreview
 {
-    public required string Kind { get; init; }
+    public string Kind { get; init; } = "";
     public IReadOnlyList<ResultColumn> Columns { get; init; } = Array.Empty<ResultColumn>();
     public IReadOnlyList<JsonElement[]> Rows { get; init; } = Array.Empty<JsonElement[]>();
     public bool Truncated { get; init; }
@@ -16,6 +16,13 @@ public sealed class MPreview
     public int Column { get; init; }
     /// <summary>The run's engine elapsed time in milliseconds.</summary>
     public double Milliseconds { get; init; }
+    // A step preview: the engine types, the M up to the step, the query's steps, and where the engine stopped.
+    public List<string> EngineTypes { get; init; } = [];
+    public double ElapsedMs { get => Milliseconds; init => Milliseconds = value; }
+    public string Rendered { get => MQuery ?? ""; init => MQuery = value; }
+    public string OutputStep { get; init; } = "";
+    public List<string> Steps { get; init; } = [];
+    public string? StoppedAfter { get; init; }
     /// <summary>Display and raw text for one decoded cell.</summary>
     public static (string Display, string Raw) Cell(JsonElement v) => v.ValueKind switch
     {

@@ -14,6 +14,8 @@ public sealed record TableInfo(
     public IReadOnlyList<MeasureInfo> MeasureDetails { get; init; } = Array.Empty<MeasureInfo>();
     public bool Live { get; init; } = true;
     public string? Error { get; init; }
+    /// <summary>A fact table: its <c>id</c> column is a key.</summary>
+    public bool IsFact { get; init; }
     public string RowsText => Rows >= 0 ? Rows.ToString("N0") : "?";
 }
 
