@@ -140,7 +140,7 @@ public sealed partial class EngineStandIn
     // One line when it fits; otherwise each argument of a call on its own line, indented by its depth.
     private static string FormatDax(string dax, int indent, int width)
     {
-        var flat = Regex.Replace(Regex.Replace(dax.Trim(), @"\s+", " "), @"\b([A-Za-z]\w*)\s*\(", m => m.Groups[1].Value.ToUpperInvariant() + "(");
+        var flat = Regex.Replace(Regex.Replace(Regex.Replace(dax.Trim(), @"\s+", " "), @"\( | \)", m => m.Value.Trim()), @"\b([A-Za-z]\w*)\s*\(", m => m.Groups[1].Value.ToUpperInvariant() + "(");
         if (flat.Length <= width) return flat;
         var s = new StringBuilder();
         var depth = 0;

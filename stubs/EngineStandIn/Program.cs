@@ -110,7 +110,7 @@ public sealed partial class EngineStandIn : IAsyncDisposable
         app.MapGet("/engine/tiles/{z:int}/{x:int}/{y:int}", (int z, int x, int y) => Tile(z, x, y));
         app.MapPost("/pdf", async (HttpContext c) => await Pdf(await Body(c.Request)) is { } pdf
             ? Results.File(pdf, "application/pdf") : Results.Empty);
-        Post(app, "/tool/report-view-url", b => new() { ["url"] = new Uri(Address, "/report?page=" + Uri.EscapeDataString(Text(b, "page"))).ToString() });
+        Post(app, "/tool/report-view-url", b => new() { ["url"] = new Uri(Address, "/report?page=" + Uri.EscapeDataString(Text(b, "page"))).AbsoluteUri });
         Post(app, "/tool/excel-pass-bundle", _ => ExcelBundle());
         Post(app, "/model", b => ModelAnswer(Roles(b)));
         Post(app, "/dax", Dax);
@@ -175,7 +175,7 @@ public sealed partial class EngineStandIn : IAsyncDisposable
 
     private JsonObject ExcelBundle() => new()
     {
-        ["url"] = new Uri(Address, "/bundle/" + Uri.EscapeDataString(Text(model, "name")) + ".bundle.json").ToString(),
+        ["url"] = new Uri(Address, "/bundle/" + Uri.EscapeDataString(Text(model, "name")) + ".bundle.json").AbsoluteUri,
         ["bundle"] = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(model.ToJsonString())),
         ["fileName"] = Text(model, "name") + ".bundle.json",
     };
@@ -283,7 +283,7 @@ public sealed partial class EngineStandIn : IAsyncDisposable
             using var r = command.ExecuteReader();
             var rows = new JsonArray();
             while ((limit == 0 || rows.Count < limit) && r.Read())
-                rows.Add(new JsonArray([.. Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? null : JsonSerializer.SerializeToNode(r.GetValue(i)))]));
+                rows.Add(new JsonArray([.. Enumerable.Range(0, r.FieldCount).Select(i => Value(r, i))]));
             return new()
             {
                 ["types"] = new JsonArray([.. Enumerable.Range(0, r.FieldCount).Select(i => (JsonNode)r.GetDataTypeName(i))]),
@@ -292,6 +292,10 @@ public sealed partial class EngineStandIn : IAsyncDisposable
         }
         finally { running = null; }
     }
+
+    // HUGEINT sums come back as BigInteger: written as the JSON number they are.
+    private static JsonNode? Value(DuckDBDataReader r, int i) => r.IsDBNull(i) ? null
+        : r.GetValue(i) is System.Numerics.BigInteger big ? JsonNode.Parse(big.ToString()) : JsonSerializer.SerializeToNode(r.GetValue(i));
 
     // DuckDB in memory, reading files from the store, never fetching extensions.
     private DuckDBConnection Open()

@@ -123,7 +123,7 @@ public sealed partial class EngineClient : IDisposable
             ["plan"] = plan,
             ["fresh"] = fresh,
         }, drafts ? new KeyValuePair<string, string>(DraftsHeaderName, "1") : null, ct).ConfigureAwait(false);
-        var root = doc.RootElement;
+        var root = doc.RootElement.Clone();   // the rows outlive the document
         var note = root.GetProperty("note").GetString() ?? "";
         if (note == "unverified-substitutes")
             note = "possible substitutes, unverified (not engine-confirmed)";
@@ -191,7 +191,7 @@ public sealed partial class EngineClient : IDisposable
     public async Task<QueryResult> DuckDbAsync(string sql, int limit, bool model, CancellationToken ct = default)
     {
         using var doc = await PostAsync("/duckdb", new JsonObject { ["sql"] = sql, ["limit"] = Math.Max(limit, 0), ["model"] = model }, ct: ct).ConfigureAwait(false);
-        var root = doc.RootElement;
+        var root = doc.RootElement.Clone();   // the rows outlive the document
         return new QueryResult
         {
             EngineTypes = root.GetProperty("types").EnumerateArray().Select(t => t.GetString() ?? "").ToList(),
@@ -221,7 +221,7 @@ public sealed partial class EngineClient : IDisposable
         }
         var stopwatch = Stopwatch.StartNew();
         using var doc = await PostAsync("/m-preview", body, ct: ct).ConfigureAwait(false);
-        var root = doc.RootElement;
+        var root = doc.RootElement.Clone();   // the rows outlive the document
         return new MPreview
         {
             EngineTypes = root.GetProperty("types").EnumerateArray().Select(t => t.GetString() ?? "").ToList(),

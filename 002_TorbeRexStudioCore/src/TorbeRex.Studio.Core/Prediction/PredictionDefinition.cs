@@ -36,7 +36,7 @@ public static partial class ScoresLink
     }
 
     /// <summary>The schema holds no sample, so the names decide: one holds the other; and the column has room for every scored value.</summary>
-    private static bool EntityCovers(TableInfo t, ColumnInfo c, string key, HashSet<string> wanted, ModelInfo model)
+    private static bool EntityCovers(TableInfo t, ColumnInfo c, string key, HashSet<string> wanted, ModelInfo? model)
         => (c.Name.Contains(key, StringComparison.OrdinalIgnoreCase) || key.Contains(c.Name, StringComparison.OrdinalIgnoreCase))
            && (c.Cardinality <= 0 || c.Cardinality >= wanted.Count);
 }
