@@ -99,17 +99,18 @@ public sealed partial class EngineStandIn : IAsyncDisposable
     {
         app.Use(async (context, next) =>
         {
-            lock (gate) log.Add($"{context.Request.Method} {context.Request.Path}");
+            lock (log) log.Add($"{context.Request.Method} {context.Request.Path}");
             if (context.Request.Headers["X-TorbeRex-Key"] != key)
                 await Answer(context, new EngineFailure(401, "key", "the request does not carry this engine's X-TorbeRex-Key"));
             else await next(context);
         });
         app.MapGet("/health", () => Results.Json(new JsonObject { ["ok"] = true, ["epoch"] = epoch }));
-        app.MapGet("/engine/log", () => { lock (gate) return Results.Text(string.Join('\n', log)); });
+        app.MapGet("/engine/log", () => { lock (log) return Results.Text(string.Join('\n', log)); });
         app.MapGet("/tiles-info", () => Results.Json(TilesInfo()));
         app.MapGet("/engine/tiles/{z:int}/{x:int}/{y:int}", (int z, int x, int y) => Tile(z, x, y));
-        app.MapPost("/pdf", async (HttpContext c) => await Pdf(await Body(c.Request)) is { } pdf
-            ? Results.File(pdf, "application/pdf") : Results.Empty);
+        app.MapPost("/pdf", async (HttpRequest r) => await Pdf(await Body(r)));
+        // Outside the lock: it stops the query another request is running.
+        app.MapPost("/engine/interrupt", () => { running?.Cancel(); return Results.Json(new JsonObject { ["interrupted"] = running is not null }); });
         Post(app, "/tool/report-view-url", b => new() { ["url"] = new Uri(Address, "/report?page=" + Uri.EscapeDataString(Text(b, "page"))).AbsoluteUri });
         Post(app, "/tool/excel-pass-bundle", _ => ExcelBundle());
         Post(app, "/model", b => ModelAnswer(Roles(b)));
@@ -138,7 +139,6 @@ public sealed partial class EngineStandIn : IAsyncDisposable
         Post(app, "/engine/cancel", _ => new() { ["cancelled"] = false, ["reason"] = "no reload is running" });
         Post(app, "/engine/allow-load", b => new() { ["allow"] = allowScripts = (bool?)b["allow"] ?? false });
         Post(app, "/engine/lifecycle/workbook-close", _ => { var n = sources.Count; sources.Clear(); return new() { ["closed"] = n }; });
-        Post(app, "/engine/interrupt", _ => { running?.Cancel(); return new() { ["interrupted"] = running is not null }; });
         Post(app, "/storage", _ => Storage());
         Post(app, "/optimize", Optimize);
     }
@@ -193,9 +193,9 @@ public sealed partial class EngineStandIn : IAsyncDisposable
         return File.Exists(path) ? Results.File(File.ReadAllBytes(path), "image/png") : Results.NotFound();
     }
 
-    private async Task<byte[]?> Pdf(JsonObject b)
+    private async Task<IResult> Pdf(JsonObject b)
     {
-        if (typst is null) throw new EngineFailure(503, "typst", "typst is not installed for this engine");
+        if (typst is null) return Results.Json(new EngineFailure(503, "typst", "typst is not installed for this engine").Body(), statusCode: 503);
         var dir = Directory.CreateTempSubdirectory("standin-pdf-").FullName;
         try
         {
@@ -211,8 +211,8 @@ public sealed partial class EngineStandIn : IAsyncDisposable
             using var p = Process.Start(start)!;
             var errors = await p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();
-            if (p.ExitCode != 0) throw new EngineFailure(400, "typst", errors.Trim());
-            return await File.ReadAllBytesAsync(Path.Combine(dir, "out.pdf"));
+            return p.ExitCode == 0 ? Results.File(await File.ReadAllBytesAsync(Path.Combine(dir, "out.pdf")), "application/pdf")
+                : Results.Json(new EngineFailure(400, "typst", errors.Trim()).Body(), statusCode: 400);
         }
         finally { Directory.Delete(dir, true); }
     }
