@@ -45,6 +45,15 @@ public sealed class QueryDefinition
     /// <summary>Name of the step the query returns; empty means the last step.</summary>
     public string Result { get; set; } = "";
 
+    /// <summary>The query's own M script, when it is held as text rather than steps.</summary>
+    public string? Script { get; set; }
+
+    /// <summary>The steps the query is borne by; null for a query with none.</summary>
+    public QueryDefinition? Bearing => Steps.Count > 0 ? this : null;
+
+    /// <summary>The query as a DataMashup query: its steps printed as M.</summary>
+    public string ToDataMashupQuery() => ToM();
+
     /// <summary>
     /// A query loaded from stored M: ≥2 top-level steps re-open as editable
     /// steps (compile-verified); anything else — a single-expression M, or

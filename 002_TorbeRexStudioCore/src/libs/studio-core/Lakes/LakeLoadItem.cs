@@ -168,4 +168,32 @@ public sealed partial class LakeLoadItem
             if (!File.Exists(path)) File.WriteAllText(path, Mashup.ReadQuery(q.Key) is { Length: > 0 } m ? m + "\n" : "");
         }
     }
+
+    /// <summary>A group with nothing declared yet, in <paramref name="folder"/>.</summary>
+    internal LakeLoadItem(string folder, string name)
+    {
+        Folder = folder;
+        Name = name;
+        Lakes = new();
+        DataSources = new();
+        Other = new();
+        Mashup = new();
+    }
+
+    /// <summary>
+    /// The group in <paramref name="folder"/>, read from its item when it has one (an advanced group's
+    /// item.json, else its own NAME.json) and from its query files; the folder is made when it is new.
+    /// </summary>
+    internal LakeLoadItem(string folder, string name, bool advanced) : this(folder, name)
+    {
+        Directory.CreateDirectory(folder);
+        string item = Path.Join(folder, advanced || File.Exists(Path.Join(folder, "item.json")) ? "item.json" : Path.GetFileName(folder) + ".json");
+        if (!File.Exists(item))
+        {
+            Mashup.SetQueries(LoadCatalog.ReadQueries(folder));
+            return;
+        }
+        LakeLoadItem read = Open(folder);
+        (Lakes, DataSources, Other, Mashup) = (read.Lakes, read.DataSources, read.Other, read.Mashup);
+    }
 }

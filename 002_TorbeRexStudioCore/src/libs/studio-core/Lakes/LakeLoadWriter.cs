@@ -1,4 +1,5 @@
 using TorbeRex.Studio.Core.Exchange;
+using TorbeRex.Studio.Core.Project;
 using TorbeRex.Studio.Core.Queries;
 
 namespace TorbeRex.Studio.Core.Lakes;
@@ -270,6 +271,7 @@ public static class LakeLoadWriter
         if (LakeLoad.LoadsInto(m, query) is null && MashupParser.LoadsInto(m, query) is null)
             return li;
         li.Mashup.ClearDestination(query);
+        m = li.Mashup.ReadQuery(query);
         File.WriteAllText(Path.Join(li.Folder, query + ".m"), m + "\n");
         if (StudioTrail.InvolvedInFolder(projectFolder, query) is { } under)
             StudioTrail.Product(under);
