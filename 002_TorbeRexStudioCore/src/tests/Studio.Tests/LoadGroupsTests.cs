@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using TorbeRex.Studio.Core.Exchange;
 using TorbeRex.Studio.Core.Lakes;
 using TorbeRex.Studio.Core.Project;
 
@@ -110,5 +111,16 @@ public class LoadGroupsTests
         Assert.Equal(["Sales"], LakeLoadWriter.Uses("Stock.Goods + Sales.Goods + Rows", others, "Goods"));
         Assert.Contains("writes into Stock", Assert.Throws<InvalidDataException>(() => LakeLoadWriter.SetDestination(NewProject(), false, "", "Sales",
             "Goods", "Stock.Goods + Rows", others, new("Sales", "Goods"), "lake://folder/sales", [])).Message);
+    }
+
+    [Fact]
+    public void AProjectWithAModelNoteKeepsTheQueryInItsNote()
+    {
+        var project = NewProject();
+        StudioTrail.Place(project, new Address(StudioTrail.Person(StudioWeaves.DataMashup)), Model.Empty);
+        Set(project, Load);
+        var (note, fromTE) = StudioTrail.ReadOrExtending(project, StudioTrail.ModelingIn(project));
+        Assert.False(fromTE);
+        Assert.Equal(Load + "\n", note.Mashup.Queries!["Goods"]);
     }
 }
