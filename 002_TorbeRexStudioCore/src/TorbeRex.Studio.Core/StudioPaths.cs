@@ -20,6 +20,13 @@ public static partial class StudioPaths
 
     [GeneratedRegex(@"\W+")]
     private static partial Regex NonWord();
+
+    /// <summary>Studio's folder in the user's profile; the TORBEREX_HOME setting moves it.</summary>
+    public static string Home => Environment.GetEnvironmentVariable("TORBEREX_HOME") is { Length: > 0 } home
+        ? home : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex");
+
+    /// <summary>Studio's settings file, in its folder.</summary>
+    public static string SettingsFile => Path.Combine(Home, "settings.json");
 }
 
 /// <summary>The user's own folders.</summary>

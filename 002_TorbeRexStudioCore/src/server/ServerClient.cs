@@ -24,7 +24,10 @@ public sealed record ServerWorkspace(string Name, string Slug, string Domain, st
 public sealed record ServerItem(string Name, string Slug, string Kind, int Version, DateTimeOffset? PublishedAt, string PublishedBy, long Bytes, string Url);
 
 /// <summary>Версия объекта с её сообщением.</summary>
-public sealed record ServerItemVersion(int Version, DateTimeOffset? PublishedAt, string PublishedBy, long Bytes, string Sha256, string Message);
+public sealed record ServerItemVersion(int N, DateTimeOffset? PublishedAt, string PublishedBy, long Bytes, string Sha256, string Message, ServerChangeSource By);
+
+/// <summary>Where a version was made: published from a studio, or edited in the server's web view.</summary>
+public enum ServerChangeSource { Studio, WebView }
 
 /// <summary>Опубликованный объект — ответ сервера на приём.</summary>
 public sealed record PublishedItem(string Name, string Slug, int Version, string Url);
