@@ -21,6 +21,15 @@ public static partial class StudioPaths
     [GeneratedRegex(@"\W+")]
     private static partial Regex NonWord();
 
+    /// <summary>The user's Studio folder on this machine, outside every project.</summary>
+    public static string UserLocal => Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "TorbeRex", "Studio");
+
+    /// <summary>The folder on this machine where the user's lake catalogs are kept.</summary>
+    public static string LakeCatalogs => Path.Join(UserLocal, "lakes");
+
+    /// <summary>The sealed file of server sign-ins, in Studio's folder of the user's profile.</summary>
+    public static string TokensFile => Path.Combine(Home, "server-tokens.sealed");
+
     /// <summary>Studio's folder in the user's profile; the TORBEREX_HOME setting moves it.</summary>
     public static string Home => Environment.GetEnvironmentVariable("TORBEREX_HOME") is { Length: > 0 } home
         ? home : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex");
