@@ -12,6 +12,7 @@ using Xunit;
 namespace Studio.Tests;
 
 /// <summary>Connector OAuth, server sign-in and the sealed token store, against the sign-in stand-in.</summary>
+[Collection("TORBEREX_HOME")]
 public sealed class SignInTests : IDisposable
 {
     static readonly SignInService Service = SignInService.Start(0);
