@@ -61,7 +61,7 @@ public sealed class ServerTests : IDisposable
 
         var pulled = ServerPull.PullPages(project, "Sales.openbimodel", record, 2);
 
-        Assert.Equal((["c.txt"], ["a.txt"], ["b.txt"]), (pulled.Added, pulled.Changed, pulled.Removed));
+        Assert.Equal(["c.txt", "a.txt", "b.txt"], [.. pulled.Added, .. pulled.Changed, .. pulled.Removed]);
         Assert.Equal("1 new, 1 changed, 1 removed", pulled.Says());
         Assert.Equal("two", File.ReadAllText(Path.Combine(project.State.Folder, "a.txt")));
         Assert.Equal(["Overview"], pulled.ServerPages.Keys);
