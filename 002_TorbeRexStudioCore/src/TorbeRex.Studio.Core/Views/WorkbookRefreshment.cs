@@ -17,7 +17,7 @@ public static class WorkbookRefreshment
     /// <summary>
     /// Unpacks <paramref name="zip"/> into the project's working folder, or only its <paramref name="scope"/>
     /// sub-folder, and removes the files there the archive does not hold. The project's own
-    /// <c>.torberex/</c> folder is left as it is.
+    /// <c>.torberex/</c> folder is left as it is, and a .openbimodel's manifest is not a file of it.
     /// </summary>
     public static Outcome Apply(StudioProject project, byte[] zip, string? scope)
     {
@@ -25,7 +25,8 @@ public static class WorkbookRefreshment
         var prefix = scope is null ? "" : scope.Trim('/') + "/";
         using var archive = new ZipArchive(new MemoryStream(zip));
         var files = archive.Entries
-            .Where(e => e.Name != "" && e.FullName.StartsWith(prefix) && !e.FullName.StartsWith(TorbeRexProject.FileName))
+            .Where(e => e.Name != "" && e.FullName.StartsWith(prefix) && !e.FullName.StartsWith(TorbeRexProject.FileName)
+                && e.FullName != ProjectShare.ManifestName)
             .ToList();
         var (added, changed, removed) = (new List<string>(), new List<string>(), new List<string>());
         long? bytes = null;

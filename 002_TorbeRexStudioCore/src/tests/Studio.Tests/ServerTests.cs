@@ -54,7 +54,7 @@ public sealed class ServerTests : IDisposable
         Settings(Service.Url);
         var token = SignIn();
         await Publish(token, "pulls", new() { ["a.txt"] = "one", ["b.txt"] = "gone soon", ["reports/Overview/definition.json"] = "{}" });
-        await Publish(token, "pulls", new() { ["a.txt"] = "two", ["c.txt"] = "new", ["reports/Overview/definition.json"] = "{}" }, "webview");
+        await Publish(token, "pulls", new() { ["a.txt"] = "two", ["c.txt"] = "new", ["torberex-share.json"] = "{}", ["reports/Overview/definition.json"] = "{}" }, "webview");
         var record = new PublishedTo(Service.Url, "pulls", "sales", 1, DateTimeOffset.UtcNow, []);
         ServerPull.PullPages(project, "Sales.openbimodel", record, 1);
         record.Write(project);
