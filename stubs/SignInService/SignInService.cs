@@ -72,8 +72,8 @@ public sealed class SignInService : IDisposable
 
     public static void Main(string[] args)
     {
-        using var service = Start(args.Length > 0 ? int.Parse(args[0]) : 5480);
-        Console.WriteLine($"Sign-in stand-in on {service.Url}");
+        using var service = PublishingServer.Start(args.Length > 0 ? int.Parse(args[0]) : 5480);
+        Console.WriteLine($"Sign-in and publishing server stand-in on {service.Url}");
         service.App.WaitForShutdown();
     }
 

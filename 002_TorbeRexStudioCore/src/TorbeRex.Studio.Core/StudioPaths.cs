@@ -27,11 +27,15 @@ public static partial class StudioPaths
     /// <summary>The folder on this machine where the user's lake catalogs are kept.</summary>
     public static string LakeCatalogs => Path.Join(UserLocal, "lakes");
 
-    /// <summary>The sealed file of server sign-ins, in Studio's folder of the user's profile; the TORBEREX_HOME setting moves that folder.</summary>
-    public static string TokensFile => Path.Combine(
-        Environment.GetEnvironmentVariable("TORBEREX_HOME") is { Length: > 0 } home
-            ? home : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex"),
-        "server-tokens.sealed");
+    /// <summary>The sealed file of server sign-ins, in Studio's folder of the user's profile.</summary>
+    public static string TokensFile => Path.Combine(Home, "server-tokens.sealed");
+
+    /// <summary>Studio's folder in the user's profile; the TORBEREX_HOME setting moves it.</summary>
+    public static string Home => Environment.GetEnvironmentVariable("TORBEREX_HOME") is { Length: > 0 } home
+        ? home : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex");
+
+    /// <summary>Studio's settings file, in its folder.</summary>
+    public static string SettingsFile => Path.Combine(Home, "settings.json");
 }
 
 /// <summary>The user's own folders.</summary>
