@@ -222,7 +222,7 @@ public sealed class QueryDefinition
         // valid?" check — every step kind re-reads its own column name fresh).
         Steps.RemoveAt(index);
         for (int i = Math.Max(index, 1); i < Steps.Count; i++)
-            Steps[i].Args!["fromColumn"] = Steps[i - 1].Name;
+            Steps[i].Args?["fromColumn"] = Steps[i - 1].Name;   // an M step has no args: its body stays
     }
 
     public void RenameStep(int index, string newName)
@@ -232,7 +232,7 @@ public sealed class QueryDefinition
         newName = UniqueName(newName);
         Steps[index].Name = newName;
         for (int i = index + 1; i < Steps.Count; i++)
-            if (Steps[i].Args!["fromColumn"]?.GetValue<string>() == old)
+            if (Steps[i].Args?["fromColumn"]?.GetValue<string>() == old)
                 Steps[i].Args!["fromColumn"] = newName;
     }
 

@@ -31,7 +31,7 @@ public class LoadGroupsTests
 
         var open = LakeLoadItem.Open(group.Folder);
         var listed = Assert.Single(LakeLoadItem.InProject(project));
-        Assert.Equal("Sales", listed.Name);
+        Assert.Equal(["Sales", "Sales"], new[] { open.Name, listed.Name });
         foreach (var g in new[] { open, listed })
         {
             Assert.Equal(group.Lakes, g.Lakes);

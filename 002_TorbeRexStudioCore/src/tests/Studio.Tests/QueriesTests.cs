@@ -84,6 +84,11 @@ public class QueriesTests
         Assert.Equal("By Region_2", q.Steps[1].Name);
         Assert.Equal("By Region_2", q.Steps[2].Args!["fromColumn"]!.GetValue<string>());
         Assert.Contains("FROM [By Region_2] GROUP BY", q.ToSql());
+
+        var m = QueryDefinition.ParseM("q", "let\n    a = 1,\n    b = a + 1,\n    c = a * 2\nin\n    c")!;
+        m.RemoveStep(1);   // steps read from M have no args: their bodies stay as written
+        m.RenameStep(1, "d");
+        Assert.Equal("let\n    a = 1,\n    d = a * 2\nin\n    d", m.ToM());
     }
 
     [Fact]

@@ -74,7 +74,9 @@ public sealed partial class LakeLoadItem
         string item = advanced ? Path.Join(folder, "item.json")
             : Path.Join(folder, Path.GetFileName(folder) + ".json");
         JsonObject j = TeIo.ReadJson(item);
-        LakeLoadItem li = new(folder, advanced ? Path.GetFileName(folder) : Path.GetFileNameWithoutExtension(item));
+        string group = advanced ? Path.GetFileName(folder) : Path.GetFileNameWithoutExtension(item);
+        // A plain project's group folder carries the suffix; the group's name does not (as InProject and New).
+        LakeLoadItem li = new(folder, group.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase) ? group[..^Suffix.Length] : group);
         if (j["annotations"] is JsonArray a) j.Remove("annotations");
         if (j["queryGroup"] is JsonObject qg) j.Remove("queryGroup");
         foreach (KeyValuePair<string, JsonNode?> kv in j)
