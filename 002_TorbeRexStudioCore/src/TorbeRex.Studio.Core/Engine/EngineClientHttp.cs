@@ -5,7 +5,7 @@ using TorbeRex.Studio.Core.Scripting;
 
 namespace TorbeRex.Studio.Core.Engine;
 
-/// <summary>What the client asks of the engine unless told otherwise.</summary>
+/// <summary>What the client asks of the engine: the most rows a refresh reads from a source.</summary>
 public sealed record EngineDefaults(long MaximumSourceIORows = 1_000_000);
 
 /// <summary>The transport: every request carries the per-process key; a failed one becomes an <see cref="EngineException"/>.</summary>
@@ -15,16 +15,15 @@ public sealed partial class EngineClient
     private readonly HttpClient Http;
     private readonly SemaphoreSlim sync = new(1, 1);
     private readonly string bridgeName;
-    private readonly EngineDefaults defaults;
+    private readonly EngineDefaults defaults = new();
     private bool disposed;
 
     /// <param name="bridgeName">the engine's name, as messages say it.</param>
-    public EngineClient(Uri baseAddress, string key, string bridgeName = "TorbeRex", EngineDefaults? defaults = null)
+    public EngineClient(Uri baseAddress, string key, string bridgeName = "TorbeRex")
     {
         BaseAddress = baseAddress;
         this.key = key;
         this.bridgeName = bridgeName;
-        this.defaults = defaults ?? new EngineDefaults();
         Http = new HttpClient { BaseAddress = baseAddress, Timeout = Timeout.InfiniteTimeSpan };
         Http.DefaultRequestHeaders.Add("X-TorbeRex-Key", key);
     }
