@@ -24,14 +24,14 @@ public static class FileGen
 
 public static partial class ScoresLink
 {
-    /// <summary>scores_table names the model table, or 'Table'[Column]; the column is that one, else its key or the key's own name.</summary>
+    /// <summary>scores_table names the model table, or 'Table'[Column]; the column is that one, else its key (a fact's id) or the key's own name.</summary>
     private static bool Match(TableInfo m, ColumnInfo c, string scores, string key, string keyColumn, PredictionDefinition def)
     {
         var i = scores.EndsWith(']') ? scores.IndexOf('[') : -1;
         var table = (i > 0 ? scores[..i] : scores).Trim().Trim('\'');
         var column = i > 0 ? scores[(i + 1)..^1] : null;
         return m.Name.Equals(table, StringComparison.OrdinalIgnoreCase) && (column is null
-            ? c.IsKey || c.Name.Equals(keyColumn, StringComparison.OrdinalIgnoreCase) || c.Name.Equals(key, StringComparison.OrdinalIgnoreCase)
+            ? c.IsKey || (m.IsFact && c.Name.Equals("id", StringComparison.OrdinalIgnoreCase)) || c.Name.Equals(keyColumn, StringComparison.OrdinalIgnoreCase) || c.Name.Equals(key, StringComparison.OrdinalIgnoreCase)
             : c.Name.Equals(column, StringComparison.OrdinalIgnoreCase));
     }
 

@@ -198,6 +198,7 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
         Assert.Equal(("Customer", "customer_id", "covers the scored"), (covers.Table, covers.Column, covers.How));
         var named = ScoresLink.Resolve(model, "'Sales'[id]", "customer", "customer", def, out _)!;
         Assert.Equal(("Sales", "id", "by scores_table"), (named.Table, named.Column, named.How));
+        Assert.Equal("id", ScoresLink.Resolve(model, "Sales", "customer", "customer", def, out _)!.Column);
         Assert.Null(ScoresLink.Resolve(model, "Nowhere", "customer", "customer", def, out var why));
         Assert.Contains("'Nowhere'", why);
         Assert.Contains("COUNTROWS(VALUES('Score'.[customer] = 'Customer'[customer_id]))", ScoresLink.CountQuery("Score", "customer", covers));
