@@ -12,7 +12,7 @@ public sealed record SourceFile(string? File);
 public static class SourceFiles
 {
     /// <summary>Where the texts are kept.</summary>
-    public static string Folder => Path.Combine(Path.GetTempPath(), "TorbeRex Studio", "source-files");
+    public static string Folder => Path.Join(TorbeRex.Studio.Core.StudioPaths.UserLocal, "source-files");
 
     /// <summary>
     /// Writes <paramref name="source"/>'s text (a .pbix's or .pbit's layout, any other file as it is) and

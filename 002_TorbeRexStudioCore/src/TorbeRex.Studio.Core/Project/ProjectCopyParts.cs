@@ -50,7 +50,7 @@ public static partial class ProjectCopy
         var snapshot = Path.Combine(folder, TorbeRexSnapshotManifest.FileName);
 
         return new ProjectCopyResult(folder, name, from, null, files, bytes,
-            KeptNames.Any(kept => Path.Exists(Path.Combine(folder, kept))),
+            Directory.Exists(Path.Combine(folder, "data")),
             File.Exists(snapshot) ? File.GetLastWriteTimeUtc(snapshot) : null,
             leftOut, []);
     }

@@ -72,6 +72,7 @@ public sealed class ProjectTests : IDisposable
         Write("pbix/Sales.pbir", """{"datasetReference":{"byPath":{"path":"Sales.SemanticModel"}}}""");
         var pbix = Pbix("pbix/Sales.pbix", """{"sections":[{},{},{}]}""");
 
+        Assert.Equal("Sales", PowerBiImport.DefaultNameOf(pbix));
         var result = PowerBiImport.Import(pbix, Path.Combine(root, "projects"), "FromPbix");
 
         Assert.Equal(3, result.ReportPages);
@@ -139,7 +140,7 @@ public sealed class ProjectTests : IDisposable
 
         Assert.Contains("\"Twin.Report\"", File.ReadAllText(Path.Combine(copy.Folder, "Twin.pbip")));
         Assert.Contains("../Twin.SemanticModel", File.ReadAllText(Path.Combine(copy.Folder, "Twin.Report", "definition.pbir")));
-        Assert.Equal("Twin", StudioProject.Open(copy.Folder).Name);
+        Assert.Equal(("Twin", false), (StudioProject.Open(copy.Folder).Name, copy.Data));
     }
 
     [Theory]

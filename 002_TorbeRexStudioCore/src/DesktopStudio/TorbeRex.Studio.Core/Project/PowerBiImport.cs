@@ -176,7 +176,7 @@ public static partial class PowerBiImport
         {
             (not null, _) => ProjectName(DefaultName(definition)),
             (_, not null) => ProjectName(Path.GetFileName(tmsl)![..^".model.tmsl".Length]),
-            _ => ProjectName(new FileInfo(source).Name)
+            _ => ProjectName(Path.GetFileNameWithoutExtension(source))
         };
     }
 
