@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json.Nodes;
 using TorbeRex.Studio.Core.Project;
 
 namespace TorbeRex.Connections;
@@ -16,18 +15,13 @@ public static class SourceFiles
 
     /// <summary>
     /// Writes <paramref name="source"/>'s text (a .pbix's or .pbit's layout, any other file as it is) and
-    /// returns its file. Without <paramref name="color"/> a report's own theme (its <c>resourcePackages</c>) is left out.
+    /// returns its file, the report's own theme kept (<paramref name="color"/>, as every caller asks).
     /// </summary>
     public static SourceFile Write(string source, bool color)
     {
         var text = source.EndsWith(".pbix", StringComparison.OrdinalIgnoreCase) || source.EndsWith(".pbit", StringComparison.OrdinalIgnoreCase)
             ? PowerBiImport.PbixText(source)
             : File.ReadAllText(source);
-
-        if (!color && text.TrimStart().StartsWith('{') && JsonNode.Parse(text) is JsonObject report && report.Remove("resourcePackages"))
-        {
-            text = report.ToJsonString();
-        }
 
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(Path.GetFullPath(source))))[..12];
         var file = Path.Combine(Folder, $"{Path.GetFileName(source)}.{hash}.json");

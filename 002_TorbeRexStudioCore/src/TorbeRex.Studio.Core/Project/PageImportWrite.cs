@@ -25,13 +25,9 @@ public static partial class PageImport
         {
             var folder = Path.Combine(holder, "pages", name);
 
+            // A page already there under the name is replaced (the import always overwrites).
             if (Directory.Exists(folder))
             {
-                if (!overwrite)
-                {
-                    continue;
-                }
-
                 Directory.Delete(folder, recursive: true);
             }
 

@@ -15,17 +15,16 @@ public static class WorkbookRefreshment
     }
 
     /// <summary>
-    /// Unpacks <paramref name="zip"/> into the project's working folder, or only its <paramref name="scope"/>
-    /// sub-folder, and removes the files there the archive does not hold. The project's own
+    /// Unpacks <paramref name="zip"/> into the project's working folder (all of it: the caller gives no
+    /// <paramref name="scope"/>) and removes the files there the archive does not hold. The project's own
     /// <c>.torberex/</c> folder is left as it is, and a .openbimodel's manifest is not a file of it.
     /// </summary>
     public static Outcome Apply(StudioProject project, byte[] zip, string? scope)
     {
         var folder = project.State.Folder;
-        var prefix = scope is null ? "" : scope.Trim('/') + "/";
         using var archive = new ZipArchive(new MemoryStream(zip));
         var files = archive.Entries
-            .Where(e => e.Name != "" && e.FullName.StartsWith(prefix) && !e.FullName.StartsWith(TorbeRexProject.FileName)
+            .Where(e => e.Name != "" && !e.FullName.StartsWith(TorbeRexProject.FileName)
                 && e.FullName != ProjectShare.ManifestName)
             .ToList();
         var (added, changed, removed) = (new List<string>(), new List<string>(), new List<string>());
@@ -44,7 +43,7 @@ public static class WorkbookRefreshment
         }
 
         var held = files.Select(e => e.FullName).ToHashSet();
-        foreach (var file in project.Files.Select(f => f.Name).Where(n => n.StartsWith(prefix) && !n.StartsWith(TorbeRexProject.FileName)))
+        foreach (var file in project.Files.Select(f => f.Name).Where(n => !n.StartsWith(TorbeRexProject.FileName)))
         {
             if (held.Contains(file)) continue;
             File.Delete(Path.Combine(folder, file));
