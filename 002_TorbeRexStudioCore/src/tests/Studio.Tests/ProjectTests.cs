@@ -144,15 +144,16 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Theory]
-    [InlineData(null, 1)]
-    [InlineData("Secret", 2)]
-    public async Task Share_leaves_hidden_pages_out_unless_named_and_reads_back(string? hidden, int sections)
+    [InlineData(null, 0)]
+    [InlineData("Secret", 1)]
+    public async Task Share_leaves_review_and_hidden_pages_out_unless_named_and_reads_back(string? hidden, int sections)
     {
         var project = ImportPbip("Shared");
         var data = Path.Combine(project.Project.Directory!, "data", "t.parquet");
         Directory.CreateDirectory(Path.GetDirectoryName(data)!);
         await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, data);
         var file = Path.Combine(root, "Shared.openbimodel");
+        File.WriteAllText(Path.Combine(project.Project.Directory!, ".torberex", "review.json"), """["Overview"]""");
 
         Assert.Equal("data (2 rows)", ProjectShare.Items(project.Project).Single(item => item.Name == "data").Label);
         var result = ProjectShare.Write(project.Project, ["data", "Shared.Report"], data: true, file, "me", "Studio 1", null,
