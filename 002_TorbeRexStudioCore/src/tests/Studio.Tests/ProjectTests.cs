@@ -72,6 +72,7 @@ public sealed class ProjectTests : IDisposable
         Write("pbix/Sales.pbir", """{"datasetReference":{"byPath":{"path":"Sales.SemanticModel"}}}""");
         var pbix = Pbix("pbix/Sales.pbix", """{"sections":[{},{},{}]}""");
 
+        Assert.Equal("Sales", PowerBiImport.DefaultNameOf(pbix));
         var result = PowerBiImport.Import(pbix, Path.Combine(root, "projects"), "FromPbix");
 
         Assert.Equal(3, result.ReportPages);
@@ -139,19 +140,20 @@ public sealed class ProjectTests : IDisposable
 
         Assert.Contains("\"Twin.Report\"", File.ReadAllText(Path.Combine(copy.Folder, "Twin.pbip")));
         Assert.Contains("../Twin.SemanticModel", File.ReadAllText(Path.Combine(copy.Folder, "Twin.Report", "definition.pbir")));
-        Assert.Equal("Twin", StudioProject.Open(copy.Folder).Name);
+        Assert.Equal(("Twin", false), (StudioProject.Open(copy.Folder).Name, copy.Data));
     }
 
     [Theory]
-    [InlineData(null, 1)]
-    [InlineData("Secret", 2)]
-    public async Task Share_leaves_hidden_pages_out_unless_named_and_reads_back(string? hidden, int sections)
+    [InlineData(null, 0)]
+    [InlineData("Secret", 1)]
+    public async Task Share_leaves_review_and_hidden_pages_out_unless_named_and_reads_back(string? hidden, int sections)
     {
         var project = ImportPbip("Shared");
         var data = Path.Combine(project.Project.Directory!, "data", "t.parquet");
         Directory.CreateDirectory(Path.GetDirectoryName(data)!);
         await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, data);
         var file = Path.Combine(root, "Shared.openbimodel");
+        File.WriteAllText(Path.Combine(project.Project.Directory!, ".torberex", "review.json"), """["Overview"]""");
 
         Assert.Equal("data (2 rows)", ProjectShare.Items(project.Project).Single(item => item.Name == "data").Label);
         var result = ProjectShare.Write(project.Project, ["data", "Shared.Report"], data: true, file, "me", "Studio 1", null,
