@@ -52,7 +52,7 @@ public static class NativeSignIn
 
         Task<HttpListenerContext> first = loopback.Listener.GetContextAsync();
         // The browser is handed the authorize URL while the loopback listens, so one that follows the redirect itself is answered.
-        string url = new Uri(new Uri(info.Authority), oidc.Authorize).AbsoluteUri + (oidc.Authorize.Contains('?') ? "&" : "?")
+        string url = At(info.Authority, oidc.Authorize) + (oidc.Authorize.Contains('?') ? "&" : "?")
             + $"response_type=code&client_id={Uri.EscapeDataString(info.ClientId)}&redirect_uri={Uri.EscapeDataString(redirect)}"
             + $"&scope={Uri.EscapeDataString(info.Scope)}&state={state}&code_challenge={challenge}&code_challenge_method=S256";
         Task opening = browser.OpenAsync(url, watch.Token);
@@ -75,7 +75,7 @@ public static class NativeSignIn
                 Respond(context.Response, Page(error is null, error));
                 if (error is null && code is not null)
                 {
-                    TokenAnswer answer = await PostFormAsync(http, oidc.Token, new[] { ("grant_type", "authorization_code"), ("client_id", info.ClientId), ("code", code), ("code_verifier", verifier), ("redirect_uri", redirect) }, ct);
+                    TokenAnswer answer = await PostFormAsync(http, At(info.Authority, oidc.Token), new[] { ("grant_type", "authorization_code"), ("client_id", info.ClientId), ("code", code), ("code_verifier", verifier), ("redirect_uri", redirect) }, ct);
                     return new SignInTokens(answer.Access, answer.Refresh, answer.IdToken, answer.Expires);
                 }
                 throw new InvalidOperationException("Сервер отказал во входе: " + (error ?? "код не получен") + ".");
@@ -114,6 +114,10 @@ public static class NativeSignIn
             EngineLog.Instance.Warn("server.signout.revoke", ex.Message);
         }
     }
+
+    /// <summary>An endpoint as discovery names it, or a default path below the authority.</summary>
+    private static string At(string authority, string endpoint) =>
+        Uri.IsWellFormedUriString(endpoint, UriKind.Absolute) ? endpoint : authority.TrimEnd('/') + endpoint;
 
     /// <summary>Ends only when the browser failed, so that its error ends the wait.</summary>
     private static async Task FailedAsync(Task opening, CancellationToken ct)
