@@ -4,6 +4,22 @@ using System.Text.Json;
 
 namespace TorbeRex.Studio.Core.Server;
 
+/// <summary>Описание сервера — то, что сервер сообщает о себе.</summary>
+public sealed record ServerInfo(string Server, string Authority, string ClientId, string Scope, string RedirectUri, string Version, long? MaxBytes)
+{
+    /// <summary>Хост службы входа без схемы.</summary>
+    public string AuthorityHost => new Uri(Authority).Host;
+}
+
+/// <summary>Учётная запись клиента на сервере.</summary>
+public sealed record ServerAccount(string Server, string Name, string Email, string Authority)
+{
+    /// <summary>The account by its server and e-mail alone.</summary>
+    public ServerAccount(string server, string email) : this(server, "", email, "") { }
+
+    public string Display => string.IsNullOrEmpty(Name) ? Email : Name;
+}
+
 /// <summary>Пространство клиента: роль на сервере и то, какие действия она разрешает.</summary>
 public sealed record ServerWorkspace(string Name, string Slug, string Domain, string Description, string Role, bool CanPublish, bool CanManage);
 
