@@ -58,11 +58,13 @@ public class DuckDbActivityLogTests : IDisposable
     }
 
     [Fact]
-    public void FoldsOnce()
+    public void FoldsTodayOrTheWholeLogOnce()
     {
+        log.Append(new ActivityRow { Time = DateTime.Now, Tool = "git_commit" });
+        Assert.Equal(1, log.Fold(today: true));
         Assert.Equal(3, log.Fold());
         Assert.Equal(0, log.Fold());
-        Assert.Equal(3, File.ReadAllLines(Path.Combine(dir, "activity.jsonl")).Length);
+        Assert.Equal(4, File.ReadAllLines(Path.Combine(dir, "activity.jsonl")).Length);
     }
 
     [Fact]

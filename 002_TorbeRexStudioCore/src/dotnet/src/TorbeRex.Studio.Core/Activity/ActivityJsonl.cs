@@ -14,13 +14,13 @@ public sealed class Context
 /// <summary>The activity summary: activity.jsonl under the log's root, one JSON line per logged call.</summary>
 public static class ActivityJsonl
 {
-    /// <summary>Appends the rows not yet summed, up to yesterday unless today is asked for too; returns how many.</summary>
+    /// <summary>Appends the rows not yet summed, of the whole log or of today alone; returns how many.</summary>
     public static int Fold(string root, bool today)
     {
         string path = Path.Combine(root, "activity.jsonl");
         var summed = File.Exists(path) ? File.ReadLines(path).ToHashSet() : [];
-        DateOnly? to = today ? null : DateOnly.FromDateTime(DateTime.Now).AddDays(-1);
-        var lines = new ActivityLog { Folder = root }.Read(null, to)
+        DateOnly? day = today ? DateOnly.FromDateTime(DateTime.Now) : null;
+        var lines = new ActivityLog { Folder = root }.Read(day, day)
             .Select(r => JsonSerializer.Serialize(r)).Where(summed.Add).ToList();
         if (lines.Count > 0) File.AppendAllLines(path, lines);
         return lines.Count;
