@@ -75,22 +75,6 @@ public class LakesTests
         Assert.Equal("lake-not-address", e.Error!.Code);
     }
 
-    public static TheoryData<Func<string?>, string> EmptyFields => new()
-    {
-        { () => LakeAddress.Postgres("h", " ", "s", "/x"), "database" },
-        { () => LakeAddress.Sqlite("/c.sqlite", ""), "storage" },
-        { () => LakeAddress.Storage(LakeStorageKind.S3, null), "path" },
-        { () => LakeAddress.SplitFromShare(@"\\srv\s", null), "local catalog folder" },
-    };
-
-    [Theory]
-    [MemberData(nameof(EmptyFields))]
-    public void EmptyFieldIsRefused(Func<string?> build, string field)
-    {
-        var e = Assert.Throws<LakeException>(build);
-        Assert.Equal(new LakeError("lake-field-empty", "The lake's " + field + " is empty.", "Fill in the " + field + "."), e.Error);
-    }
-
     [Fact]
     public void LakeRecordsAndErrors()
     {

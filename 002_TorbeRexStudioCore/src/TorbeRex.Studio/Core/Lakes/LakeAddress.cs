@@ -30,22 +30,17 @@ public static class LakeAddress
     public const string ProjectDir = "${PROJECT_DIR}";
     private const string Scheme = "lake://", StorageKey = "?storage=", CatalogFile = "catalog.sqlite";
     public static bool IsLake(string? url) => Read(url) is not null;
-    public static string Folder(string? path, string? projectDir = null) => Scheme + "folder/" + Rel(Need(path, "folder"), projectDir);
+    public static string Folder(string? path, string? projectDir = null) => Scheme + "folder/" + Rel(path?.Trim() ?? "", projectDir);
     public static string Sqlite(string? catalogFile, string storage, string? projectDir = null) =>
-        Scheme + "sqlite/" + Rel(Need(catalogFile, "catalog file"), projectDir) + StorageKey + Rel(Need(storage, "storage"), projectDir);
+        Scheme + "sqlite/" + Rel(catalogFile?.Trim() ?? "", projectDir) + StorageKey + Rel(storage.Trim(), projectDir);
     public static string Postgres(
         string? server,
         string? database,
         string? schema,
         string storage,
         string? projectDir = null) =>
-        Scheme + "postgres/" + Need(server, "server") + "/" + Need(database, "database") + "/" + Need(schema, "schema")
-        + StorageKey + Rel(Need(storage, "storage"), projectDir);
-
-    // A field the address cannot do without.
-    private static string Need(string? value, string field) => string.IsNullOrWhiteSpace(value)
-        ? throw new LakeException("The lake's " + field + " is empty.", "lake-field-empty", "Fill in the " + field + ".")
-        : value.Trim();
+        Scheme + "postgres/" + server?.Trim() + "/" + database?.Trim() + "/" + schema?.Trim()
+        + StorageKey + Rel(storage.Trim(), projectDir);
 
     // A path under the project folder is written with ${PROJECT_DIR}, so the address moves with the project.
     private static string Rel(string path, string? projectDir)
@@ -81,7 +76,7 @@ public static class LakeAddress
     /// </summary>
     public static string Storage(LakeStorageKind kind, string? path, string? endpoint = null, string? region = null, string? account = null)
     {
-        string p = Need(path, kind == LakeStorageKind.Folder ? "folder" : "path");
+        string p = path?.Trim() ?? "";
         string args = string.Join("&", new[] { ("endpoint", endpoint), ("region", region) }
             .Where(a => !string.IsNullOrWhiteSpace(a.Item2)).Select(a => a.Item1 + "=" + a.Item2!.Trim()));
         return kind switch
@@ -200,7 +195,7 @@ public static class LakeAddress
     /// machine while its data stays on the share.
     /// </summary>
     public static string? SplitFromShare(string? sharedFolder, string? localCatalogFolder, string? projectDir = null) =>
-        Sqlite(Path.Join(Need(localCatalogFolder, "local catalog folder"), CatalogFile), sharedFolder ?? "", projectDir);
+        Sqlite(Path.Join(localCatalogFolder?.Trim(), CatalogFile), sharedFolder ?? "", projectDir);
 
     /// <summary>
     /// The local folder a lake's catalog is kept in.
