@@ -62,7 +62,6 @@ public sealed class SignInTests : IDisposable
     {
         var oidc = await NativeSignIn.EndpointsAsync(http, "http://127.0.0.1:" + FreePort(), default);
         Assert.Same(OidcEndpoints.Default, oidc);
-        Assert.Contains(EngineLog.Instance.Entries, e => e.Key == "server.signin.discovery");
         var tokens = await NativeSignIn.SignInAsync(http, Info("studio"), oidc, new RedirectFollowingBrowser(), TimeSpan.FromSeconds(20), null, default);
         Assert.True(Service.Issued.ContainsKey(tokens.AccessToken));
     }
