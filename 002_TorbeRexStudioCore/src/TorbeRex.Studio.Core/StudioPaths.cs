@@ -30,9 +30,8 @@ public static partial class StudioPaths
     /// <summary>The sealed file of server sign-ins, in Studio's folder of the user's profile.</summary>
     public static string TokensFile => Path.Combine(Home, "server-tokens.sealed");
 
-    /// <summary>Studio's folder in the user's profile; the TORBEREX_HOME setting moves it.</summary>
-    public static string Home => Environment.GetEnvironmentVariable("TORBEREX_HOME") is { Length: > 0 } home
-        ? home : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex");
+    /// <summary>Studio's folder in the user's profile.</summary>
+    public static string Home => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".torberex");
 
     /// <summary>Studio's settings file, in its folder.</summary>
     public static string SettingsFile => Path.Combine(Home, "settings.json");

@@ -9,7 +9,7 @@ using TorbeRex.Stubs;
 namespace Studio.Tests;
 
 /// <summary>Published records, what the server holds, and pulls, against the publishing server stand-in.</summary>
-[Collection("TORBEREX_HOME")]
+[Collection("home")]
 public sealed class ServerTests : IDisposable
 {
     static readonly SignInService Service = PublishingServer.Start(0);
@@ -18,11 +18,16 @@ public sealed class ServerTests : IDisposable
 
     public ServerTests()
     {
-        Environment.SetEnvironmentVariable("TORBEREX_HOME", home);
+        Directory.CreateDirectory(StudioPaths.Home);
         project = StudioProject.Create(Path.Combine(home, "Sales"), "Sales");
     }
 
-    public void Dispose() => Directory.Delete(home, true);
+    public void Dispose()
+    {
+        Directory.Delete(home, true);
+        File.Delete(StudioPaths.SettingsFile);
+        File.Delete(StudioPaths.TokensFile);
+    }
 
     [Fact]
     public void PublishedRecordIsWrittenAndReadBack()

@@ -12,19 +12,18 @@ using Xunit;
 namespace Studio.Tests;
 
 /// <summary>Connector OAuth, server sign-in and the sealed token store, against the sign-in stand-in.</summary>
-[Collection("TORBEREX_HOME")]
+[Collection("home")]
 public sealed class SignInTests : IDisposable
 {
     static readonly SignInService Service = SignInService.Start(0);
-    readonly string home = Directory.CreateTempSubdirectory("signin").FullName;
     readonly HttpClient http = new();
 
-    public SignInTests() => Environment.SetEnvironmentVariable("TORBEREX_HOME", home);
+    public SignInTests() => Directory.CreateDirectory(StudioPaths.Home);
 
     public void Dispose()
     {
         http.Dispose();
-        Directory.Delete(home, true);
+        File.Delete(StudioPaths.TokensFile);
     }
 
     [Fact]
@@ -37,7 +36,7 @@ public sealed class SignInTests : IDisposable
         store.Put(Entry("https://server.test/", tokens.AccessToken, tokens.Email!));
         var kept = store.Get("https://server.test")!;
         Assert.Equal((tokens.AccessToken, Service.Email), (kept.AccessToken, kept.Account.Email));
-        Assert.StartsWith(home, store.File);
+        Assert.StartsWith(TestHome.Folder, store.File);
         Assert.DoesNotContain(tokens.AccessToken, File.ReadAllText(store.File));
     }
 
