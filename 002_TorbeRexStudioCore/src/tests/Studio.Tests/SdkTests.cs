@@ -65,7 +65,7 @@ public class SdkTests
         public Task<string> MicrosoftTokenAsync(string[] scopes, bool interactive, string? clientId = null,
             string authority = "organizations", string? loginHint = null, CancellationToken ct = default) => throw new InvalidOperationException();
         public PrivacySettings Privacy { get; } = new();
-        public Pseudonymizer NewPseudonymizer() => new([]);
+        public Pseudonymizer NewPseudonymizer() => new();
         public bool SetPrivacy(string mode, string presidioUrl, string language = "en") => false;
         public AgentEndpoint? Agent => null;
         public void Log(string title, string detail = "", bool error = false, bool byAgent = false) { }
