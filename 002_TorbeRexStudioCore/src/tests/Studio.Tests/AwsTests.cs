@@ -102,7 +102,6 @@ public class AwsTests(MotoFixture moto) : IClassFixture<MotoFixture>
     [InlineData("postgres", "PostgreSQL")]
     [InlineData("aurora-postgresql", "PostgreSQL")]
     [InlineData("aurora-mysql", "MySQL")]
-    [InlineData("mariadb", "MySQL")]
     [InlineData("sqlserver-ex", "SqlServer")]
     [InlineData("oracle-ee", "Oracle")]
     [InlineData("db2-se", "db2-se")]

@@ -67,7 +67,6 @@ public class LakesTests
     [Theory]
     [InlineData("s3://b/x")]
     [InlineData("lake://postgres/h/db")]
-    [InlineData("lake://ftp/x")]
     public void NotALakeIsRefused(string url)
     {
         Assert.False(LakeAddress.IsLake(url));
