@@ -51,7 +51,7 @@ public static class NativeSignIn
         using CancellationTokenSource watch = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         Task<HttpListenerContext> first = loopback.Listener.GetContextAsync();
-        // The browser is handed the authorize URL while the loopback listens, so one that follows the redirect itself is answered.
+        // Браузер получает адрес входа, пока слушатель уже ждёт, — так отвечаем и браузеру, что сам идёт по перенаправлению.
         string url = At(info.Authority, oidc.Authorize) + (oidc.Authorize.Contains('?') ? "&" : "?")
             + $"response_type=code&client_id={Uri.EscapeDataString(info.ClientId)}&redirect_uri={Uri.EscapeDataString(redirect)}"
             + $"&scope={Uri.EscapeDataString(info.Scope)}&state={state}&code_challenge={challenge}&code_challenge_method=S256";
@@ -115,11 +115,11 @@ public static class NativeSignIn
         }
     }
 
-    /// <summary>An endpoint as discovery names it, or a default path below the authority.</summary>
+    /// <summary>Конечная точка, как её называет <c>discovery</c>, или путь по умолчанию под адресом службы входа.</summary>
     private static string At(string authority, string endpoint) =>
         Uri.IsWellFormedUriString(endpoint, UriKind.Absolute) ? endpoint : authority.TrimEnd('/') + endpoint;
 
-    /// <summary>Ends only when the browser failed, so that its error ends the wait.</summary>
+    /// <summary>Завершается только при сбое браузера, чтобы его ошибка прервала ожидание.</summary>
     private static async Task FailedAsync(Task opening, CancellationToken ct)
     {
         try { await opening; }

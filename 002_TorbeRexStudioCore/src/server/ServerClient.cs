@@ -14,7 +14,7 @@ public sealed record ServerInfo(string Server, string Authority, string ClientId
 /// <summary>Учётная запись клиента на сервере.</summary>
 public sealed record ServerAccount(string Server, string Name, string Email, string Authority)
 {
-    /// <summary>The account by its server and e-mail alone.</summary>
+    /// <summary>Учётная запись только по серверу и почте.</summary>
     public ServerAccount(string server, string email) : this(server, "", email, "") { }
 
     public string Display => string.IsNullOrEmpty(Name) ? Email : Name;
@@ -29,7 +29,7 @@ public sealed record ServerItem(string Name, string Slug, string Kind, int Versi
 /// <summary>Версия объекта с её сообщением.</summary>
 public sealed record ServerItemVersion(int N, DateTimeOffset? PublishedAt, string PublishedBy, long Bytes, string Sha256, string Message, ServerChangeSource By);
 
-/// <summary>Where a version was made: published from a studio, or edited in the server's web view.</summary>
+/// <summary>Где сделана версия: опубликована из студии или изменена в веб-просмотре сервера.</summary>
 public enum ServerChangeSource { Studio, WebView }
 
 /// <summary>Опубликованный объект — ответ сервера на приём.</summary>
