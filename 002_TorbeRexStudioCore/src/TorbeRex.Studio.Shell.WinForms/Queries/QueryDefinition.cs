@@ -101,11 +101,12 @@ public sealed class QueryDefinition
         catch { return null; }
     }
 
-    /// <summary>Steps + result, one op per line — stable for stored <c>QueryText</c>.</summary>
+    /// <summary>Steps + result, one named op per line (a step held as M: its body as a JSON string) — stable for stored <c>QueryText</c>.</summary>
     public string ToText()
     {
         var sb = new StringBuilder();
-        foreach (var step in Steps) sb.AppendLine(step.Body ?? $"{step.Op} {step.Args?.ToJsonString()}");
+        foreach (var step in Steps)
+            sb.AppendLine($"[{step.Name}] " + (step.Body is { } m ? JsonValue.Create(m).ToJsonString() : $"{step.Op} {step.Args?.ToJsonString()}"));
         sb.Append("result ").Append(Result);
         return sb.ToString();
     }
@@ -155,7 +156,7 @@ public sealed class QueryDefinition
     }
 
     // ---- persistence-as-text ----
-    private static readonly Regex StepLine = new(@"^(?<op>\w+)\s+(?<json>\{.*\})\s*$", RegexOptions.Compiled);
+    private static readonly Regex StepLine = new(@"^(\[(?<name>[^\]]+)\]\s+)?((?<op>\w+)\s+(?<json>\{.*\})|(?<body>"".*""))\s*$", RegexOptions.Compiled);
 
     public static QueryDefinition Parse(string name, string sql)
     {
@@ -168,9 +169,15 @@ public sealed class QueryDefinition
         {
             var m = StepLine.Match(lines[i]);
             if (!m.Success) break;
-            if (mainCte is null)   // first CTE = the source step
+            var named = m.Groups["name"].Success ? m.Groups["name"].Value : null;
+            if (m.Groups["body"].Success)   // a step held as M
             {
-                def.AddStep("source", (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, FirstStepName);
+                def.Steps.Add(new QueryStep { Name = def.UniqueName(named ?? FirstStepName), Body = JsonNode.Parse(m.Groups["body"].Value)!.GetValue<string>() });
+                continue;
+            }
+            if (def.Steps.Count == 0)   // first CTE = the source step
+            {
+                def.AddStep("source", (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, named ?? FirstStepName);
                 mainCte = (def.Steps[0].Args!["name"] as JsonValue)?.GetValue<string>()?.Trim('[', ']', '"', '`', ' ') ?? FirstStepName;
                 used.Add(mainCte);
                 continue;
@@ -178,7 +185,7 @@ public sealed class QueryDefinition
             var op = m.Groups["op"].Value;
             if (!Transformations.All.ContainsKey(op)) throw new FormatException($"Unknown step '{op}'.");
             var args = (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!;
-            var stepName = def.UniqueName((args["columnName"] as JsonValue)?.GetValue<string>() is { } c
+            var stepName = named ?? def.UniqueName((args["columnName"] as JsonValue)?.GetValue<string>() is { } c
                 ? StudioPaths.GeneratedIdentifier(c) : FirstStepName);
             def.AddStep(op, args, stepName);
             used.Add(stepName);
@@ -201,8 +208,8 @@ public sealed class QueryDefinition
                 i++;
             }
         }
-        // trailing result selection
-        var m2 = Regex.Match(sql.TrimEnd().Replace("\r\n", "\n"), @"(?is)\bselect\b[\s\S]*?\bfrom\s*\[(?<n>[^\]]+)\]\s*;?\s*$");
+        // trailing result selection, or the result line ToText writes
+        var m2 = Regex.Match(sql.TrimEnd().Replace("\r\n", "\n"), @"(?is)(\bselect\b[\s\S]*?\bfrom\s*\[(?<n>[^\]]+)\]\s*;?|(^|\n)result (?<n>[^\n]+))\s*$");
         if (m2.Success) def.Result = m2.Groups["n"].Value.Trim();
         return def;
     }

@@ -39,8 +39,10 @@ public class QueriesTests
         Assert.Equal(m, back.ToM());
         Assert.Equal(m, QueryDefinition.FromM("Sales", back.Steps.Select(s => (s.Name, s.Body!))).ToM());
 
-        var text = QueryDefinition.Parse("Sales", q.ToText());
-        Assert.Equal(q.Steps.Select(s => s.Op + s.Args!.ToJsonString()), text.Steps.Select(s => s.Op + s.Args!.ToJsonString()));
+        q.SetStepM(2, "Table.Sort(Big, {{\"Region\", Order.Descending}})");
+        q.Result = "Big";
+        var text = q.ToText();   // names, ops, an M step and the result
+        Assert.Equal(text, QueryDefinition.Parse("Sales", text).ToText());
     }
 
     [Fact]
