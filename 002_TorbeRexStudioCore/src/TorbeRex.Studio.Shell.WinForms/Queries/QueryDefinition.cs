@@ -227,10 +227,18 @@ public sealed class QueryDefinition
         // Steps accept arbitrary preceding SQL, so always re-anchor each
         // successor's from-column to its new predecessor (no "is it still
         // valid?" check — every step kind re-reads its own column name fresh).
+        var removed = Steps[index].Name;
         Steps.RemoveAt(index);
         for (int i = Math.Max(index, 1); i < Steps.Count; i++)
-            Steps[i].Args?["fromColumn"] = Steps[i - 1].Name;   // an M step has no args: its body stays
+        {
+            Steps[i].Args?["fromColumn"] = Steps[i - 1].Name;   // an M step has no args:
+            Repoint(Steps[i], removed, Steps[index - 1].Name);   // its body names the step before instead
+        }
     }
+
+    /// <summary>A step's M body naming <paramref name="to"/> where it named <paramref name="from"/>.</summary>
+    static void Repoint(QueryStep step, string from, string to) => step.Body = step.Body is null ? null
+        : Regex.Replace(step.Body, $@"(?<!\w){Regex.Escape(PowerQuery.Steps.Ident(from))}(?!\w)", _ => PowerQuery.Steps.Ident(to));
 
     public void RenameStep(int index, string newName)
     {
@@ -239,8 +247,11 @@ public sealed class QueryDefinition
         newName = UniqueName(newName);
         Steps[index].Name = newName;
         for (int i = index + 1; i < Steps.Count; i++)
+        {
             if (Steps[i].Args?["fromColumn"]?.GetValue<string>() == old)
                 Steps[i].Args!["fromColumn"] = newName;
+            Repoint(Steps[i], old, newName);
+        }
     }
 
     public void UpdateStep(int index, JsonObject args)

@@ -87,10 +87,10 @@ public class QueriesTests
         Assert.Equal("By Region_2", q.Steps[2].Args!["fromColumn"]!.GetValue<string>());
         Assert.Contains("FROM [By Region_2] GROUP BY", q.ToSql());
 
-        var m = QueryDefinition.ParseM("q", "let\n    a = 1,\n    b = a + 1,\n    c = a * 2\nin\n    c")!;
-        m.RemoveStep(1);   // steps read from M have no args: their bodies stay as written
-        m.RenameStep(1, "d");
-        Assert.Equal("let\n    a = 1,\n    d = a * 2\nin\n    d", m.ToM());
+        var m = QueryDefinition.ParseM("q", "let\n    a = 1,\n    b = a + 1,\n    c = b * 2,\n    d = c + b\nin\n    d")!;
+        m.RenameStep(1, "Big");   // steps read from M have no args: their bodies are re-pointed
+        m.RemoveStep(2);
+        Assert.Equal("let\n    a = 1,\n    Big = a + 1,\n    d = Big + Big\nin\n    d", m.ToM());
     }
 
     [Fact]
