@@ -52,10 +52,11 @@ public sealed partial class LakeLoadItem
     public static List<LakeLoadItem> InProject(string projectFolder)
     {
         List<LakeLoadItem> groups = new();
-        string hitem = Home(projectFolder, true), pitem = Home(projectFolder, false);
-        if (File.Exists(hitem))
-            groups.Add(new(Path.GetDirectoryName(hitem)!, Path.GetFileNameWithoutExtension(hitem), true));
-        else if (File.Exists(pitem))
+        string tables = Path.GetDirectoryName(Home(projectFolder, true))!, pitem = Home(projectFolder, false);
+        // A Power BI project's groups, the home one too, are the folders NAME.json in its tables/ with an item.json.
+        foreach (string dir in Directory.Exists(tables) ? Directory.GetDirectories(tables, "*.json") : [])
+            if (File.Exists(Path.Join(dir, "item.json"))) groups.Add(new(dir, Path.GetFileNameWithoutExtension(dir), true));
+        if (File.Exists(pitem))
             groups.Add(new(Path.GetDirectoryName(pitem)!, Path.GetFileNameWithoutExtension(pitem), false));
         foreach (string dir in Directory.GetDirectories(projectFolder))
         {
