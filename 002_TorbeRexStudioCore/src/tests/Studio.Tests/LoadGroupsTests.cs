@@ -82,6 +82,26 @@ public class LoadGroupsTests
         Assert.Equal("Warehouse{[Item=\"Goods\"]}[Data]\n", File.ReadAllText(Path.Join(group.Folder, "Goods.m")));
     }
 
+    [Fact]
+    public void APowerBiProjectFindsTheLoadsItsGroupHolds()
+    {
+        var project = NewProject();
+        Directory.CreateDirectory(Path.Join(project, "Shop.SemanticModel", "definition", "tables"));
+        var stock = Load.Replace("Warehouse", "Store").Replace("Sales.Goods", "Sales.Stock");
+        LakeLoadWriter.SetDestination(project, true, "", "Sales", "Goods", Load, new Dictionary<string, string>(), new("Sales", "Goods"),
+            "lake://folder/sales", [Warehouse]);
+        var group = LakeLoadWriter.SetDestination(project, true, "", "Sales", "Stock", stock, new Dictionary<string, string>(), new("Sales", "Stock"),
+            "lake://folder/sales", [new("Store", "sql.store.com", "Sql.Database")]);
+        Assert.Equal(["Goods", "Stock"], LakeLoadWriter.Destinations(project).Select(d => d.Destination.Query).Order());
+        Assert.Equal(2, LakeLoadWriter.FindWithQuery(project, "Goods")!.DataSources.Count);
+        Assert.Equal(group.Folder, LakeLoadWriter.FindWithQuery(project, "Stock")!.Folder);
+
+        Assert.True(LakeLoadWriter.UpdateQuery(project, "Goods", Load.Replace("Goods\"]", "Stock\"]"), new Dictionary<string, string>()));
+        Assert.Equal("Goods", (string?)Trail(project)[^1]!["query"]);
+        Assert.NotNull(LakeLoadWriter.ClearDestination(project, "Stock"));
+        Assert.Equal("Goods", Assert.Single(LakeLoadWriter.Destinations(project)).Destination.Query);
+    }
+
     [Theory]
     [InlineData("let\n    Rows = Warehouse{[Item=\"Goods\"]}[Data],\n    Load = Shop.Sales.Goods + Rows\nin\n    Load", "the catalog Shop ")]
     [InlineData("let\n    Rows = Sql.Database(\"sql.example.com/\", \"shop\"),\n    Load = Sales.Goods + Rows\nin\n    Load", "loading from the lake Warehouse (sql.example.com/Warehouse) by its address")]

@@ -80,8 +80,8 @@ public static class StudioTrail
             .Select(q => Step(q.Query, q.Code, by)).ToArray());
     }
 
-    /// <summary>Record code as the person's step on the trail, before it is written out.</summary>
-    public static void Project(string folder, string m) => Append(folder, "steps", Step(null, m, Person(StudioWeaves.DataMashup)));
+    /// <summary>Record a query's code as the person's step on the trail, before it is written out.</summary>
+    public static void Project(string folder, string query, string m) => Append(folder, "steps", Step(query, m, Person(StudioWeaves.DataMashup)));
 
     /// <summary>The person's account, under <paramref name="weave"/>.</summary>
     public static Version Person(string weave) => new(StudioWeaves.Person, weave, Version.Edit);

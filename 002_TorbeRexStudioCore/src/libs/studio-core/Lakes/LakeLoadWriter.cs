@@ -201,7 +201,7 @@ public static class LakeLoadWriter
         // two before it are exactly where a host pair publishing into it lives), is owned by it:
         // never a doubt, only an account of what its own command changed.
         if (StudioTrail.InvolvedInFolder(projectFolder, query) is { } under)
-            StudioTrail.Project(under, m);
+            StudioTrail.Project(under, query, m);
         else
         {
             // Read as-is, never extended (the write below always upgrades the note, correctly).
@@ -240,7 +240,7 @@ public static class LakeLoadWriter
             if (v == null)
                 StudioTrail.Product(projectFolder);
             else if (StudioTrail.TrailShallowerBy(v.Value, 3))
-                StudioTrail.Project(projectFolder, m);
+                StudioTrail.Project(projectFolder, query, m);
             else
             {
                 Version w = StudioTrail.Person(MashupWeaves.WeaveOf<Extension.DataMashupV1>());
@@ -326,7 +326,7 @@ public static class LakeLoadWriter
                 && StudioTrail.InvolvedInFolder(projectFolder, query) != null)
             {
                 if (StudioTrail.TrailShallowerBy(StudioTrail.InvolvedInFolder(projectFolder, query)!, 3))
-                    StudioTrail.Project(projectFolder, m);
+                    StudioTrail.Project(projectFolder, query, m);
                 else
                 {
                     // If that block left the leaf nothing at all, the file does not decide by whether
@@ -401,7 +401,7 @@ public static class LakeLoadWriter
     {
         if (StudioTrail.TrailShallowerBy(project.Links.LakeLoad!.Value, 3))
         {
-            StudioTrail.Project(projectFolder, m);
+            StudioTrail.Project(projectFolder, query, m);
             return project;
         }
         WeaveProblem foreign = StudioTrail.DiscoverMakesSense(projectFolder, project);
