@@ -5,9 +5,9 @@ namespace TorbeRex.Studio.Core.Server;
 /// <summary>Studio's own settings, from <see cref="StudioPaths.SettingsFile"/>: the servers it knows, the first the one it uses.</summary>
 public sealed record StudioSettings(List<string>? Server)
 {
-    /// <summary>The settings as stored; none stored: no server known.</summary>
+    /// <summary>The settings as stored; none stored, or no server named: no server known.</summary>
     public static StudioSettings Load() => File.Exists(StudioPaths.SettingsFile)
-        ? JsonSerializer.Deserialize<StudioSettings>(File.ReadAllText(StudioPaths.SettingsFile), JsonSerializerOptions.Web) ?? new([])
+        ? new(JsonSerializer.Deserialize<StudioSettings>(File.ReadAllText(StudioPaths.SettingsFile), JsonSerializerOptions.Web)?.Server ?? [])
         : new([]);
 }
 

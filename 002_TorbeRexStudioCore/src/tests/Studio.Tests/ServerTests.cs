@@ -98,6 +98,14 @@ public sealed class ServerTests : IDisposable
         Assert.Equal(name, PublishedTo.Read(project)!.Name);
     }
 
+    [Fact]
+    public void SettingsThatNameNoServerKnowNone()
+    {
+        File.WriteAllText(StudioPaths.SettingsFile, "{}");
+        new PublishedTo(Service.Url, "finance", null, 1, DateTimeOffset.UtcNow, []).Write(project);
+        Assert.Null(PublishedTo.Read(project)!.Name);
+    }
+
     void Write(string name, string text)
     {
         var path = Path.Combine(project.State.Folder, name);
