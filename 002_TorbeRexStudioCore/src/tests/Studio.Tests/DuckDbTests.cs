@@ -42,9 +42,12 @@ public class DuckDbActivityLogTests : IDisposable
     public DuckDbActivityLogTests()
     {
         Environment.SetEnvironmentVariable("ACTIVITY_LOG_DIR", dir);
+        // Local times as the program logs them, in UTC+14: each falls on the day before in UTC.
+        Environment.SetEnvironmentVariable("TZ", "Pacific/Kiritimati");
+        TimeZoneInfo.ClearCachedData();
         log = new ActivityLog();
         foreach (string t in new[] { "2026-01-05T10:00:00", "2026-01-06T11:00:00", "2026-01-06T12:00:00" })
-            log.Append(new ActivityRow { Time = DateTime.Parse(t), Tool = "volume_read", Title = t });
+            log.Append(new ActivityRow { Time = DateTime.SpecifyKind(DateTime.Parse(t), DateTimeKind.Local), Tool = "volume_read", Title = t });
     }
 
     public void Dispose() => Directory.Delete(dir, true);

@@ -75,6 +75,8 @@ public sealed class ActivityLog
         Directory.CreateDirectory(Folder);
         string path = Path.Combine(Folder,
             row.Time.ToString("yyyy-MM-ddTHH-mm-ss.ffff", CultureInfo.InvariantCulture) + ".parquet");
+        // Parquet stores a local time as UTC: without its kind, the wall-clock time is stored as written.
+        row.Time = DateTime.SpecifyKind(row.Time, DateTimeKind.Unspecified);
         var rows = new List<ActivityRow> { row };
         Task.Run(async () =>
         {
