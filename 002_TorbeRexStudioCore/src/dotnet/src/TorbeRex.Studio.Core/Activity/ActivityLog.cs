@@ -49,7 +49,7 @@ public sealed class ActivityRow
 public sealed class ActivityLog
 {
     /// <summary>The folder this log writes to and reads from.</summary>
-    public string Folder { get; init; } = DefaultRoot;
+    public string Folder { get; internal init; } = DefaultRoot;
 
     /// <summary>The activity folder for one project. `projectFolder` is the
     /// project folder relative to the root ("" when the project IS the root).</summary>
