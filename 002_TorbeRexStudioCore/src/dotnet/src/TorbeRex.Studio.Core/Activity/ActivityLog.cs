@@ -49,7 +49,7 @@ public sealed class ActivityRow
 public sealed class ActivityLog
 {
     /// <summary>The folder this log writes to and reads from.</summary>
-    public string Folder { get; init; } = DefaultRoot;
+    public string Folder { get; internal init; } = DefaultRoot;
 
     /// <summary>The activity folder for one project. `projectFolder` is the
     /// project folder relative to the root ("" when the project IS the root).</summary>
@@ -75,6 +75,8 @@ public sealed class ActivityLog
         Directory.CreateDirectory(Folder);
         string path = Path.Combine(Folder,
             row.Time.ToString("yyyy-MM-ddTHH-mm-ss.ffff", CultureInfo.InvariantCulture) + ".parquet");
+        // Parquet stores a local time as UTC: without its kind, the wall-clock time is stored as written.
+        row.Time = DateTime.SpecifyKind(row.Time, DateTimeKind.Unspecified);
         var rows = new List<ActivityRow> { row };
         Task.Run(async () =>
         {
