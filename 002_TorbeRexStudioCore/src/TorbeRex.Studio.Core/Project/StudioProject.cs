@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using TorbeRex.Connections;
@@ -37,8 +36,6 @@ public sealed partial class StudioProject
     public string Name { get; }
 
     public string? Directory { get; }
-
-    private string Own(string file) => Path.Combine(Directory!, TorbeRexProject.FileName, file);
 
     /// <summary>The project held in <paramref name="folder"/>.</summary>
     public static StudioProject Open(string folder)
@@ -160,12 +157,9 @@ public sealed partial class StudioProject
                 }
             }
 
-            var review = Directory is not null && File.Exists(Own("review.json"))
-                ? JsonSerializer.Deserialize<List<string>>(File.ReadAllText(Own("review.json"))) ?? []
-                : [];
-
+            // No review pages until something makes them.
             return new ReportLayout(
-                review.Where(sections.ContainsKey).Select(page => new ReviewPage(names[page], sections[page])).ToList(),
+                [],
                 names,
                 sections,
                 hidden);

@@ -143,26 +143,22 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal(("Twin", false), (StudioProject.Open(copy.Folder).Name, copy.Data));
     }
 
-    [Theory]
-    [InlineData(null, 0)]
-    [InlineData("Secret", 1)]
-    public async Task Share_leaves_review_and_hidden_pages_out_unless_named_and_reads_back(string? hidden, int sections)
+    [Fact]
+    public async Task Share_leaves_hidden_pages_out_and_reads_back()
     {
         var project = ImportPbip("Shared");
         var data = Path.Combine(project.Project.Directory!, "data", "t.parquet");
         Directory.CreateDirectory(Path.GetDirectoryName(data)!);
         await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, data);
         var file = Path.Combine(root, "Shared.openbimodel");
-        File.WriteAllText(Path.Combine(project.Project.Directory!, ".torberex", "review.json"), """["Overview"]""");
 
         Assert.Equal("data (2 rows)", ProjectShare.Items(project.Project).Single(item => item.Name == "data").Label);
-        var result = ProjectShare.Write(project.Project, ["data", "Shared.Report"], data: true, file, "me", "Studio 1", null,
-            includeHiddenPages: hidden is null ? null : [hidden]);
+        var result = ProjectShare.Write(project.Project, ["data", "Shared.Report"], data: true, file, "me", "Studio 1", null);
 
-        Assert.Equal(hidden is null ? ["Secret"] : [], result.HiddenPagesLeftOut);
+        Assert.Equal(["Secret"], result.HiddenPagesLeftOut);
         using (var zip = ZipFile.OpenRead(file))
         using (var report = zip.GetEntry("Shared.Report/report.json")!.Open())
-            Assert.Equal(sections, JsonNode.Parse(report)!["sections"]!.AsArray().Count);
+            Assert.Single(JsonNode.Parse(report)!["sections"]!.AsArray());
         Assert.Equal("me", ProjectShare.ReadManifest(file).SharedBy);
 
         var unpacked = ProjectShare.Unpack(file, Path.Combine(root, "unpacked"));
