@@ -1,3 +1,4 @@
+using TorbeRex.Connections;
 using TorbeRex.Storage;
 
 namespace TorbeRex.Studio.Core.Project;
@@ -46,6 +47,7 @@ public static partial class ProjectCopy
 
         StudioProject.Create(folder, name);
         Renamed(folder, source.Name, name);
+        CarrySources(folder, folder, source.Name, name);
 
         var snapshot = Path.Combine(folder, TorbeRexSnapshotManifest.FileName);
 
@@ -53,6 +55,25 @@ public static partial class ProjectCopy
             Directory.Exists(Path.Combine(folder, "data")),
             File.Exists(snapshot) ? File.GetLastWriteTimeUtc(snapshot) : null,
             leftOut, []);
+    }
+
+    /// <summary>
+    /// Writes the source catalog in <paramref name="from"/>, where there is one, into the project folder <paramref name="to"/>,
+    /// the sources under <paramref name="oldName"/>'s folder pointed at <paramref name="newName"/>'s: the project's own rows.
+    /// </summary>
+    internal static void CarrySources(string from, string to, string oldName, string newName)
+    {
+        if (!File.Exists(Path.Combine(from, TorbeRexSourceCatalog.FileName)))
+        {
+            return;
+        }
+
+        var sources = TorbeRexSourceCatalog.Load(from);
+
+        sources.Tables = sources.Tables.Select(t => t.Source.StartsWith(oldName + "/", StringComparison.OrdinalIgnoreCase)
+            ? t with { Source = newName + t.Source[oldName.Length..] }
+            : t).ToList();
+        sources.Save(to);
     }
 
     /// <summary>The files under <paramref name="top"/> that <paramref name="isLayout"/> says are a report's layout.</summary>

@@ -34,7 +34,10 @@ public sealed class ProjectTests : IDisposable
         return Write("src/Sales.pbip", """{"version":"1.0","artifacts":[{"report":{"path":"Sales.Report"}}]}""");
     }
 
-    private ImportResult ImportPbip(string name) => PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), name);
+    private ImportResult ImportPbip(string name, ImportFrom? from = null) => PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), name, from);
+
+    /// <summary>Rows as a Desktop copy holds them: a folder with <paramref name="table"/>'s file.</summary>
+    private ImportFrom Rows(string table) => new("Desktop") { Rows = new DesktopCopy(Path.GetDirectoryName(Write($"rows/{table}.parquet", "rows"))!) };
 
     [Fact]
     public void Import_pbip_copies_model_and_report_and_says_what_stays_outside()
@@ -54,10 +57,7 @@ public sealed class ProjectTests : IDisposable
     [Fact]
     public void Import_from_a_desktop_copy_records_its_rows_and_the_chosen_sources()
     {
-        var rows = Path.GetDirectoryName(Write("rows/Sales.parquet", "rows"))!;
-        var from = new ImportFrom("Desktop") { TableSources = [("Extra", "https://host/extra.csv")], Rows = new DesktopCopy(rows) };
-
-        var project = PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), "Rows", from).Project;
+        var project = ImportPbip("Rows", Rows("Sales") with { TableSources = [("Extra", "https://host/extra.csv")] }).Project;
 
         Assert.True(File.Exists(Path.Combine(project.Directory!, "data", "Sales.parquet")));
         Assert.Equal([("Extra", "https://host/extra.csv"), ("Sales", "Rows/data")], project.Sources);
@@ -132,15 +132,17 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
-    public void Copy_renames_the_model_and_report_after_the_copy()
+    public void Copy_renames_the_model_and_report_after_the_copy_and_points_at_its_own_rows()
     {
-        var project = ImportPbip("Orig").Project;
+        var project = ImportPbip("Orig", Rows("Sales")).Project;
 
         var copy = ProjectCopy.Copy(project, Path.Combine(root, "copies"), "Twin");
+        var twin = StudioProject.Open(copy.Folder);
 
         Assert.Contains("\"Twin.Report\"", File.ReadAllText(Path.Combine(copy.Folder, "Twin.pbip")));
         Assert.Contains("../Twin.SemanticModel", File.ReadAllText(Path.Combine(copy.Folder, "Twin.Report", "definition.pbir")));
-        Assert.Equal(("Twin", false), (StudioProject.Open(copy.Folder).Name, copy.Data));
+        Assert.Equal(("Twin", true), (twin.Name, copy.Data));
+        Assert.Equal([("Sales", "Twin/data")], twin.Sources);
     }
 
     [Fact]
