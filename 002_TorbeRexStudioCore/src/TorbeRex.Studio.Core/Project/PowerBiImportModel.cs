@@ -35,9 +35,10 @@ public static partial class PowerBiImport
     /// Makes the project in <paramref name="parentFolder"/> (named <paramref name="name"/>, or by the
     /// import's default) and copies the model in: a .model.tmsl as the project's own, a SemanticModel
     /// folder (of a definition folder or a model.bim) as <c>&lt;name&gt;.SemanticModel</c>, with the report
-    /// of the .pbip beside it as <c>&lt;name&gt;.Report</c> and a .pbip for both.
+    /// of the .pbip beside it as <c>&lt;name&gt;.Report</c> and a .pbip for both; the .pbix or .pbit
+    /// <paramref name="file"/> as <c>&lt;name&gt;.pbix</c> or <c>.pbit</c>, with a <c>&lt;name&gt;.pbir</c> naming the model.
     /// </summary>
-    private static ModelSummary ImportModel(string source, string parentFolder, string? name)
+    private static ModelSummary ImportModel(string source, string parentFolder, string? name, string? file = null)
     {
         var tmsl = source.EndsWith(".model.tmsl", StringComparison.OrdinalIgnoreCase);
         var named = name ?? (tmsl || Directory.Exists(source) ? DefaultNameOf(source) : ProjectName(DefaultName(source)));
@@ -79,6 +80,13 @@ public static partial class PowerBiImport
 
             File.WriteAllText(Path.Combine(folder, named + ".pbip"),
                 new JsonObject { ["version"] = "1.0", ["artifacts"] = new JsonArray(new JsonObject { ["report"] = new JsonObject { ["path"] = named + ".Report" } }) }.ToJsonString());
+        }
+
+        if (file is not null)
+        {
+            File.Copy(file, Path.Combine(folder, named + Path.GetExtension(file)));
+            File.WriteAllText(Path.Combine(folder, named + ".pbir"),
+                new JsonObject { ["version"] = "1.0", ["datasetReference"] = new JsonObject { ["byPath"] = new JsonObject { ["path"] = named + ".SemanticModel" } } }.ToJsonString());
         }
 
         return new ModelSummary(project);

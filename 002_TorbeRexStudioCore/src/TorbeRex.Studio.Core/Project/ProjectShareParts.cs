@@ -38,8 +38,8 @@ public sealed partial class StudioProject
                 ? string.Format(entries, name, files.Where(f => f.EndsWith(".parquet", StringComparison.OrdinalIgnoreCase)).Sum(ParquetReader.Rows))
                 : name;
 
-            // The model goes always, and the .pbip that opens it.
-            var required = kind is ShareKind.Model || name.EndsWith(".pbip", StringComparison.OrdinalIgnoreCase);
+            // The model goes always, and the .pbip, or the .pbix or .pbit with its .pbir, that opens it.
+            var required = kind is ShareKind.Model || Path.GetExtension(name).ToLowerInvariant() is ".pbip" or ".pbix" or ".pbit" or ".pbir";
 
             items.Add(new ShareItem(name, label, kind, files.Sum(f => new FileInfo(f).Length), files.Count, required)
             {

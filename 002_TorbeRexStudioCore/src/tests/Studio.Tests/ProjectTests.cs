@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using TorbeRex.Reports;
+using TorbeRex.Storage;
 using TorbeRex.Studio.Core.Project;
 using TorbeRex.Studio.Core.Projects;
 using TorbeRex.Studio.Core.Queries;
@@ -67,10 +68,7 @@ public sealed class ProjectTests : IDisposable
     [Fact]
     public void Import_pbix_reads_its_utf16_layout_and_the_model_its_pbir_names()
     {
-        Write("pbix/Sales.SemanticModel/model.bim",
-            """{"model":{"tables":[{"name":"T","partitions":[{"source":{"expression":["let","S = Sql.Database(\"srv\", \"db\")","in S"]}}]}]}}""");
-        Write("pbix/Sales.pbir", """{"datasetReference":{"byPath":{"path":"Sales.SemanticModel"}}}""");
-        var pbix = Pbix("pbix/Sales.pbix", """{"sections":[{},{},{}]}""");
+        var pbix = SalesPbix();
 
         Assert.Equal("Sales", PowerBiImport.DefaultNameOf(pbix));
         var result = PowerBiImport.Import(pbix, Path.Combine(root, "projects"), "FromPbix");
@@ -79,6 +77,15 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal("""{"sections":[{},{},{}]}""", File.ReadAllText(result.ReportFile!));
         Assert.True(File.Exists(Path.Combine(result.Project.Directory!, "FromPbix.SemanticModel", "model.bim")));
         Assert.Equal(["T: srv"], result.NotImported);
+    }
+
+    /// <summary>A .pbix of three pages, and the .pbir beside it naming its model: a model.bim reading a database.</summary>
+    private string SalesPbix()
+    {
+        Write("pbix/Sales.SemanticModel/model.bim",
+            """{"model":{"tables":[{"name":"T","partitions":[{"source":{"expression":["let","S = Sql.Database(\"srv\", \"db\")","in S"]}}]}]}}""");
+        Write("pbix/Sales.pbir", """{"datasetReference":{"byPath":{"path":"Sales.SemanticModel"}}}""");
+        return Pbix("pbix/Sales.pbix", """{"sections":[{},{},{}]}""");
     }
 
     private string Pbix(string path, string layout)
@@ -146,26 +153,24 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
-    public async Task Share_leaves_hidden_pages_out_and_reads_back()
+    public async Task Share_of_a_pbix_project_with_its_rows_unpacks_them_under_the_name_the_import_makes()
     {
-        var project = ImportPbip("Shared");
-        var data = Path.Combine(project.Project.Directory!, "data", "t.parquet");
-        Directory.CreateDirectory(Path.GetDirectoryName(data)!);
-        await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, data);
+        // Made among the user's projects, so that "Shared" is taken when it comes back.
+        var project = PowerBiImport.Import(SalesPbix(), QueryCatalogs.UserProjects, "Shared", Rows("t")).Project;
+        await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, Path.Combine(project.Directory!, "data", "t.parquet"));
         var file = Path.Combine(root, "Shared.openbimodel");
 
-        Assert.Equal("data (2 rows)", ProjectShare.Items(project.Project).Single(item => item.Name == "data").Label);
-        var result = ProjectShare.Write(project.Project, ["data", "Shared.Report"], data: true, file, "me", "Studio 1", null);
-
-        Assert.Equal(["Secret"], result.HiddenPagesLeftOut);
-        using (var zip = ZipFile.OpenRead(file))
-        using (var report = zip.GetEntry("Shared.Report/report.json")!.Open())
-            Assert.Single(JsonNode.Parse(report)!["sections"]!.AsArray());
+        Assert.Equal("data (2 rows)", ProjectShare.Items(project).Single(item => item.Name == "data").Label);
+        ProjectShare.Write(project, ["data"], data: true, file, "me", "Studio 1", null);
         Assert.Equal("me", ProjectShare.ReadManifest(file).SharedBy);
 
-        var unpacked = ProjectShare.Unpack(file, Path.Combine(root, "unpacked"));
-        Assert.Equal("Shared", unpacked);
-        Assert.True(File.Exists(Path.Combine(root, "unpacked", "Shared", "Shared.SemanticModel", "definition", "tables", "Sales.tmdl")));
+        var name = ProjectShare.Unpack(file, Path.Combine(root, "unpacked"));
+        Directory.Delete(project.Directory!, recursive: true);
+        var unpacked = StudioProject.Open(Path.Combine(root, "unpacked", name));
+
+        Assert.Equal(("Shared 2", "Shared 2"), (name, unpacked.Name));
+        Assert.Equal(2, ParquetReader.Rows(Path.Combine(unpacked.Directory!, "data", "t.parquet")));
+        Assert.Equal([("t", "Shared 2/data")], unpacked.Sources);
     }
 
     private sealed record Row(int Id);

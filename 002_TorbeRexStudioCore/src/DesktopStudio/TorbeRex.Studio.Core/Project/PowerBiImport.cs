@@ -280,7 +280,7 @@ public static partial class PowerBiImport
 
             copyFrom = bim;
 
-            summaries.Add(ImportModel(bim, parentFolder, name));
+            summaries.Add(ImportModel(bim, parentFolder, name, source));
 
             origin = source;
             or = pbit ? ".pbit" : ".pbix";
@@ -794,8 +794,8 @@ public static class ProjectShare
     {
         var manifest = ReadManifest(file);
 
-        var projectFolder = ProjectFolderIn(parent, manifest.Project)
-                            ?? throw new ArgumentException($"{file}'s {ManifestName} names a project outside {parent}.");
+        _ = ProjectFolderIn(parent, manifest.Project)
+            ?? throw new ArgumentException($"{file}'s {ManifestName} names a project outside {parent}.");
 
         var layout = DesktopCopy.Extract(file, parent);
 
@@ -804,14 +804,25 @@ public static class ProjectShare
             throw new ArgumentException($"{file} holds no .pbix: a .openbimodel is one, plus the manifest.");
         }
 
+        var project = PowerBiImport.Import(layout, parent).Project;
+        var shared = Path.GetDirectoryName(layout)!;
+
         PowerBiImport.WriteReport(
-            PowerBiImport.Import(layout, parent).Project,
-            new DirectoryInfo(projectFolder),
+            project,
+            new DirectoryInfo(project.Directory!),
             layout,
             out _,
             out _);
 
-        return manifest.Project;
+        // The shared rows come along, and the catalog naming them, pointed at the project made.
+        if (Directory.Exists(Path.Combine(shared, "data")))
+        {
+            PageImport.CopyFolder(Path.Combine(shared, "data"), Path.Combine(project.Directory!, "data"));
+        }
+
+        ProjectCopy.CarrySources(shared, project.Directory!, manifest.Project, project.Name);
+
+        return project.Name;
     }
 
     /// <summary>The folder <paramref name="project"/> names under <paramref name="parent"/>, or <c>null</c> when it lies outside it.</summary>
