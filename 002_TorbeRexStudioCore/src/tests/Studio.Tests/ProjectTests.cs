@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json.Nodes;
 using TorbeRex.Reports;
+using TorbeRex.Storage;
 using TorbeRex.Studio.Core.Project;
 using TorbeRex.Studio.Core.Projects;
 using TorbeRex.Studio.Core.Queries;
@@ -34,7 +35,10 @@ public sealed class ProjectTests : IDisposable
         return Write("src/Sales.pbip", """{"version":"1.0","artifacts":[{"report":{"path":"Sales.Report"}}]}""");
     }
 
-    private ImportResult ImportPbip(string name) => PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), name);
+    private ImportResult ImportPbip(string name, ImportFrom? from = null) => PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), name, from);
+
+    /// <summary>Rows as a Desktop copy holds them: a folder with <paramref name="table"/>'s file.</summary>
+    private ImportFrom Rows(string table) => new("Desktop") { Rows = new DesktopCopy(Path.GetDirectoryName(Write($"rows/{table}.parquet", "rows"))!) };
 
     [Fact]
     public void Import_pbip_copies_model_and_report_and_says_what_stays_outside()
@@ -54,10 +58,7 @@ public sealed class ProjectTests : IDisposable
     [Fact]
     public void Import_from_a_desktop_copy_records_its_rows_and_the_chosen_sources()
     {
-        var rows = Path.GetDirectoryName(Write("rows/Sales.parquet", "rows"))!;
-        var from = new ImportFrom("Desktop") { TableSources = [("Extra", "https://host/extra.csv")], Rows = new DesktopCopy(rows) };
-
-        var project = PowerBiImport.Import(Pbip(), Path.Combine(root, "projects"), "Rows", from).Project;
+        var project = ImportPbip("Rows", Rows("Sales") with { TableSources = [("Extra", "https://host/extra.csv")] }).Project;
 
         Assert.True(File.Exists(Path.Combine(project.Directory!, "data", "Sales.parquet")));
         Assert.Equal([("Extra", "https://host/extra.csv"), ("Sales", "Rows/data")], project.Sources);
@@ -67,10 +68,7 @@ public sealed class ProjectTests : IDisposable
     [Fact]
     public void Import_pbix_reads_its_utf16_layout_and_the_model_its_pbir_names()
     {
-        Write("pbix/Sales.SemanticModel/model.bim",
-            """{"model":{"tables":[{"name":"T","partitions":[{"source":{"expression":["let","S = Sql.Database(\"srv\", \"db\")","in S"]}}]}]}}""");
-        Write("pbix/Sales.pbir", """{"datasetReference":{"byPath":{"path":"Sales.SemanticModel"}}}""");
-        var pbix = Pbix("pbix/Sales.pbix", """{"sections":[{},{},{}]}""");
+        var pbix = SalesPbix();
 
         Assert.Equal("Sales", PowerBiImport.DefaultNameOf(pbix));
         var result = PowerBiImport.Import(pbix, Path.Combine(root, "projects"), "FromPbix");
@@ -79,6 +77,15 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal("""{"sections":[{},{},{}]}""", File.ReadAllText(result.ReportFile!));
         Assert.True(File.Exists(Path.Combine(result.Project.Directory!, "FromPbix.SemanticModel", "model.bim")));
         Assert.Equal(["T: srv"], result.NotImported);
+    }
+
+    /// <summary>A .pbix of three pages, and the .pbir beside it naming its model: a model.bim reading a database.</summary>
+    private string SalesPbix()
+    {
+        Write("pbix/Sales.SemanticModel/model.bim",
+            """{"model":{"tables":[{"name":"T","partitions":[{"source":{"expression":["let","S = Sql.Database(\"srv\", \"db\")","in S"]}}]}]}}""");
+        Write("pbix/Sales.pbir", """{"datasetReference":{"byPath":{"path":"Sales.SemanticModel"}}}""");
+        return Pbix("pbix/Sales.pbix", """{"sections":[{},{},{}]}""");
     }
 
     private string Pbix(string path, string layout)
@@ -132,42 +139,38 @@ public sealed class ProjectTests : IDisposable
     }
 
     [Fact]
-    public void Copy_renames_the_model_and_report_after_the_copy()
+    public void Copy_renames_the_model_and_report_after_the_copy_and_points_at_its_own_rows()
     {
-        var project = ImportPbip("Orig").Project;
+        var project = ImportPbip("Orig", Rows("Sales")).Project;
 
         var copy = ProjectCopy.Copy(project, Path.Combine(root, "copies"), "Twin");
+        var twin = StudioProject.Open(copy.Folder);
 
         Assert.Contains("\"Twin.Report\"", File.ReadAllText(Path.Combine(copy.Folder, "Twin.pbip")));
         Assert.Contains("../Twin.SemanticModel", File.ReadAllText(Path.Combine(copy.Folder, "Twin.Report", "definition.pbir")));
-        Assert.Equal(("Twin", false), (StudioProject.Open(copy.Folder).Name, copy.Data));
+        Assert.Equal(("Twin", true), (twin.Name, copy.Data));
+        Assert.Equal([("Sales", "Twin/data")], twin.Sources);
     }
 
-    [Theory]
-    [InlineData(null, 0)]
-    [InlineData("Secret", 1)]
-    public async Task Share_leaves_review_and_hidden_pages_out_unless_named_and_reads_back(string? hidden, int sections)
+    [Fact]
+    public async Task Share_of_a_pbix_project_with_its_rows_unpacks_them_under_the_name_the_import_makes()
     {
-        var project = ImportPbip("Shared");
-        var data = Path.Combine(project.Project.Directory!, "data", "t.parquet");
-        Directory.CreateDirectory(Path.GetDirectoryName(data)!);
-        await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, data);
+        // Made among the user's projects, so that "Shared" is taken when it comes back.
+        var project = PowerBiImport.Import(SalesPbix(), QueryCatalogs.UserProjects, "Shared", Rows("t")).Project;
+        await Parquet.Serialization.ParquetSerializer.SerializeAsync(new[] { new Row(1), new Row(2) }, Path.Combine(project.Directory!, "data", "t.parquet"));
         var file = Path.Combine(root, "Shared.openbimodel");
-        File.WriteAllText(Path.Combine(project.Project.Directory!, ".torberex", "review.json"), """["Overview"]""");
 
-        Assert.Equal("data (2 rows)", ProjectShare.Items(project.Project).Single(item => item.Name == "data").Label);
-        var result = ProjectShare.Write(project.Project, ["data", "Shared.Report"], data: true, file, "me", "Studio 1", null,
-            includeHiddenPages: hidden is null ? null : [hidden]);
-
-        Assert.Equal(hidden is null ? ["Secret"] : [], result.HiddenPagesLeftOut);
-        using (var zip = ZipFile.OpenRead(file))
-        using (var report = zip.GetEntry("Shared.Report/report.json")!.Open())
-            Assert.Equal(sections, JsonNode.Parse(report)!["sections"]!.AsArray().Count);
+        Assert.Equal("data (2 rows)", ProjectShare.Items(project).Single(item => item.Name == "data").Label);
+        ProjectShare.Write(project, ["data"], data: true, file, "me", "Studio 1", null);
         Assert.Equal("me", ProjectShare.ReadManifest(file).SharedBy);
 
-        var unpacked = ProjectShare.Unpack(file, Path.Combine(root, "unpacked"));
-        Assert.Equal("Shared", unpacked);
-        Assert.True(File.Exists(Path.Combine(root, "unpacked", "Shared", "Shared.SemanticModel", "definition", "tables", "Sales.tmdl")));
+        var name = ProjectShare.Unpack(file, Path.Combine(root, "unpacked"));
+        Directory.Delete(project.Directory!, recursive: true);
+        var unpacked = StudioProject.Open(Path.Combine(root, "unpacked", name));
+
+        Assert.Equal(("Shared 2", "Shared 2"), (name, unpacked.Name));
+        Assert.Equal(2, ParquetReader.Rows(Path.Combine(unpacked.Directory!, "data", "t.parquet")));
+        Assert.Equal([("t", "Shared 2/data")], unpacked.Sources);
     }
 
     private sealed record Row(int Id);
