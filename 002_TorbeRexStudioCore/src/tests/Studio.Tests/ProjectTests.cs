@@ -173,6 +173,18 @@ public sealed class ProjectTests : IDisposable
         Assert.Equal([("t", "Shared 2/data")], unpacked.Sources);
     }
 
+    [Fact]
+    public void Share_leaves_hidden_pages_out()
+    {
+        var project = ImportPbip("Hidden").Project;
+        var file = Path.Combine(root, "Hidden.openbimodel");
+
+        Assert.Equal(["Secret"], ProjectShare.Write(project, ["Hidden.Report"], data: false, file, "me", "Studio 1", null).HiddenPagesLeftOut);
+        using var zip = ZipFile.OpenRead(file);
+        using var report = zip.GetEntry("Hidden.Report/report.json")!.Open();
+        Assert.Single(JsonNode.Parse(report)!["sections"]!.AsArray());
+    }
+
     private sealed record Row(int Id);
 
     [Fact]
