@@ -1,7 +1,7 @@
 // Stands in for the TorbeRex report engine, the local process EngineClient talks to, which cannot be had here.
 // It answers every path EngineClient calls from the request, from a small model file (tables, columns, data,
 // measures, relationships, roles) and from what earlier calls left (sources, credentials, comments, tiles, caches).
-// /duckdb runs in DuckDB with the model's tables loaded, /pdf in the typst binary; the file store is the model's folder.
+// /duckdb runs in DuckDB with the model's tables loaded, /pdf in typst from PATH; the file store is the model's folder.
 // Start: dotnet run --project stubs/EngineStandIn -- --port 5199 --key secret --model stubs/EngineStandIn/sample/model.json
 using System.Diagnostics;
 using System.Text.Json;
@@ -40,7 +40,6 @@ public sealed class EngineFailure(int status, string code, string message, JsonO
 public sealed partial class EngineStandIn : IAsyncDisposable
 {
     private readonly string key, store;
-    private readonly string? typst;
     private readonly JsonObject model;
     private readonly object gate = new();
     private readonly List<string> log = [];
@@ -58,19 +57,17 @@ public sealed partial class EngineStandIn : IAsyncDisposable
     public WebApplication App { get; private set; } = null!;
     public Uri Address { get; private set; } = null!;
 
-    private EngineStandIn(string key, string modelPath, string? typst)
+    private EngineStandIn(string key, string modelPath)
     {
         this.key = key;
-        this.typst = typst;
         model = JsonNode.Parse(File.ReadAllText(modelPath))!.AsObject();
         store = Path.GetDirectoryName(Path.GetFullPath(modelPath))!;
     }
 
     /// <summary>Starts the stand-in on 127.0.0.1 at <paramref name="port"/> (0 picks a free one).</summary>
-    /// <param name="typst">the typst binary; by default the one npm put under .tools/typst above the working folder.</param>
-    public static async Task<EngineStandIn> StartAsync(int port, string key, string modelPath, string? typst = null)
+    public static async Task<EngineStandIn> StartAsync(int port, string key, string modelPath)
     {
-        var engine = new EngineStandIn(key, modelPath, typst ?? FindTypst());
+        var engine = new EngineStandIn(key, modelPath);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -83,17 +80,6 @@ public sealed partial class EngineStandIn : IAsyncDisposable
     }
 
     public async ValueTask DisposeAsync() => await App.DisposeAsync();
-
-    private static string? FindTypst()
-    {
-        for (var dir = new DirectoryInfo(Directory.GetCurrentDirectory()); dir is not null; dir = dir.Parent)
-        {
-            var modules = Path.Combine(dir.FullName, ".tools/typst/node_modules/@typst-community");
-            if (Directory.Exists(modules))
-                return Directory.GetDirectories(modules).Select(d => Path.Combine(d, ".typst/bin/typst")).FirstOrDefault(File.Exists);
-        }
-        return null;
-    }
 
     private void Map(WebApplication app)
     {
@@ -195,7 +181,6 @@ public sealed partial class EngineStandIn : IAsyncDisposable
 
     private async Task<IResult> Pdf(JsonObject b)
     {
-        if (typst is null) return Results.Json(new EngineFailure(503, "typst", "typst is not installed for this engine").Body(), statusCode: 503);
         var dir = Directory.CreateTempSubdirectory("standin-pdf-").FullName;
         try
         {
@@ -206,7 +191,7 @@ public sealed partial class EngineStandIn : IAsyncDisposable
                 Directory.CreateDirectory(Path.GetDirectoryName(path)!);
                 await File.WriteAllBytesAsync(path, Convert.FromBase64String(data!.GetValue<string>()));
             }
-            var start = new ProcessStartInfo(typst, ["compile", "--root", dir, "main.typ", "out.pdf"]) { WorkingDirectory = dir, RedirectStandardError = true };
+            var start = new ProcessStartInfo("typst", ["compile", "--root", dir, "main.typ", "out.pdf"]) { WorkingDirectory = dir, RedirectStandardError = true };
             if ((bool?)b["pdfa"] == true) start.ArgumentList.Add("--pdf-standard=a-2b");
             using var p = Process.Start(start)!;
             var errors = await p.StandardError.ReadToEndAsync();
