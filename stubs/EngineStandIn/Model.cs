@@ -314,6 +314,7 @@ public sealed partial class EngineStandIn
         var (list, read) = (new List<JsonNode>(), 0L);
         foreach (var (name, source) in sources)
         {
+            if (reloading?.IsCancellationRequested == true) throw new EngineFailure(409, "cancelled", "the reload was cancelled");
             var (status, message, fix, bytes) = State(source, maxLines);
             read += bytes;
             list.Add(new JsonObject { ["name"] = name, ["status"] = status, ["message"] = message, ["fixPath"] = fix });
@@ -354,7 +355,8 @@ public sealed partial class EngineStandIn
         return new() { ["sourceKey"] = key };
     }
 
-    // A reload reads every source (at most maxSourceIO lines of a file); without keepGoing the first failure stops it.
+    // A reload reads every source (at most maxSourceIO lines of a file); without keepGoing the first failure stops it,
+    // and a cancel stops it before the next source.
     private JsonObject Reload(JsonObject b)
     {
         var statuses = Statuses((bool?)b["refresh"] == true ? (long?)b["maxSourceIO"] ?? long.MaxValue : 0, out var io);

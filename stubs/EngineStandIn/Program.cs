@@ -53,6 +53,7 @@ public sealed partial class EngineStandIn : IAsyncDisposable
     private bool allowScripts;
     private string? tileTemplate, tileAttribution;
     private DuckDBCommand? running;
+    private CancellationTokenSource? reloading;
 
     public WebApplication App { get; private set; } = null!;
     public Uri Address { get; private set; } = null!;
@@ -97,6 +98,9 @@ public sealed partial class EngineStandIn : IAsyncDisposable
         app.MapPost("/pdf", async (HttpRequest r) => await Pdf(await Body(r)));
         // Outside the lock: it stops the query another request is running.
         app.MapPost("/engine/interrupt", () => { running?.Cancel(); return Results.Json(new JsonObject { ["interrupted"] = running is not null }); });
+        // Outside the lock too: the reload it cancels holds it, and stops before its next source.
+        app.MapPost("/engine/cancel", () => { reloading?.Cancel(); return Results.Json(reloading is null
+            ? new JsonObject { ["cancelled"] = false, ["reason"] = "no reload is running" } : new JsonObject { ["cancelled"] = true }); });
         Post(app, "/tool/report-view-url", b => new() { ["url"] = new Uri(Address, "/report?page=" + Uri.EscapeDataString(Text(b, "page"))).AbsoluteUri });
         Post(app, "/tool/excel-pass-bundle", _ => ExcelBundle());
         Post(app, "/model", b => ModelAnswer(Roles(b)));
@@ -121,8 +125,7 @@ public sealed partial class EngineStandIn : IAsyncDisposable
         Post(app, "/comment", Comment);
         Post(app, "/comment/remove", b => new() { ["removed"] = comments.RemoveAll(c => Text(c, "scope") == Text(b, "scope") && Text(c, "id") == Text(b, "id")) });
         Post(app, "/tiles", b => { (tileTemplate, tileAttribution) = (Text(b, "template"), Text(b, "attribution")); return TilesInfo(); });
-        Post(app, "/engine/reload", Reload);
-        Post(app, "/engine/cancel", _ => new() { ["cancelled"] = false, ["reason"] = "no reload is running" });
+        Post(app, "/engine/reload", b => { reloading = new(); try { return Reload(b); } finally { reloading = null; } });
         Post(app, "/engine/allow-load", b => new() { ["allow"] = allowScripts = (bool?)b["allow"] ?? false });
         Post(app, "/engine/lifecycle/workbook-close", _ => { var n = sources.Count; sources.Clear(); return new() { ["closed"] = n }; });
         Post(app, "/storage", _ => Storage());

@@ -668,9 +668,11 @@ public sealed partial class EngineClient : IDisposable
     /// <summary>
     /// Cancel a reload that is in progress.
     /// </summary>
+    /// <remarks>Sent outside the one-request-at-a-time lock, which the reload itself holds.</remarks>
     public async Task CancelReloadAsync(CancellationToken ct = default)
     {
-        _ = await PostAsync("/engine/cancel", new JsonObject(), ct: ct).ConfigureAwait(false);
+        using var response = await PostRawAsync("/engine/cancel", new JsonObject(), ct).ConfigureAwait(false);
+        using var answer = await ReadJsonAsync(response, ct).ConfigureAwait(false);
     }
 
     /// <summary>The engine's storage report as JSON text.</summary>

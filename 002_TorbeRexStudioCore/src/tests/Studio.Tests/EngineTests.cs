@@ -124,7 +124,6 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
         var reload = await engine.ReloadKeepingGoingAsync(refresh: true, keepGoing: true);
         Assert.Equal((true, new FileInfo(Path.Combine(f.Folder, "visits.csv")).Length), (reload.Connected, reload.SourceIoBytes));
         Assert.Equal(reload.WorkspaceEpoch + 1, (await engine.ReloadKeepingGoingAsync(false, false)).WorkspaceEpoch);
-        await engine.CancelReloadAsync();
         var cache = await engine.LiveCacheAsync(seconds: 0, clear: true);
         Assert.True(cache.Fresh);
         Assert.Contains("\"Customer\"", await engine.StorageJsonAsync());
@@ -135,6 +134,21 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
         await engine.InterruptAsync();
         await engine.CloseLiveAsync();
         Assert.Empty((await engine.GetSourcesAsync()).Sources);
+    }
+
+    [Fact]
+    public async Task CancelStopsARunningReload()
+    {
+        // Ten sources on one file, connected while it is empty; it then grows to the 1,000,000 lines a refresh reads.
+        var large = Path.Combine(f.Folder, "large.csv");
+        File.WriteAllText(large, "");
+        foreach (var n in Enumerable.Range(1, 10)) await engine.ConnectSourceAsync($"large{n}", "large.csv");
+        File.WriteAllLines(large, Enumerable.Repeat("2024-01-01,Ann,DE,some product,12.50", 1_000_000));
+        var reload = engine.ReloadAsync(refresh: true);
+        await Task.Delay(200);
+        await engine.CancelReloadAsync();
+        Assert.Contains("cancelled", (await Assert.ThrowsAsync<EngineException>(() => reload)).Details);
+        await engine.CloseLiveAsync();
     }
 
     [Fact]
