@@ -184,6 +184,8 @@ public sealed partial class EngineStandIn : IAsyncDisposable
 
     private async Task<IResult> Pdf(JsonObject b)
     {
+        // typst 0.10.0, the one npm serves here, has no --pdf-standard.
+        if ((bool?)b["pdfa"] == true) return Results.Json(new EngineFailure(400, "pdfa", "this engine's typst cannot write PDF/A").Body(), statusCode: 400);
         var dir = Directory.CreateTempSubdirectory("standin-pdf-").FullName;
         try
         {
@@ -195,7 +197,6 @@ public sealed partial class EngineStandIn : IAsyncDisposable
                 await File.WriteAllBytesAsync(path, Convert.FromBase64String(data!.GetValue<string>()));
             }
             var start = new ProcessStartInfo("typst", ["compile", "--root", dir, "main.typ", "out.pdf"]) { WorkingDirectory = dir, RedirectStandardError = true };
-            if ((bool?)b["pdfa"] == true) start.ArgumentList.Add("--pdf-standard=a-2b");
             using var p = Process.Start(start)!;
             var errors = await p.StandardError.ReadToEndAsync();
             await p.WaitForExitAsync();

@@ -111,7 +111,7 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
             ["logo.svg"] = "<svg xmlns='http://www.w3.org/2000/svg' width='10' height='10'><rect width='10' height='10'/></svg>"u8.ToArray(),
         });
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
-        Assert.Contains("unknown variable", (await Assert.ThrowsAsync<EngineException>(() => engine.PdfAsync("#nope"))).Details);
+        Assert.Contains("cannot write PDF/A", (await Assert.ThrowsAsync<EngineException>(() => engine.PdfAsync("Hello", pdfa: true))).Details);
     }
 
     [Fact]
