@@ -179,7 +179,8 @@ public sealed partial class EngineClient : IDisposable
             code.GetString() ?? "",
             root.TryGetProperty("start", out var s) ? s.GetInt32() : 0,
             root.TryGetProperty("end", out var e) ? e.GetInt32() : 0,
-            root.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "");
+            root.TryGetProperty("message", out var m) ? m.GetString() ?? "" : "",
+            dax);
     }
 
     /// <summary>Run a DuckDB SQL query against the embedded file store, without the model.

@@ -55,8 +55,9 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
     {
         Assert.Equal("TOPN(2, 'Customer')", await engine.FormatDaxAsync("topn( 2,  'Customer')"));
         Assert.Equal("TOPN(\n  2,\n  'Customer'\n)", await engine.FormatDaxAsync("topn(2, 'Customer')", new DaxStyle(2, 10)));
-        var issue = await engine.CheckDaxAsync("COUNTROWS(Customer");
-        Assert.Equal(("syntax", 9), (issue!.Code, issue.OffsetIn("COUNTROWS(Customer")));
+        const string dax = "COUNTROWS(Customer)\n+ [Nope]";
+        var issue = await engine.CheckDaxAsync(dax);
+        Assert.Equal(("unknown-name", 2, 3, 22), (issue!.Code, issue.Line, issue.Col, issue.OffsetIn(dax)));
         Assert.Equal("unknown-name", (await engine.CheckDaxAsync("[nope]", "column", "Customer"))!.Code);
         Assert.Null(await engine.CheckDaxAsync("[Total] + COUNTROWS('Customer')"));
         Assert.Contains(await engine.DaxFunctionsAsync(), d => d.Name == "TOPN" && d.Syntax.Contains("<table>"));

@@ -13,8 +13,9 @@ public sealed record DaxIssue(string Message, int Line, int Col)
 {
     public bool Warning { get; init; }
 
-    /// <summary>As the engine's check answers: a code and the offsets of the span it points at.</summary>
-    public DaxIssue(string code, int start, int end, string message) : this(message, 1, start + 1) => (Code, End) = (code, end);
+    /// <summary>As the engine's check answers: a code and the offsets of the span it points at in <paramref name="text"/>.</summary>
+    public DaxIssue(string code, int start, int end, string message, string text)
+        : this(message, text[..start].Count(c => c == '\n') + 1, start - text[..start].LastIndexOf('\n')) => (Code, End) = (code, end);
     public string? Code { get; }
     public int End { get; }
 
