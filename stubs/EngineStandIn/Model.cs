@@ -346,6 +346,7 @@ public sealed partial class EngineStandIn
     private JsonObject Credentials(JsonObject b)
     {
         if (b["url"] is null) return new() { ["credentials"] = new JsonArray([.. credentials.Values.Select(c => c.DeepClone())]) };
+        if (Text(b, "url").Length == 0) throw new EngineFailure(400, "source", "a credential names no source");
         var key = SourceKey(Text(b, "url"));
         if (Text(b, "scope") == "server" && !key.StartsWith("server/")) key = "server/" + key;
         credentials[key] = new()

@@ -68,6 +68,7 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
     public async Task SourcesCredentialsTokensAndDrivers()
     {
         var key = await engine.SetCredentialAsync("https://crm.example/api", "basic", "ann", "s3cret");
+        await Assert.ThrowsAsync<EngineException>(() => engine.SetCredentialAsync("", "basic", "ann", "s3cret"));
         Assert.Contains("connected", await engine.ConnectSourceAsync("crm", "https://crm.example/api"));
         Assert.Contains(await engine.GetCredentialsAsync(), c => c.SourceKey == key && c.User == "ann" && c.HasSecret);
         await engine.ConnectSourceAsync("graph", "https://graph.example/v1", new EntraToken("t1", DateTimeOffset.UtcNow.AddHours(1)));
