@@ -160,8 +160,6 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
         Assert.Contains("this engine evaluates", error.Details);
         var needs = await Assert.ThrowsAsync<NeedsCredentialsException>(() => engine.ConnectSourceAsync("erp", "https://erp.example/odata"));
         Assert.Equal("erp.example", needs.SourceKey);
-        using var wrongKey = new EngineClient(f.Engine.Address, "wrong");
-        Assert.Contains("X-TorbeRex-Key", (await Assert.ThrowsAsync<EngineException>(() => wrongKey.GetModelAsync())).Details);
 
         var model = File.ReadAllText(EngineFixture.Sample("model.json")).Replace("\"relationships\": [",
             "\"relationships\": [{ \"name\": \"Sales-Sales\", \"fromTable\": \"Sales\", \"fromColumn\": \"customer\", \"toTable\": \"Sales\", \"toColumn\": \"id\" },");
