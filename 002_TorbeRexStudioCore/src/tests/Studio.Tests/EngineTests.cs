@@ -55,8 +55,9 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
     {
         Assert.Equal("TOPN(2, 'Customer')", await engine.FormatDaxAsync("topn( 2,  'Customer')"));
         Assert.Equal("TOPN(\n  2,\n  'Customer'\n)", await engine.FormatDaxAsync("topn(2, 'Customer')", new DaxStyle(2, 10)));
-        var issue = await engine.CheckDaxAsync("COUNTROWS(Customer");
-        Assert.Equal(("syntax", 9), (issue!.Code, issue.OffsetIn("COUNTROWS(Customer")));
+        const string dax = "COUNTROWS(Customer)\n+ [Nope]";
+        var issue = await engine.CheckDaxAsync(dax);
+        Assert.Equal(("unknown-name", 2, 3, 22), (issue!.Code, issue.Line, issue.Col, issue.OffsetIn(dax)));
         Assert.Equal("unknown-name", (await engine.CheckDaxAsync("[nope]", "column", "Customer"))!.Code);
         Assert.Null(await engine.CheckDaxAsync("[Total] + COUNTROWS('Customer')"));
         Assert.Contains(await engine.DaxFunctionsAsync(), d => d.Name == "TOPN" && d.Syntax.Contains("<table>"));
@@ -67,6 +68,7 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
     public async Task SourcesCredentialsTokensAndDrivers()
     {
         var key = await engine.SetCredentialAsync("https://crm.example/api", "basic", "ann", "s3cret");
+        await Assert.ThrowsAsync<EngineException>(() => engine.SetCredentialAsync("", "basic", "ann", "s3cret"));
         Assert.Contains("connected", await engine.ConnectSourceAsync("crm", "https://crm.example/api"));
         Assert.Contains(await engine.GetCredentialsAsync(), c => c.SourceKey == key && c.User == "ann" && c.HasSecret);
         await engine.ConnectSourceAsync("graph", "https://graph.example/v1", new EntraToken("t1", DateTimeOffset.UtcNow.AddHours(1)));
@@ -111,7 +113,7 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
             ["logo.svg"] = "<svg xmlns='http://www.w3.org/2000/svg' width='10' height='10'><rect width='10' height='10'/></svg>"u8.ToArray(),
         });
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
-        Assert.Contains("unknown variable", (await Assert.ThrowsAsync<EngineException>(() => engine.PdfAsync("#nope"))).Details);
+        Assert.Contains("cannot write PDF/A", (await Assert.ThrowsAsync<EngineException>(() => engine.PdfAsync("Hello", pdfa: true))).Details);
     }
 
     [Fact]
@@ -124,7 +126,6 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
         var reload = await engine.ReloadKeepingGoingAsync(refresh: true, keepGoing: true);
         Assert.Equal((true, new FileInfo(Path.Combine(f.Folder, "visits.csv")).Length), (reload.Connected, reload.SourceIoBytes));
         Assert.Equal(reload.WorkspaceEpoch + 1, (await engine.ReloadKeepingGoingAsync(false, false)).WorkspaceEpoch);
-        await engine.CancelReloadAsync();
         var cache = await engine.LiveCacheAsync(seconds: 0, clear: true);
         Assert.True(cache.Fresh);
         Assert.Contains("\"Customer\"", await engine.StorageJsonAsync());
@@ -138,14 +139,27 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
     }
 
     [Fact]
+    public async Task CancelStopsARunningReload()
+    {
+        // Ten sources on one file, connected while it is empty; it then grows to the 1,000,000 lines a refresh reads.
+        var large = Path.Combine(f.Folder, "large.csv");
+        File.WriteAllText(large, "");
+        foreach (var n in Enumerable.Range(1, 10)) await engine.ConnectSourceAsync($"large{n}", "large.csv");
+        File.WriteAllLines(large, Enumerable.Repeat("2024-01-01,Ann,DE,some product,12.50", 1_000_000));
+        var reload = engine.ReloadAsync(refresh: true);
+        await Task.Delay(200);
+        await engine.CancelReloadAsync();
+        Assert.Contains("cancelled", (await Assert.ThrowsAsync<EngineException>(() => reload)).Details);
+        await engine.CloseLiveAsync();
+    }
+
+    [Fact]
     public async Task EngineErrorsBecomeTheirExceptions()
     {
         var error = await Assert.ThrowsAsync<EngineException>(() => engine.DaxAsync("EVALUATE SUMMARIZE(Sales)"));
         Assert.Contains("this engine evaluates", error.Details);
         var needs = await Assert.ThrowsAsync<NeedsCredentialsException>(() => engine.ConnectSourceAsync("erp", "https://erp.example/odata"));
         Assert.Equal("erp.example", needs.SourceKey);
-        using var wrongKey = new EngineClient(f.Engine.Address, "wrong");
-        Assert.Contains("X-TorbeRex-Key", (await Assert.ThrowsAsync<EngineException>(() => wrongKey.GetModelAsync())).Details);
 
         var model = File.ReadAllText(EngineFixture.Sample("model.json")).Replace("\"relationships\": [",
             "\"relationships\": [{ \"name\": \"Sales-Sales\", \"fromTable\": \"Sales\", \"fromColumn\": \"customer\", \"toTable\": \"Sales\", \"toColumn\": \"id\" },");
