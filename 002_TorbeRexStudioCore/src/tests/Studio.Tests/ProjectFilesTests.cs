@@ -18,6 +18,11 @@ public class ProjectFilesTests
         Assert.Equal("{\"name\":\"Sales\"}", PbitFile.DataModelSchema(pbit));
         Assert.Equal(2, PbitFile.ReportPages(pbit));
 
+        var layout = Path.ChangeExtension(pbit, ".layout.pbit");
+        using (var zip = ZipFile.Open(layout, ZipArchiveMode.Create))
+        using (var w = zip.CreateEntry("Report/Layout").Open()) w.Write(Encoding.Unicode.GetBytes("""{"sections":[{},{},{}]}"""));
+        Assert.Equal(3, PbitFile.ReportPages(layout));
+
         var broken = Path.ChangeExtension(pbit, ".broken.pbit");
         File.WriteAllText(broken, "not a zip");
         Assert.Null(PbitFile.DataModelSchema(broken));

@@ -40,7 +40,7 @@ public static class PbitFile
         try
         {
             using var archive = ZipFile.OpenRead(pbit);
-            if (archive.Entries.FirstOrDefault(e => e.Name.EndsWith("report.json", StringComparison.Ordinal))?.Open().DecodeAsUtf16() is not { } bytes)
+            if (archive.Entries.FirstOrDefault(e => e.FullName is "Report/Layout" || e.Name.EndsWith("report.json", StringComparison.Ordinal))?.Open().DecodeAsUtf16() is not { } bytes)
                 return null;
 
             var pages = JsonNode.Parse(bytes)?["sections"];
