@@ -7,7 +7,7 @@ namespace TorbeRex.Studio.Core.Project;
 /// Immutable, and with value equality, so comparing two answers does not need writing the comparison.
 /// </summary>
 public sealed record MeasureEdit(string Table, string Name, string? Expression = null, string? Format = null,
-    string? Folder = null, string? Description = null, bool Hidden = false, string? OldName = null);
+    string? Folder = null, string? Description = null, bool? Hidden = null, string? OldName = null);
 
 /// <summary>
 /// An edit to a column. New values replace the column's own; a <c>null</c> keeps what is there.
