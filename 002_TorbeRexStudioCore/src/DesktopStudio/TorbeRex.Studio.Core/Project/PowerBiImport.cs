@@ -651,9 +651,16 @@ public static class ProjectShare
             return true;
         }
 
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Read);
+        try
+        {
+            using var zip = ZipFile.Open(path, ZipArchiveMode.Read);
 
-        return zip.GetEntry(ManifestName) is not null && zip.GetEntry(TorbeRexProject.FileName) is not null;
+            return zip.GetEntry(ManifestName) is not null && zip.GetEntry(TorbeRexProject.FileName) is not null;
+        }
+        catch (InvalidDataException)
+        {
+            return false;
+        }
     }
 
     /// <summary>What Share can send of <paramref name="p"/>.</summary>
