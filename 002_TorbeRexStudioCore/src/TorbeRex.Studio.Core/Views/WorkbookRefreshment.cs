@@ -33,7 +33,9 @@ public static class WorkbookRefreshment
         {
             using var stream = new MemoryStream();
             using (var read = entry.Open()) read.CopyTo(stream);
-            var path = Path.Combine(folder, entry.FullName);
+            var path = Path.GetFullPath(Path.Combine(folder, entry.FullName));
+            if (!path.StartsWith(Path.TrimEndingDirectorySeparator(folder) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new InvalidOperationException($"{entry.FullName} lies outside the working folder {folder}.");
             bytes = (bytes ?? 0) + stream.Length;
             if (!File.Exists(path)) added.Add(entry.FullName);
             else if (!File.ReadAllBytes(path).AsSpan().SequenceEqual(stream.ToArray())) changed.Add(entry.FullName);

@@ -73,6 +73,17 @@ public sealed class ServerTests : IDisposable
         Assert.NotNull(PublishedTo.Read(project));
     }
 
+    [Fact]
+    public async Task APullKeepsItsFilesInsideTheWorkingFolder()
+    {
+        Settings(Service.Url);
+        await Publish(SignIn(), "outside", new() { ["../notes.txt"] = "one" });
+        var record = new PublishedTo(Service.Url, "outside", "sales", 1, DateTimeOffset.UtcNow, []);
+        var error = Assert.Throws<InvalidOperationException>(() => ServerPull.PullPages(project, "Sales.openbimodel", record, 1));
+        Assert.Contains("outside the working folder", error.Message);
+        Assert.False(File.Exists(Path.Combine(home, "notes.txt")));
+    }
+
     [Theory]
     [InlineData("no server", "No server is known")]
     [InlineData("no session", "Not signed in")]
