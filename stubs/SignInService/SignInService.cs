@@ -100,6 +100,8 @@ public sealed class SignInService : IDisposable
     {
         string Arg(string name) => (string?)form[name] ?? "";
         var client = Arg("client_id");
+        if (Secrets.TryGetValue(client, out var secret) && Arg("client_secret") != secret)
+            return Refuse("invalid_client", "the credentials in the request are invalid");
         switch (Arg("grant_type"))
         {
             case "authorization_code":
@@ -112,8 +114,6 @@ public sealed class SignInService : IDisposable
             case "refresh_token":
                 if (!refreshes.TryGetValue(Arg("refresh_token"), out var grant) || grant.ClientId != client)
                     return Refuse("invalid_grant", "the refresh token is unknown or revoked");
-                if (Secrets.TryGetValue(client, out var secret) && Arg("client_secret") != secret)
-                    return Refuse("invalid_client", "the credentials in the request are invalid");
                 return Issue(grant with { Expires = DateTimeOffset.UtcNow.AddHours(1) }, user: false);
             case JwtBearer:
                 return Assertion(Arg("assertion")) is { } account

@@ -93,7 +93,7 @@ public static class OAuthFlow
                 ("redirect_uri", redirect),
                 ("client_id", client.ClientId),
                 ("code_verifier", verifier),
-            }).WaitAsync(ct);
+            }.Concat(client.ClientSecret is { Length: > 0 } secret ? [("client_secret", secret)] : []).ToArray()).WaitAsync(ct);
         }
         finally
         {
