@@ -25,7 +25,7 @@ public sealed class RedirectFollowingBrowser(HttpMessageHandler? handler = null)
 
     public async Task OpenAsync(string url, CancellationToken ct)
     {
-        using var http = new HttpClient(handler ?? new SocketsHttpHandler { AllowAutoRedirect = false });
+        using var http = new HttpClient(handler ?? new SocketsHttpHandler { AllowAutoRedirect = false }, disposeHandler: handler is null);
         for (var hop = 0; hop < Hops; hop++)
         {
             using var response = await http.GetAsync(url, ct);

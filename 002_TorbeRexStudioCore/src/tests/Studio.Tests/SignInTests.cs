@@ -92,6 +92,14 @@ public sealed class SignInTests : IDisposable
     }
 
     [Fact]
+    public async Task ABrowserGivenAHandlerOpensAgain()
+    {
+        var browser = new RedirectFollowingBrowser(new SocketsHttpHandler { AllowAutoRedirect = false });
+        await browser.OpenAsync(Service.Url + "/.well-known/openid-configuration", default);
+        await browser.OpenAsync(Service.Url + "/.well-known/openid-configuration", default);
+    }
+
+    [Fact]
     public async Task ConfidentialClientRefreshesWithItsSecret()
     {
         Service.Secrets["confidential"] = "s3cret";
