@@ -52,7 +52,8 @@ public static class OAuthFlow
             + $"response_type=code&client_id={Uri.EscapeDataString(client.ClientId)}"
             + $"&redirect_uri={Uri.EscapeDataString(redirect)}&scope={Uri.EscapeDataString(client.Scope)}"
             + $"&state={state}&code_challenge={challenge}&code_challenge_method=S256";
-        await openBrowser(url);
+        try { await openBrowser(url); }
+        catch { listener.Close(); throw; }
 
         // Hold the loopback listener on a dedicated thread: the catch handler
         // awaits the token exchange below, i.e. there's an await between
