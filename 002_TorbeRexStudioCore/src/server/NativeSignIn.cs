@@ -85,7 +85,12 @@ public static class NativeSignIn
             Task more = loopback.Listener.GetContextAsync();
             done = await Task.WhenAny(more, guard);
             if (done != more)
+            {
+                if (opening.IsFaulted)
+                    await opening;
+                ct.ThrowIfCancellationRequested();
                 throw new TimeoutException("Вход в браузере не завершён — время ожидания истекло.");
+            }
             context = await (Task<HttpListenerContext>)more;
         }
     }
