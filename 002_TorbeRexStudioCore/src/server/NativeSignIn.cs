@@ -167,7 +167,7 @@ public static class NativeSignIn
             Uri parsed = new(string.IsNullOrWhiteSpace(template) ? "http://127.0.0.1:0/signin/done" : template);
             string host = parsed.Host.ToLowerInvariant();
             string path = parsed.AbsolutePath;
-            if (host is not ("127.0.0.1" or "localhost" or "::1"))
+            if (host is not ("127.0.0.1" or "localhost" or "[::1]"))
                 throw new InvalidOperationException($"Обратный вызов входа не на локальной машине: {host}.");
             for (int attempt = 0; attempt < 8; attempt++)
             {
