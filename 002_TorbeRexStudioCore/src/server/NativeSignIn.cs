@@ -85,7 +85,12 @@ public static class NativeSignIn
             Task more = loopback.Listener.GetContextAsync();
             done = await Task.WhenAny(more, guard);
             if (done != more)
+            {
+                if (opening.IsFaulted)
+                    await opening;
+                ct.ThrowIfCancellationRequested();
                 throw new TimeoutException("Вход в браузере не завершён — время ожидания истекло.");
+            }
             context = await (Task<HttpListenerContext>)more;
         }
     }
@@ -162,7 +167,7 @@ public static class NativeSignIn
             Uri parsed = new(string.IsNullOrWhiteSpace(template) ? "http://127.0.0.1:0/signin/done" : template);
             string host = parsed.Host.ToLowerInvariant();
             string path = parsed.AbsolutePath;
-            if (host is not ("127.0.0.1" or "localhost" or "::1"))
+            if (host is not ("127.0.0.1" or "localhost" or "[::1]"))
                 throw new InvalidOperationException($"Обратный вызов входа не на локальной машине: {host}.");
             for (int attempt = 0; attempt < 8; attempt++)
             {
