@@ -207,5 +207,20 @@ public sealed class ProjectTests : IDisposable
         Assert.Contains("\"Intro\"", File.ReadAllText(Path.Combine(pages, "A", "page.json")));
         Assert.True(File.Exists(Path.Combine(pages, "A", "visuals", "v1", "visual.json")));
         Assert.Contains("[\"p1\",\"A\"]", File.ReadAllText(Path.Combine(pages, "pages.json")));
+
+        // A body that does not begin with its title is kept whole; a config stored as text still hides its page.
+        Write("a/A.Report/definition/pages/ReportSection0/page.json", """{"displayName":"Notes"}""");
+        Write("a/A.Report/definition/pages/ReportSection0/page.html", "<html><body>Hidden notes</body></html>");
+        using (var zip = ZipFile.Open(Path.Combine(root, "a", "A.pbix"), ZipArchiveMode.Create))
+        using (var schema = zip.CreateEntry("DataModelSchema").Open())
+            schema.Write(Encoding.UTF8.GetBytes("""{"sections":[{"config":"{\"objects\":{\"displayPreference\":[{\"properties\":{\"visibility\":{\"expr\":{\"Literal\":{\"Value\":\"'HideInBoth'\"}}}}}]}}"}]}"""));
+        var notes = PageImport.Of(new ReportFolder(Path.Combine(root, "a")), "A", "ReportSection0")!;
+        Assert.True(notes.Hidden);
+        Assert.Contains("Hidden notes", notes.Html);
+
+        // Two pages whose names are both taken come in under two free names.
+        Write("b/B.Report/definition/pages/ReportSection0/page.json", "{}");
+        PageImport.Import([page, notes], new ReportFolder(Path.Combine(root, "b")));
+        Assert.Contains("[\"p1\",\"A\",\"ReportSection0\",\"A 2\",\"A 3\"]", File.ReadAllText(Path.Combine(pages, "pages.json")));
     }
 }

@@ -135,7 +135,7 @@ public static partial class PageImport
                     .Where(s => s is not null).Cast<JsonNode>().ToArray() ?? Array.Empty<JsonNode>();
                 for (var i = 0; i < pages.Length; i++)
                 {
-                    var dp = pages[i]!["config"]?.ToJsonString() is { } cfg
+                    var dp = pages[i]!["config"]?.ToString() is { } cfg
                         && JsonNode.Parse(cfg)?["objects"]?["displayPreference"]?[0]?["properties"]?["visibility"]
                             ?["expr"]?["Literal"]?["Value"]?.GetValue<string>() is { } value
                         && (value == "'HideInReadingMode'" || value == "'HideInViewMode'" || value == "'HideInBoth'");
@@ -175,6 +175,10 @@ public static partial class PageImport
                 && extracted.StartsWith(core, StringComparison.Ordinal))
             {
                 content = extracted[core.Length..].TrimStart(' ', '\t', '\r', '\n');
+            }
+            else
+            {
+                content = bodies?[index];
             }
 
             // The content extracted above is what a page is judged against, so the visuals have to be
@@ -282,14 +286,14 @@ public static partial class PageImport
     /// </summary>
     public static PageImportResult Import(IReadOnlyList<CopiedPage> pages, ReportFolder to, string? after = null)
     {
-        // A page whose name the folder already holds, and which is not named after its project, comes in
-        // under its project's name instead.
+        // A page whose name the folder (or a page pasted before it) already holds, and which is not named after
+        // its project, comes in under its project's name instead, numbered where that is taken too.
         var names = to is null ? new HashSet<string>() : ProjectCatalog.Pages(to.Path).Pages.ToHashSet(StringComparer.OrdinalIgnoreCase);
         var planned = pages
             .Select(p => new Planned(
                 p,
-                names.Contains(p.Page) && !string.Equals(p.Page, p.Project, StringComparison.OrdinalIgnoreCase)
-                    ? p.Project
+                !names.Add(p.Page) && !string.Equals(p.Page, p.Project, StringComparison.OrdinalIgnoreCase)
+                    ? Enumerable.Range(1, int.MaxValue).Select(n => n == 1 ? p.Project : $"{p.Project} {n}").First(names.Add)
                     : p.Page,
                 p.Title)
             {
