@@ -43,6 +43,7 @@ public static partial class PageImport
             File.WriteAllText(label, page.ToJsonString());
             File.WriteAllText(Path.Combine(folder, ProjectCatalog.PageHtml), html);
 
+            if (order.IndexOf(name) is >= 0 and var was && was < at) at--;
             order.Remove(name);
             order.Insert(Math.Min(at++, order.Count), name);
             written.Add(new WrittenPage(name, folder));

@@ -318,7 +318,7 @@ public static partial class PageImport
             planned.Zip(written, (p, w) => new ImportedPage(
                 Project: p.From.Project,
                 From: p.From.Reports,
-                Page: p.From.Page,
+                Page: w.Page,
                 Title: p.Title ?? p.From.Page)).ToArray(),
             Array.Empty<string>(),
             Array.Empty<string>());
