@@ -229,6 +229,7 @@ public sealed class QueryDefinition
         // valid?" check — every step kind re-reads its own column name fresh).
         var removed = Steps[index].Name;
         Steps.RemoveAt(index);
+        if (Result == removed) Result = Steps[index - 1].Name;
         for (int i = Math.Max(index, 1); i < Steps.Count; i++)
         {
             Steps[i].Args?["fromColumn"] = Steps[i - 1].Name;   // an M step has no args:
@@ -246,6 +247,7 @@ public sealed class QueryDefinition
         var old = Steps[index].Name;
         newName = UniqueName(newName);
         Steps[index].Name = newName;
+        if (Result == old) Result = newName;
         for (int i = index + 1; i < Steps.Count; i++)
         {
             if (Steps[i].Args?["fromColumn"]?.GetValue<string>() == old)

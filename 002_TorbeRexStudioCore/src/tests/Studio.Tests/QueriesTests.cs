@@ -91,6 +91,11 @@ public class QueriesTests
         m.RenameStep(1, "Big");   // steps read from M have no args: their bodies are re-pointed
         m.RemoveStep(2);
         Assert.Equal("let\n    a = 1,\n    Big = a + 1,\n    d = Big + Big\nin\n    d", m.ToM());
+        m.Result = "d";
+        m.RenameStep(2, "Last");   // the result follows its step's new name
+        Assert.EndsWith("in\n    Last", m.ToM());
+        m.RemoveStep(2);   // and, its step removed, names the step before
+        Assert.EndsWith("in\n    Big", m.ToM());
     }
 
     [Fact]
