@@ -245,7 +245,7 @@ public sealed class QueryDefinition
     {
         if (index == 0) throw new InvalidOperationException("The source step cannot be renamed.");
         var old = Steps[index].Name;
-        newName = UniqueName(newName);
+        newName = string.Equals(newName, old, StringComparison.OrdinalIgnoreCase) ? newName : UniqueName(newName);
         Steps[index].Name = newName;
         if (Result == old) Result = newName;
         for (int i = index + 1; i < Steps.Count; i++)
