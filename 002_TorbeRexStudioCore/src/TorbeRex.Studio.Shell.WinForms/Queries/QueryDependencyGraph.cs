@@ -89,7 +89,7 @@ public sealed partial class QueryDependencyGraph
     {
         int at = label.IndexOf("://", StringComparison.Ordinal);
         int sep = label.IndexOf(':');
-        if (sep > 0 && sep < label.Length - 3)
+        if (sep > 0 && sep < label.Length - 1)
         {
             string first = label[..sep];
             string value = label[(sep + 1)..];
@@ -100,7 +100,7 @@ public sealed partial class QueryDependencyGraph
                    || first.Contains("TABLE", StringComparison.Ordinal)
                    || first.Contains("dbo", StringComparison.Ordinal)
                    || first.Contains("DBO", StringComparison.Ordinal));
-            return ok ? label[(at + 4)..] : value;
+            return ok && at >= 0 ? label[(at + 3)..] : value;
         }
         return label; // table/alias unchanged
     }
