@@ -56,7 +56,7 @@ public static class QueryDependencyLayout
             var id = queue.Dequeue();
             if (!downstream.TryGetValue(id, out var next)) continue;
             foreach (var child in next)
-                if (!depth.ContainsKey(child))
+                if (depth.GetValueOrDefault(child, -1) <= depth[id] && depth[id] < downstream.Count)
                 {
                     depth[child] = depth[id] + 1;
                     queue.Enqueue(child);
