@@ -126,11 +126,12 @@ public static class OdbcSources
     static bool IsOdbcUrl(string? url)
         => url is not null && url.StartsWith("odbc://", StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>True when <paramref name="url"/> is an odbc:// URL and it references the Athena driver by name.</summary>
+    /// <summary>True when <paramref name="url"/> is an odbc:// URL and it references the Athena driver by name or by its DSN's driver.</summary>
     public static bool IsAthena(string? url)
     {
         var n = DriverOf(url);
-        return n is not null && n.Contains("Athena", StringComparison.OrdinalIgnoreCase);
+        return n is not null && (n.Contains("Athena", StringComparison.OrdinalIgnoreCase)
+            || IsAthenaDriver(Dsns().Find(d => string.Equals(d.Name, n, StringComparison.OrdinalIgnoreCase)).Driver));
     }
 
     public static string NameFor(string url)
