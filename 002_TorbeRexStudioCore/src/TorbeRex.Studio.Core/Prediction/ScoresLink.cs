@@ -1,3 +1,5 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using TorbeRex.Studio.Core.Engine;
 
@@ -76,7 +78,7 @@ public static partial class ScoresLink
     public static string CountQuery(string prediction, string key, ScoresEntity e)
     {
         var q = new[] { "scores", "keys", "rows", "entity", "unmatched" }.Select(n => prediction + "[" + n + "]").ToArray();
-        var rel = TableText(prediction) + "." + ColumnText(prediction, key) + " = " + e.Ref;
+        var rel = TableText(prediction) + ColumnText(prediction, key);
         return "EVALUATE ROW(\n  \"a\", COUNTROWS(" + q[0] + "),\n  \"b\", COUNTROWS(DISTINCT(" + q[0] + ")),\n  \"c\", COUNTROWS(" + q[2] + "),\n  \"d\", COUNTROWS(VALUES(" + rel + ")),\n  \"e\", COUNTROWSX(" + q[0] + ", ISBLANK(RELATED(" + e.Ref + "))))";
     }
 
@@ -92,10 +94,11 @@ public static partial class ScoresLink
     /// A data model line you can write and verify.
     public static string Example(string scoresTable, string key, ScoresEntity e, JsonObject? schema, bool oneToOne)
     {
-        var scored = JsonObject.Parse("{\"columns\":[{\"name\":\"" + key + "\"},{\"name\":\"" + e.Column + "\"}]}");
+        static string J(string s) => JsonEncodedText.Encode(s ?? "", JavaScriptEncoder.UnsafeRelaxedJsonEscaping).Value;
+        var scored = JsonObject.Parse("{\"columns\":[{\"name\":\"" + J(key) + "\"},{\"name\":\"" + J(e.Column) + "\"}]}");
         string? m = null;
-        var from = oneToOne ? JsonObject.Parse("{\"name\":\"'" + e.Table + "' (" + key + ")\",\"mode\":\"directLake\",\"columns\":[{\"name\":\"" + e.Column + "\"}]}") : null;
-        var args = "{\"tableName\":\"" + scoresTable + "\",\"column\":\"" + key + "\",\"related\":\"" + e.Column + "\",\"oneToOne\":" + (oneToOne ? "true" : "false")
+        var from = oneToOne ? JsonObject.Parse("{\"name\":\"'" + J(e.Table) + "' (" + J(key) + ")\",\"mode\":\"directLake\",\"columns\":[{\"name\":\"" + J(e.Column) + "\"}]}") : null;
+        var args = "{\"tableName\":\"" + J(scoresTable) + "\",\"column\":\"" + J(key) + "\",\"related\":\"" + J(e.Column) + "\",\"oneToOne\":" + (oneToOne ? "true" : "false")
             + ",\"model\":" + (m ?? "null") + ",\"scored\":" + scored + ",\"from\":" + (from?.ToJsonString() ?? "null") + "}";
         return "data_model: " + args;
     }

@@ -215,7 +215,7 @@ public sealed class EngineTests(EngineFixture f) : IClassFixture<EngineFixture>
         Assert.Equal("id", ScoresLink.Resolve(model, "Sales", "customer", "customer", def, out _)!.Column);
         Assert.Null(ScoresLink.Resolve(model, "Nowhere", "customer", "customer", def, out var why));
         Assert.Contains("'Nowhere'", why);
-        Assert.Contains("COUNTROWS(VALUES('Score'.[customer] = 'Customer'[customer_id]))", ScoresLink.CountQuery("Score", "customer", covers));
+        Assert.Contains("COUNTROWS(VALUES('Score'[customer]))", ScoresLink.CountQuery("Score", "customer", covers));
         Assert.True(ScoresLink.Decide(named, new ScoresCounts(3, 3, 3, 3, 0)).OneToOne);
         Assert.Equal("unmatched", ScoresLink.Decide(covers, new ScoresCounts(3, 3, 4, 3, 1)).Why);
         Assert.Equal("Sales -> Customer", new ScoresRelationship("ok", "") { From = "'Sales'.[id]", To = "Customer.[customer_id]" }.Name);
