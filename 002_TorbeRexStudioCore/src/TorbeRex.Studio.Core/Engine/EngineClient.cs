@@ -262,7 +262,7 @@ public sealed partial class EngineClient : IDisposable
     {
         var body = new JsonObject { ["url"] = url };
         EntraToken.StampTimeout(body, token);
-        _ = await PostAsync("/connections/set-token", body, ct: ct).ConfigureAwait(false);
+        using var doc = await PostAsync("/connections/set-token", body, ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -466,7 +466,7 @@ public sealed partial class EngineClient : IDisposable
     /// <summary>Remove a comment by its id.</summary>
     public async Task RemoveCommentAsync(string scope, string id, CancellationToken ct = default)
     {
-        _ = await PostAsync("/comment/remove",
+        using var doc = await PostAsync("/comment/remove",
             new JsonObject { ["scope"] = scope, ["id"] = id }, ct: ct).ConfigureAwait(false);
     }
 
@@ -545,7 +545,7 @@ public sealed partial class EngineClient : IDisposable
     /// </summary>
     public async Task RemoveCredentialAsync(string sourceKey, CancellationToken ct = default)
     {
-        _ = await PostAsync("/credentials/remove", new JsonObject { ["sourceKey"] = sourceKey }, ct: ct).ConfigureAwait(false);
+        using var doc = await PostAsync("/credentials/remove", new JsonObject { ["sourceKey"] = sourceKey }, ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -566,7 +566,7 @@ public sealed partial class EngineClient : IDisposable
     {
         var body = new JsonObject { ["url"] = key, ["auth"] = auth, ["user"] = user, ["secret"] = secret };
         if (key.StartsWith("server/", StringComparison.Ordinal)) body["scope"] = "server";
-        _ = await PostAsync("/credentials", body, ct: ct).ConfigureAwait(false);
+        using var doc = await PostAsync("/credentials", body, ct: ct).ConfigureAwait(false);
     }
 
     public async Task CloseLiveAsync()
@@ -663,7 +663,7 @@ public sealed partial class EngineClient : IDisposable
     /// <summary>Allow or forbid load-time scripts on the running engine, without a restart.</summary>
     public async Task AllowScriptsAsync(bool allow, CancellationToken ct = default)
     {
-        _ = await PostAsync("/engine/allow-load", new JsonObject { ["allow"] = allow }, ct: ct).ConfigureAwait(false);
+        using var doc = await PostAsync("/engine/allow-load", new JsonObject { ["allow"] = allow }, ct: ct).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -690,8 +690,8 @@ public sealed partial class EngineClient : IDisposable
         try
         {
             // Stop any running query before the connection goes away.
-            var hard = new CancellationTokenSource(TimeSpan.FromSeconds(hardInterruptSeconds));
-            _ = InterruptAsync().WaitAsync(hard.Token).ConfigureAwait(false);
+            using var hard = new CancellationTokenSource(TimeSpan.FromSeconds(hardInterruptSeconds));
+            InterruptAsync().WaitAsync(hard.Token).GetAwaiter().GetResult();
         }
         catch { }
         Http.Dispose();
