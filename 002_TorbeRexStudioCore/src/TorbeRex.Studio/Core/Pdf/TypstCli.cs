@@ -41,7 +41,7 @@ public sealed class TypstCli : IDisposable
     /// <summary>A program's full path on PATH, or null.</summary>
     internal static string? OnPath(string name) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries)
-            .Select(d => Path.Combine(d, name)).FirstOrDefault(File.Exists);
+            .Select(d => Path.Combine(d, OperatingSystem.IsWindows() ? name + ".exe" : name)).FirstOrDefault(File.Exists);
 
     /// <summary>Runs a program in a folder; gives its exit code, output and errors.</summary>
     internal static async Task<(int, string, string)> ExecAsync(string program, IEnumerable<string> args, string folder, CancellationToken ct)
@@ -51,7 +51,8 @@ public sealed class TypstCli : IDisposable
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync(ct);
         var errors = process.StandardError.ReadToEndAsync(ct);
-        await process.WaitForExitAsync(ct).ConfigureAwait(false);
+        try { await process.WaitForExitAsync(ct).ConfigureAwait(false); }
+        catch (OperationCanceledException) { process.Kill(true); await process.WaitForExitAsync().ConfigureAwait(false); throw; }
         return (process.ExitCode, await output.ConfigureAwait(false), await errors.ConfigureAwait(false));
     }
 }
