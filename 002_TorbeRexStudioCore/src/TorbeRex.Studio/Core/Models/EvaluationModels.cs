@@ -28,7 +28,7 @@ public sealed class MPreview
     {
         JsonValueKind.Null => ("(blank)", ""),
         JsonValueKind.Number => (v.ValueKind == JsonValueKind.Number ? v.GetDouble().ToString() : v.ToString(),
-            v.ValueKind == JsonValueKind.Number ? v.GetDouble().ToString() : v.ToString()),
+            v.GetRawText()),
         JsonValueKind.True or JsonValueKind.False => (v.GetBoolean() ? "TRUE" : "FALSE", v.GetBoolean() ? "TRUE" : "FALSE"),
         _ => (v.ToString(), v.ToString())
     };
