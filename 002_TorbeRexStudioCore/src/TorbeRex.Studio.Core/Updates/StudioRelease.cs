@@ -81,6 +81,8 @@ public sealed record StudioRelease(
             return UpdateKind.Invalid;
         if (ParseVersion(installed) is not { } local)
             return UpdateKind.Invalid;
+        if (offered == ParseVersion(skipped))
+            return UpdateKind.None;
         return offered.CompareTo(local) switch { > 0 => UpdateKind.Newer, < 0 => UpdateKind.Downgrade, _ => UpdateKind.Same };
     }
 
