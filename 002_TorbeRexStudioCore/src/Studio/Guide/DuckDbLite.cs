@@ -194,6 +194,7 @@ public sealed class DuckDbLite : IDisposable
         string name = Plain(table) ? "main." + table : "\"main\".\"" + table.Replace("\"", "\"\"") + "\"";
         if (Api.AppenderCreate(con, "main", table, out nint app) != 0) {
             string message = Marshal.PtrToStringUTF8(Api.AppenderError(app)) ?? "Appender failed";
+            Api.AppenderDestroy(ref app);
             throw new InvalidOperationException("Appender for " + name + " (" + message + ")");
         }
         try {
