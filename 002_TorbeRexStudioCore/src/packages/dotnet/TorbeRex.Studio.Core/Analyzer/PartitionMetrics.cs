@@ -31,8 +31,9 @@ public sealed class PartitionMetrics
     {
         0 => "Import",
         1 => "DirectQuery",
-        2 => "Dual",
-        3 => "MQuery",
+        2 => "Default",
+        3 => "Push",
+        4 => "Dual",
         _ => Mode?.ToString(CultureInfo.InvariantCulture) ?? "",
     };
 
