@@ -16,10 +16,10 @@ Console.WriteLine($"model {model.Name}");
 foreach (var table in model.Tables)
     Console.WriteLine($"  {table.Name}: {table.RowsText} rows, columns {string.Join(", ", table.Columns.Select(c => c.Name))}");
 
-var dax = args.ElementAtOrDefault(2) ?? $"EVALUATE '{model.Tables[0].Name}'";
-Print(dax, await engine.DaxAsync(dax));
-var sql = args.ElementAtOrDefault(3) ?? $"SELECT count(*) AS n FROM \"{model.Tables[0].Name}\"";
-Print(sql, await engine.DuckDbAsync(sql, 1000, model: true));
+var dax = args.ElementAtOrDefault(2) ?? (model.Tables.Count > 0 ? $"EVALUATE '{model.Tables[0].Name}'" : null);
+if (dax is not null) Print(dax, await engine.DaxAsync(dax));
+var sql = args.ElementAtOrDefault(3) ?? (model.Tables.Count > 0 ? $"SELECT count(*) AS n FROM \"{model.Tables[0].Name}\"" : null);
+if (sql is not null) Print(sql, await engine.DuckDbAsync(sql, 1000, model: true));
 return 0;
 
 static void Print(string query, QueryResult result)
