@@ -143,4 +143,24 @@ public class LoadGroupsTests
         Assert.False(fromTE);
         Assert.Equal(Load + "\n", note.Mashup.Queries!["Goods"]);
     }
+
+    [Fact]
+    public void ANoteWithNoLinkNorLedgerTakesAClearAndAnUpdate()
+    {
+        var project = NewProject();
+        var group = LakeLoadItem.New(project, false, "Sales");
+        group.Mashup.SetQuery("Goods", Load);
+        group.Mashup.SetQuery("Stock", Load);
+        group.Save();
+        var at = new Address(StudioTrail.Person(StudioWeaves.DataMashup));
+        StudioTrail.Place(project, at, Model.Empty);
+        Assert.NotNull(LakeLoadWriter.ClearDestination(project, "Goods"));
+        var updated = Load.Replace("Goods\"]", "Stock\"]");
+        foreach (var (query, link) in new[] { ("Goods", (Address?)at.Links()), ("Stock", null) })   // a note two steps into the trail, and one linked to none
+        {
+            StudioTrail.Place(project, at, Model.Empty with { Links = new(link) });
+            Assert.True(LakeLoadWriter.UpdateQuery(project, query, updated, new Dictionary<string, string>()));
+            Assert.Equal(updated + "\n", StudioTrail.ReadOrExtending(project, at).Item1.Mashup.Queries![query]);
+        }
+    }
 }

@@ -221,19 +221,21 @@ public static class LakeLoadWriter
                             ? new Dictionary<string, string> { [query] = m + "\n" }
                             : new Dictionary<string, string>(current.Mashup.Queries) { [query] = m + "\n" } },
                     };
+                    StudioTrail.Place(projectFolder, StudioTrail.ModelingIn(projectFolder)!.Value, current);
                 }
                 else
                     SilentWrite(projectFolder, ref current, query, m, otherQueries!);
             }
             else if (!fromTE)
             {
-                if (StudioTrail.Ledger(current) is null) RejectIfForeign(projectFolder, query, current, m);
+                if (StudioTrail.Ledger(current) is null) current = RejectIfForeign(projectFolder, query, current, m);
                 current = current with
                 {
                     Mashup = current.Mashup with { Queries = current.Mashup.Queries is null
                         ? new Dictionary<string, string> { [query] = m + "\n" }
                         : new Dictionary<string, string>(current.Mashup.Queries) { [query] = m + "\n" } },
                 };
+                StudioTrail.Place(projectFolder, StudioTrail.ModelingIn(projectFolder)!.Value, current);
             }
 
             Address? v = StudioTrail.InvolvedIn(current);
@@ -311,7 +313,7 @@ public static class LakeLoadWriter
                 }
                 else if (!fromTE)
                 {
-                    if (StudioTrail.Ledger(project) is null) RejectIfForeign(projectFolder, query, project, m, current);
+                    if (StudioTrail.Ledger(project) is null) project = RejectIfForeign(projectFolder, query, project, m, current);
                     project = project with
                     {
                         Mashup = project.Mashup with { Queries = project.Mashup.Queries is null
@@ -399,7 +401,7 @@ public static class LakeLoadWriter
     /// </summary>
     private static Model RejectIfForeign(string projectFolder, string query, Model project, string m, string? currentCode = null)
     {
-        if (StudioTrail.TrailShallowerBy(project.Links.LakeLoad!.Value, 3))
+        if (project.Links.LakeLoad is { } at && StudioTrail.TrailShallowerBy(at, 3))
         {
             StudioTrail.Project(projectFolder, query, m);
             return project;
