@@ -78,6 +78,7 @@ public class LoadGroupsTests
         var group = Set(project, "// loads into Sales.Goods\nWarehouse{[Item=\"Goods\"]}[Data]");
         Assert.Equal(new LakeDestination("Sales", "Goods"), Assert.Single(LakeLoadWriter.Destinations(project)).Destination.Destination);
         Assert.Empty(group.Lakes);   // a comment writes nothing, so no lake is declared
+        LakeLoadWriter.ClearDestination(project, "goods");   // the query's own file, however the name is spelled
         LakeLoadWriter.ClearDestination(project, "Goods");
         Assert.Equal("Warehouse{[Item=\"Goods\"]}[Data]\n", File.ReadAllText(Path.Join(group.Folder, "Goods.m")));
     }

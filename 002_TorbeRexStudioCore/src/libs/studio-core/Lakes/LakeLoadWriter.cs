@@ -274,7 +274,7 @@ public static class LakeLoadWriter
             return li;
         li.Mashup.ClearDestination(query);
         m = li.Mashup.ReadQuery(query);
-        File.WriteAllText(Path.Join(li.Folder, query + ".m"), m + "\n");
+        File.WriteAllText(Path.Join(li.Folder, (li.Mashup.Member(query) is { } mem && mem.Shared ? mem.Name : query) + ".m"), m + "\n");
         if (StudioTrail.InvolvedInFolder(projectFolder, query) is { } under)
             StudioTrail.Product(under);
         else
