@@ -39,6 +39,14 @@ public class LoadGroupsTests
             Assert.Equal(Load, g.Mashup.ReadQuery("goods"));
         }
         Assert.Throws<InvalidDataException>(() => open.DeclareLake("SALES", "lake://folder/other"));
+
+        var item = Path.Join(group.Folder, "item.json");
+        var json = JsonNode.Parse(File.ReadAllText(item))!;
+        (json["annotations"], json["queryGroup"]) = (new JsonArray("a"), new JsonObject { ["folder"] = "f" });
+        File.WriteAllText(item, json.ToJsonString());
+        LakeLoadItem.Open(group.Folder).Save();
+        json = JsonNode.Parse(File.ReadAllText(item))!;
+        Assert.Equal("[\"a\"] {\"folder\":\"f\"}", json["annotations"]!.ToJsonString() + " " + json["queryGroup"]!.ToJsonString());
     }
 
     [Fact]

@@ -78,8 +78,8 @@ public sealed partial class LakeLoadItem
         string group = advanced ? Path.GetFileName(folder) : Path.GetFileNameWithoutExtension(item);
         // A plain project's group folder carries the suffix; the group's name does not (as InProject and New).
         LakeLoadItem li = new(folder, group.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase) ? group[..^Suffix.Length] : group);
-        if (j["annotations"] is JsonArray a) j.Remove("annotations");
-        if (j["queryGroup"] is JsonObject qg) j.Remove("queryGroup");
+        if (j["annotations"] is JsonArray a) { j.Remove("annotations"); li.Other["annotations"] = a; }
+        if (j["queryGroup"] is JsonObject qg) { j.Remove("queryGroup"); li.Other["queryGroup"] = qg; }
         foreach (KeyValuePair<string, JsonNode?> kv in j)
             if (kv.Key == "this") li.Mashup.Parse(kv.Value);
             else if (kv.Key == "lakes")
