@@ -163,7 +163,8 @@ public sealed partial class LakeLoadItem
     /// <summary>Save the group back onto its files.</summary>
     public void Save()
     {
-        TeIo.WriteJson(Path.Join(Folder, "item.json"), System.Text.Json.JsonDocument.Parse(ItemJson()).RootElement);
+        using (System.Text.Json.JsonDocument item = System.Text.Json.JsonDocument.Parse(ItemJson()))
+            TeIo.WriteJson(Path.Join(Folder, "item.json"), item.RootElement);
         // A group advanced after being imported has no folder structure; the code goes next to its item.
         foreach (KeyValuePair<string, string> q in LoadCatalog.GroupQueries(Folder))
         {
