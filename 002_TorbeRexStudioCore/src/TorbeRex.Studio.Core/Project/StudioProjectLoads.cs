@@ -29,7 +29,7 @@ public sealed partial class StudioProject
             System.IO.Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             File.Copy(from, to, true);
         }
-        else File.Delete(to);
+        else if (File.Exists(to)) File.Delete(to);
     }
 
     /// <summary>A query's code as the project's <paramref name="group"/> exported it; null when it holds none.</summary>

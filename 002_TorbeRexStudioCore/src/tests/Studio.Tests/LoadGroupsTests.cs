@@ -53,6 +53,7 @@ public class LoadGroupsTests
     public void SetUpdateAndClearADestinationLeaveTheFilesAndTheTrail()
     {
         var project = NewProject();
+        StudioProject.PutOneQuery(project, "Goods");   // no group holds it, and nothing is exported yet
         var group = Set(project, Load);
         var item = JsonNode.Parse(File.ReadAllText(Path.Join(group.Folder, "item.json")))!;
         Assert.Equal("[{\"name\":\"Sales\",\"url\":\"lake://folder/sales\"}]", item["lakes"]!.ToJsonString());
