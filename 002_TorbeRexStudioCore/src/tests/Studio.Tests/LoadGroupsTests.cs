@@ -39,12 +39,21 @@ public class LoadGroupsTests
             Assert.Equal(Load, g.Mashup.ReadQuery("goods"));
         }
         Assert.Throws<InvalidDataException>(() => open.DeclareLake("SALES", "lake://folder/other"));
+
+        var item = Path.Join(group.Folder, "item.json");
+        var json = JsonNode.Parse(File.ReadAllText(item))!;
+        (json["annotations"], json["queryGroup"]) = (new JsonArray("a"), new JsonObject { ["folder"] = "f" });
+        File.WriteAllText(item, json.ToJsonString());
+        LakeLoadItem.Open(group.Folder).Save();
+        json = JsonNode.Parse(File.ReadAllText(item))!;
+        Assert.Equal("[\"a\"] {\"folder\":\"f\"}", json["annotations"]!.ToJsonString() + " " + json["queryGroup"]!.ToJsonString());
     }
 
     [Fact]
     public void SetUpdateAndClearADestinationLeaveTheFilesAndTheTrail()
     {
         var project = NewProject();
+        StudioProject.PutOneQuery(project, "Goods");   // no group holds it, and nothing is exported yet
         var group = Set(project, Load);
         var item = JsonNode.Parse(File.ReadAllText(Path.Join(group.Folder, "item.json")))!;
         Assert.Equal("[{\"name\":\"Sales\",\"url\":\"lake://folder/sales\"}]", item["lakes"]!.ToJsonString());
@@ -78,6 +87,7 @@ public class LoadGroupsTests
         var group = Set(project, "// loads into Sales.Goods\nWarehouse{[Item=\"Goods\"]}[Data]");
         Assert.Equal(new LakeDestination("Sales", "Goods"), Assert.Single(LakeLoadWriter.Destinations(project)).Destination.Destination);
         Assert.Empty(group.Lakes);   // a comment writes nothing, so no lake is declared
+        LakeLoadWriter.ClearDestination(project, "goods");   // the query's own file, however the name is spelled
         LakeLoadWriter.ClearDestination(project, "Goods");
         Assert.Equal("Warehouse{[Item=\"Goods\"]}[Data]\n", File.ReadAllText(Path.Join(group.Folder, "Goods.m")));
     }
@@ -142,5 +152,25 @@ public class LoadGroupsTests
         var (note, fromTE) = StudioTrail.ReadOrExtending(project, StudioTrail.ModelingIn(project));
         Assert.False(fromTE);
         Assert.Equal(Load + "\n", note.Mashup.Queries!["Goods"]);
+    }
+
+    [Fact]
+    public void ANoteWithNoLinkNorLedgerTakesAClearAndAnUpdate()
+    {
+        var project = NewProject();
+        var group = LakeLoadItem.New(project, false, "Sales");
+        group.Mashup.SetQuery("Goods", Load);
+        group.Mashup.SetQuery("Stock", Load);
+        group.Save();
+        var at = new Address(StudioTrail.Person(StudioWeaves.DataMashup));
+        StudioTrail.Place(project, at, Model.Empty);
+        Assert.NotNull(LakeLoadWriter.ClearDestination(project, "Goods"));
+        var updated = Load.Replace("Goods\"]", "Stock\"]");
+        foreach (var (query, link) in new[] { ("Goods", (Address?)at.Links()), ("Stock", null) })   // a note two steps into the trail, and one linked to none
+        {
+            StudioTrail.Place(project, at, Model.Empty with { Links = new(link) });
+            Assert.True(LakeLoadWriter.UpdateQuery(project, query, updated, new Dictionary<string, string>()));
+            Assert.Equal(updated + "\n", StudioTrail.ReadOrExtending(project, at).Item1.Mashup.Queries![query]);
+        }
     }
 }
