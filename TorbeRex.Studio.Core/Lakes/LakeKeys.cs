@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using TorbeRex.LakeBackup;
 
 namespace TorbeRex.Studio.Core.Lakes;
 

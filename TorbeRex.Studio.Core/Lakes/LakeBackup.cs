@@ -1,2 +1,0 @@
-// Named by `using` in LakeAddress.cs and LakeKeys.cs; nothing from it is used.
-namespace TorbeRex.LakeBackup { }
