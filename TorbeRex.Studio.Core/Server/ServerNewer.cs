@@ -36,11 +36,11 @@ public sealed record PullResult(int Version,
     public string Says()
     {
         var says = new List<string>();
-        if (Added.Count > 0) says.Add(Could.Speak("new", Added.Count));
-        if (Changed.Count > 0) says.Add(Could.Speak("changed", Changed.Count));
-        if (Removed.Count > 0) says.Add(Could.Speak("removed", Removed.Count));
-        if (Overwritten.Count > 0) says.Add(Could.Speak("overwritten", Overwritten.Count));
-        if (Kept.Count > 0) says.Add(Could.Speak("kept", Kept.Count));
+        if (Added.Count > 0) says.Add(Counts.InWords("new", Added.Count));
+        if (Changed.Count > 0) says.Add(Counts.InWords("changed", Changed.Count));
+        if (Removed.Count > 0) says.Add(Counts.InWords("removed", Removed.Count));
+        if (Overwritten.Count > 0) says.Add(Counts.InWords("overwritten", Overwritten.Count));
+        if (Kept.Count > 0) says.Add(Counts.InWords("kept", Kept.Count));
         return string.Join(", ", says);
     }
 }

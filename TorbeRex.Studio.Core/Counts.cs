@@ -1,10 +1,10 @@
 namespace TorbeRex.Studio.Core;
 
 /// <summary>Counts in words.</summary>
-public static class Could
+public static class Counts
 {
     /// <summary>A count with what it counts: "2 new".</summary>
-    public static string Speak(string word, int count) => $"{count} {word}";
+    public static string InWords(string word, int count) => $"{count} {word}";
 }
 
 /// <summary>A wait in steps of <c>seconds</c>, for <c>maxSeconds</c> at most.</summary>
