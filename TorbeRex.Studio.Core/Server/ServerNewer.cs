@@ -13,7 +13,7 @@ public sealed record ServerNewer(PublishedTo? Published, IReadOnlyList<ServerIte
 
     /// <summary>The relationship between the published record and the server's
     /// latest version, in words.</summary>
-    public string Says() => TorbeRex.Studio.Core.UI.Places.Releationship(Published, Latest);
+    public string Says() => UI.Places.Relationship(Published, Latest);
     public int Latest => Versions.Count == 0 ? 0 : Versions.Max(v => v.N);
 }
 

@@ -6,7 +6,7 @@ namespace TorbeRex.Studio.Core.UI;
 public static class Places
 {
     /// <summary>The published record against the server's latest version of the item (0: the server holds none).</summary>
-    public static string Releationship(PublishedTo? published, int latest) => (published, latest) switch
+    public static string Relationship(PublishedTo? published, int latest) => (published, latest) switch
     {
         (null, 0) => "Not published",
         (null, _) => $"Version {latest} is on the server; nothing was published from here",
