@@ -19,8 +19,8 @@ public static class ServerPull
         if (session is null)
             throw ServerSession.NoSession(settings);
 
-        if (TorbeRex.Studio.Core.UI.Server.Indexing(session, out _, out var report) is { } acceptError)
-            throw new InvalidOperationException("Could not read this server - " + acceptError);
+        if (UI.Server.ReadIndex(session, out _, out var report) is { } indexError)
+            throw new InvalidOperationException("Could not read this server - " + indexError);
 
         // The server may still be settling the version: wait a while for it to appear.
         var vn = int.Parse(report.HighWaterMark);
@@ -30,13 +30,13 @@ public static class ServerPull
             if (!wait.Go())
                 throw new InvalidOperationException($"version {version} of this item is not on the server at {published.Server} - it has {vn}");
             Thread.Sleep(10_000);
-            if (TorbeRex.Studio.Core.UI.Server.Indexing(session, out _, out report) is { } error)
+            if (UI.Server.ReadIndex(session, out _, out report) is { } error)
                 throw new InvalidOperationException("Could not read this server - " + error);
             vn = int.Parse(report.HighWaterMark);
         }
 
         var expected = report.ArchiveVersion ?? -1;
-        if (TorbeRex.Studio.Core.UI.Server.Getting(settings, session, published.Workspace, version, expected,
+        if (UI.Server.DownloadArchive(settings, session, published.Workspace, version, expected,
                 out _, out _) is not { } zip)
             throw new InvalidOperationException($"This version of {published.Item} could not be downloaded while the catalog says {expected}");
 

@@ -15,7 +15,7 @@ public static class Server
     private static readonly HttpClient Http = new();
 
     /// <summary>Reads the server's index; the error when it cannot, else <c>null</c>.</summary>
-    public static string? Indexing(ServerSession session, out int status, out ServerIndex report)
+    public static string? ReadIndex(ServerSession session, out int status, out ServerIndex report)
     {
         report = null!;
         using var response = Send(session.Server.TrimEnd('/') + "/api/index", session, out status, out var error);
@@ -28,7 +28,7 @@ public static class Server
     /// Downloads the archive of a workspace's version, when the catalog (<paramref name="expected"/>,
     /// the newest version with an archive) has it and the bytes hash to the SHA-256 the server states.
     /// </summary>
-    public static byte[]? Getting(ServerSettings settings, ServerSession session, string workspace, int version, int expected,
+    public static byte[]? DownloadArchive(ServerSettings settings, ServerSession session, string workspace, int version, int expected,
         out string? error, out string? sha256)
     {
         sha256 = null;
