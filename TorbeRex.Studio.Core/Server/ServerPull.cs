@@ -40,14 +40,14 @@ public static class ServerPull
                 out _, out _) is not { } zip)
             throw new InvalidOperationException($"This version of {published.Item} could not be downloaded while the catalog says {expected}");
 
-        var outcome = TorbeRex.Studio.Core.Views.WorkbookRefreshment.Apply(project, zip, scope: null);
-        if (outcome.Refreshment is not TorbeRex.Studio.Core.Views.WorkbookRefreshment.Outcome.Refreshed { BytesRecorded: not null })
+        var outcome = Views.WorkbookRefreshment.Apply(project, zip, scope: null);
+        if (outcome.Refreshment is not Views.WorkbookRefreshment.Outcome.Refreshed { BytesRecorded: not null })
             throw new InvalidOperationException(
                 $"the files for {Path.GetFileName(openbimodel)} have not arrived at the working folder");
 
         return new(version,
-            [.. outcome.Spans.Item1], [.. outcome.Spans.Item2],
-            [.. outcome.Spans.Item3], [], [],
+            [.. outcome.Files.Added], [.. outcome.Files.Changed],
+            [.. outcome.Files.Removed], [], [],
             PublishedTo.PagesOf(Path.Combine(project.State.Folder, "reports")));
     }
 }

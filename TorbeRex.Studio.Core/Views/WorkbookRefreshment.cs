@@ -8,7 +8,7 @@ namespace TorbeRex.Studio.Core.Views;
 public static class WorkbookRefreshment
 {
     /// <summary>What a refreshment did: the bytes now in place, and the files added, changed and removed.</summary>
-    public sealed record Outcome(Outcome.Refreshed Refreshment, (List<string> Added, List<string> Changed, List<string> Removed) Spans)
+    public sealed record Outcome(Outcome.Refreshed Refreshment, (List<string> Added, List<string> Changed, List<string> Removed) Files)
     {
         /// <summary>The archive's files are in the folder: their bytes, <c>null</c> when the archive held none.</summary>
         public sealed record Refreshed(long? BytesRecorded);
