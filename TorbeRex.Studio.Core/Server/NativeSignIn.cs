@@ -82,7 +82,7 @@ public static class NativeSignIn
             }
             // Служебный запрос вроде /favicon.ico — вежливо отвечаем и ждём настоящий обратный вызов.
             Respond(context.Response, "");
-            Task more = loopback.Listener.GetContextAsync();
+            Task<HttpListenerContext> more = loopback.Listener.GetContextAsync();
             done = await Task.WhenAny(more, guard);
             if (done != more)
             {
@@ -91,7 +91,7 @@ public static class NativeSignIn
                 ct.ThrowIfCancellationRequested();
                 throw new TimeoutException("Вход в браузере не завершён — время ожидания истекло.");
             }
-            context = await (Task<HttpListenerContext>)more;
+            context = await more;
         }
     }
 
