@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using TorbeRex.Studio.Core.Project;
 
 namespace TorbeRex.Studio.Core.Server;

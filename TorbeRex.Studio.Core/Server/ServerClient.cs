@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace TorbeRex.Studio.Core.Server;
 
 /// <summary>Описание сервера — то, что сервер сообщает о себе.</summary>

@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json.Serialization;
-
 namespace TorbeRex.Studio.Core.Server;
 
 public class ServerException(string message, int? status = null, Exception? inner = null) : Exception(message, inner)

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Net.Http;
-using System.Text.Json;
 
 namespace TorbeRex.Studio.Core.Updates;
 
