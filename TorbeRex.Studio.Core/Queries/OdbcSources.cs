@@ -120,7 +120,7 @@ public static class OdbcSources
     }
 
     /// <summary>The DSN an odbc:// URL references, or null for a DSN-less URL.</summary>
-    public static string? DriverOf(string url) => IsOdbcUrl(url) ? OdbcConnectors.QueryParam(url, "dsn") : null;
+    public static string? DsnOf(string url) => IsOdbcUrl(url) ? OdbcConnectors.QueryParam(url, "dsn") : null;
 
     /// <summary>True when <paramref name="url"/> is at least an odbc:// URL, even without a DSN.</summary>
     static bool IsOdbcUrl(string? url)
@@ -129,14 +129,14 @@ public static class OdbcSources
     /// <summary>True when <paramref name="url"/> is an odbc:// URL and it references the Athena driver by name or by its DSN's driver.</summary>
     public static bool IsAthena(string? url)
     {
-        var n = DriverOf(url);
+        var n = DsnOf(url);
         return n is not null && (n.Contains("Athena", StringComparison.OrdinalIgnoreCase)
             || IsAthenaDriver(Dsns().Find(d => string.Equals(d.Name, n, StringComparison.OrdinalIgnoreCase)).Driver));
     }
 
     public static string NameFor(string url)
     {
-        if (DriverOf(url) is { Length: > 0 } name) return name;
+        if (DsnOf(url) is { Length: > 0 } name) return name;
         var (_, cs, _) = Split(url);
         foreach (var k in new[] { "Server", "Data Source", "SERVER" })
         {
