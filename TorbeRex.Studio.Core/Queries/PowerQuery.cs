@@ -35,7 +35,7 @@ public static partial class PowerQuery
     {
         /// <summary>The M of a structured step over the previous step's expression; null when the op has none.
         /// Only a source stands first.</summary>
-        public static string? Reference(string op, JsonObject args, string? previousBody) =>
+        public static string? Expression(string op, JsonObject args, string? previousBody) =>
             Transformations.All.TryGetValue(op, out var spec) && spec.M is { } m
             && (previousBody is not null || op == StepOps.Source)
                 ? m(args, previousBody ?? "") : null;

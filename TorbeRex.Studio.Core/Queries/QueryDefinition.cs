@@ -119,7 +119,7 @@ public sealed class QueryDefinition
         foreach (var step in Steps)
         {
             if (step.Body is not null) raw = step.Body;
-            else if (step.Op is not null && PowerQuery.Steps.Reference(
+            else if (step.Op is not null && PowerQuery.Steps.Expression(
                          step.Op, step.Args ?? new JsonObject(), raw) is string expr)
                 raw = expr;
             else throw new InvalidOperationException($"Step '{step.Name}' has no Power Query form.");
