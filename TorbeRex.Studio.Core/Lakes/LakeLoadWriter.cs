@@ -20,7 +20,7 @@ public sealed record DestinationInfo(string Query, LakeDestination Destination, 
 public static class LakeLoadWriter
 {
     /// <summary>A query as the Queries view holds it — its script, else the M its bearing makes.</summary>
-    public static string QueryM(QueryDefinition q) => q.Script ?? q.Bearing?.ToDataMashupQuery() ?? "";
+    public static string QueryM(QueryDefinition q) => q.Script ?? q.WithSteps?.ToDataMashupQuery() ?? "";
 
     // Every connection a LakeLoad body loads. A lake's own spelling is refused: its address is
     // not a connection, and its catalog is not the query's to choose.

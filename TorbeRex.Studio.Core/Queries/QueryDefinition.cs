@@ -48,8 +48,8 @@ public sealed class QueryDefinition
     /// <summary>The query's own M script, when it is held as text rather than steps.</summary>
     public string? Script { get; set; }
 
-    /// <summary>The steps the query is borne by; null for a query with none.</summary>
-    public QueryDefinition? Bearing => Steps.Count > 0 ? this : null;
+    /// <summary>The query itself when it has steps; null for a query with none.</summary>
+    public QueryDefinition? WithSteps => Steps.Count > 0 ? this : null;
 
     /// <summary>The query as a DataMashup query: its steps printed as M.</summary>
     public string ToDataMashupQuery() => ToM();
