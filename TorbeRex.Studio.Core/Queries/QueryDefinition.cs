@@ -198,11 +198,11 @@ public sealed class QueryDefinition
             {
                 var m = Regex.Match(lines[i], @"^\[(?<col>[^\]]+)\]\s*=\s*(?<expr>.*?)(\s+AS\s+""?(?<out>[^"";]+)""?\s*)?;$");
                 if (!m.Success) break;
-                var oquery = m.Groups["out"].Success ? m.Groups["out"].Value : m.Groups["col"].Value;
-                var outName = StudioPaths.GeneratedIdentifier(oquery);
+                var outColumn = m.Groups["out"].Success ? m.Groups["out"].Value : m.Groups["col"].Value;
+                var outName = StudioPaths.GeneratedIdentifier(outColumn);
                 def.AddStep("derivedColumn", new JsonObject
                 {
-                    ["newColumnName"] = StudioPaths.GeneratedIdentifier(oquery),
+                    ["newColumnName"] = StudioPaths.GeneratedIdentifier(outColumn),
                     ["transform"] = m.Groups["expr"].Value,
                 }, def.UniqueName(outName));
                 i++;
