@@ -76,7 +76,7 @@ public sealed class QueryDefinition
             catch { }
         }
         return new QueryDefinition { Name = name, Language = QueryLanguage.M,
-            Steps = { new QueryStep { Name = "Source", Body = string.Join(Environment.NewLine,
+            Steps = { new QueryStep { Name = FirstStepName, Body = string.Join(Environment.NewLine,
                 list.Select(s => $"let #\"{s.Name}\" = {s.Expression} in #\"{s.Name}\"")) } } };
     }
 
@@ -134,7 +134,7 @@ public sealed class QueryDefinition
     public static QueryDefinition FromSource(string name, string sourceSql, JsonObject sourceArgs) => new()
     {
         Name = name,
-        Steps = { new QueryStep { Name = FirstStepName, Op = "source", Args = WithSql(sourceArgs, sourceSql) } },
+        Steps = { new QueryStep { Name = FirstStepName, Op = StepOps.Source, Args = WithSql(sourceArgs, sourceSql) } },
     };
 
     static JsonObject WithSql(JsonObject args, string sql) { args["sql"] = sql; return args; }
@@ -177,7 +177,7 @@ public sealed class QueryDefinition
             }
             if (def.Steps.Count == 0)   // first CTE = the source step
             {
-                def.AddStep("source", (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, named ?? FirstStepName);
+                def.AddStep(StepOps.Source, (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, named ?? FirstStepName);
                 mainCte = (def.Steps[0].Args!["name"] as JsonValue)?.GetValue<string>()?.Trim('[', ']', '"', '`', ' ') ?? FirstStepName;
                 used.Add(mainCte);
                 continue;
