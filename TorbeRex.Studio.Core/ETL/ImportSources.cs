@@ -10,15 +10,15 @@ public static class ImportSources
     public static void TableSources(StudioProject p, IReadOnlyList<(string Table, string Source)>? sources) =>
         Change(p.Directory!, catalog => { foreach (var (table, source) in sources ?? []) catalog.Set(table, source); });
 
-    /// <summary>That the rows of <paramref name="or"/> are copied from <paramref name="copyFrom"/>.</summary>
-    public static void RowsFrom(StudioProject p, string folder, string copyFrom, string or) =>
-        Change(folder, catalog => catalog.RowsFrom[or] = copyFrom);
+    /// <summary>That the rows of <paramref name="originKey"/> are copied from <paramref name="copyFrom"/>.</summary>
+    public static void RowsFrom(StudioProject p, string folder, string copyFrom, string originKey) =>
+        Change(folder, catalog => catalog.RowsFrom[originKey] = copyFrom);
 
     /// <summary>
     /// Copies the Desktop copy's rows into the project's <c>data</c> folder; a template's rows are
     /// not copied but read where the copy holds them.
     /// </summary>
-    public static void Rows(StudioProject p, string folder, string or, DesktopCopy? rows, bool pbit)
+    public static void Rows(StudioProject p, string folder, string originKey, DesktopCopy? rows, bool pbit)
     {
         if (rows is null)
         {
@@ -30,11 +30,11 @@ public static class ImportSources
             PageImport.CopyFolder(rows.Folder, Path.Combine(folder, "data"));
         }
 
-        Change(folder, catalog => catalog.RowsFrom[or] = rows.Folder);
+        Change(folder, catalog => catalog.RowsFrom[originKey] = rows.Folder);
     }
 
     /// <summary>Each table of the Desktop copy read from its rows: the project's data, or for a template the copy's own file.</summary>
-    public static void TableFiles(StudioProject p, string folder, string or, DesktopCopy? rows, bool pbit) =>
+    public static void TableFiles(StudioProject p, string folder, string originKey, DesktopCopy? rows, bool pbit) =>
         Change(folder, catalog =>
         {
             foreach (var file in rows?.Tables ?? [])
