@@ -555,7 +555,7 @@ public static partial class ProjectCopy
         }
 
         foreach (var file in top.Contains('\\') || top.Contains('/')
-                     ? Edits(top, path => ReportLayouts.File(path))
+                     ? Edits(top, path => ReportLayouts.IsLayoutFile(path))
                      : Directory.EnumerateFiles(top, "*.pbip", SearchOption.TopDirectoryOnly)
                          .Where(path => ReportLayouts.IsLayout(File.ReadAllText(path))))
         {

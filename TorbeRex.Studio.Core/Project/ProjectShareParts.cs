@@ -128,7 +128,7 @@ public static class ShareZip
                 {
                     var name = Path.GetRelativePath(p.Directory!, path).Replace('\\', '/');
 
-                    if (sections.Count > 0 && ReportLayouts.File(path) && JsonNode.Parse(File.ReadAllText(path))?["sections"] is JsonArray all)
+                    if (sections.Count > 0 && ReportLayouts.IsLayoutFile(path) && JsonNode.Parse(File.ReadAllText(path))?["sections"] is JsonArray all)
                     {
                         // Pages left out go from the report itself, not just from the list.
                         foreach (var section in all.Where(s => sections.Contains(s?["name"]?.GetValue<string>() ?? "")).ToList())

@@ -22,7 +22,7 @@ public static class ReportLayouts
     }
 
     /// <summary>Whether <paramref name="path"/> is a file a report's layout is in or reached by: a <c>report.json</c>, a .pbip or a .pbir.</summary>
-    public static bool File(string path) =>
+    public static bool IsLayoutFile(string path) =>
         Path.GetFileName(path).Equals("report.json", StringComparison.OrdinalIgnoreCase)
         || Path.GetExtension(path).ToLowerInvariant() is ".pbip" or ".pbir";
 
