@@ -6,7 +6,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Net;
 using System.Net.Http;
-using System.Net.Http.Headers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

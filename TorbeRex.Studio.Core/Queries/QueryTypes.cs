@@ -1,6 +1,4 @@
 using System;
-using System.Text.Json;
-using TorbeRex.Reports;
 
 namespace TorbeRex.Studio.Core.Queries;
 
