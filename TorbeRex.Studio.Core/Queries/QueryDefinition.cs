@@ -48,8 +48,8 @@ public sealed class QueryDefinition
     /// <summary>The query's own M script, when it is held as text rather than steps.</summary>
     public string? Script { get; set; }
 
-    /// <summary>The steps the query is borne by; null for a query with none.</summary>
-    public QueryDefinition? Bearing => Steps.Count > 0 ? this : null;
+    /// <summary>The query itself when it has steps; null for a query with none.</summary>
+    public QueryDefinition? WithSteps => Steps.Count > 0 ? this : null;
 
     /// <summary>The query as a DataMashup query: its steps printed as M.</summary>
     public string ToDataMashupQuery() => ToM();
@@ -76,7 +76,7 @@ public sealed class QueryDefinition
             catch { }
         }
         return new QueryDefinition { Name = name, Language = QueryLanguage.M,
-            Steps = { new QueryStep { Name = "Source", Body = string.Join(Environment.NewLine,
+            Steps = { new QueryStep { Name = FirstStepName, Body = string.Join(Environment.NewLine,
                 list.Select(s => $"let #\"{s.Name}\" = {s.Expression} in #\"{s.Name}\"")) } } };
     }
 
@@ -119,7 +119,7 @@ public sealed class QueryDefinition
         foreach (var step in Steps)
         {
             if (step.Body is not null) raw = step.Body;
-            else if (step.Op is not null && PowerQuery.Steps.Reference(
+            else if (step.Op is not null && PowerQuery.Steps.Expression(
                          step.Op, step.Args ?? new JsonObject(), raw) is string expr)
                 raw = expr;
             else throw new InvalidOperationException($"Step '{step.Name}' has no Power Query form.");
@@ -134,7 +134,7 @@ public sealed class QueryDefinition
     public static QueryDefinition FromSource(string name, string sourceSql, JsonObject sourceArgs) => new()
     {
         Name = name,
-        Steps = { new QueryStep { Name = FirstStepName, Op = "source", Args = WithSql(sourceArgs, sourceSql) } },
+        Steps = { new QueryStep { Name = FirstStepName, Op = StepOps.Source, Args = WithSql(sourceArgs, sourceSql) } },
     };
 
     static JsonObject WithSql(JsonObject args, string sql) { args["sql"] = sql; return args; }
@@ -177,7 +177,7 @@ public sealed class QueryDefinition
             }
             if (def.Steps.Count == 0)   // first CTE = the source step
             {
-                def.AddStep("source", (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, named ?? FirstStepName);
+                def.AddStep(StepOps.Source, (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, named ?? FirstStepName);
                 mainCte = (def.Steps[0].Args!["name"] as JsonValue)?.GetValue<string>()?.Trim('[', ']', '"', '`', ' ') ?? FirstStepName;
                 used.Add(mainCte);
                 continue;
@@ -198,11 +198,11 @@ public sealed class QueryDefinition
             {
                 var m = Regex.Match(lines[i], @"^\[(?<col>[^\]]+)\]\s*=\s*(?<expr>.*?)(\s+AS\s+""?(?<out>[^"";]+)""?\s*)?;$");
                 if (!m.Success) break;
-                var oquery = m.Groups["out"].Success ? m.Groups["out"].Value : m.Groups["col"].Value;
-                var outName = StudioPaths.GeneratedIdentifier(oquery);
+                var outColumn = m.Groups["out"].Success ? m.Groups["out"].Value : m.Groups["col"].Value;
+                var outName = StudioPaths.GeneratedIdentifier(outColumn);
                 def.AddStep("derivedColumn", new JsonObject
                 {
-                    ["newColumnName"] = StudioPaths.GeneratedIdentifier(oquery),
+                    ["newColumnName"] = StudioPaths.GeneratedIdentifier(outColumn),
                     ["transform"] = m.Groups["expr"].Value,
                 }, def.UniqueName(outName));
                 i++;
