@@ -1,72 +1,68 @@
+using System.Text.Json;
+
 namespace TorbeRex.Studio.Core.Engine;
 
-/// <summary>
-/// one engine step, grouped by what happened, in what order, and how
-/// many times in a row. A long refresh is mostly one group of
-/// "command" heads and "Process Done"s, so the eye wants the shape and
-/// the count, not the lines themselves.
-/// </summary>
-public sealed partial record ServerTimingGroup(
-    ServerTimingEvent First,
-    int Count,
-    int LastLine,
+/// <summary>One engine event from the server's timing payload, in milliseconds.</summary>
+public sealed record ServerTimingEvent(
+    int Line,
+    string Subclass,
+    double StartMs,
     double DurationMs,
     double CpuMs,
-    double WaitMs,
-    double MaxMs)
+    long Rows,
+    double Kb,
+    string? Text)
 {
-    /// <summary>an empty list in, an empty list out.</summary>
-    public static IReadOnlyList<ServerTimingGroup> Of(
-        IReadOnlyList<ServerTimingEvent> events)
-    {
-        var builders = new List<ServerTimingGroup.Builder>();
-        foreach (var e in events)
-        {
-            // a job id is the engine's own - a process and its jobs - so
-            // two processes running at once never fold into one another
-            var b = builders.LastOrDefault() is { } last
-                 && last.First.Job == e.Job
-                 && last.First.Operation == e.Operation
-                 && last.First.Step == e.Step
-                 && last.First.ObjectType == e.ObjectType
-                 && last.First.ObjectName == e.ObjectName
-                ? last
-                : null;
-            if (b is null)
-            {
-                b = new ServerTimingGroup.Builder();
-                builders.Add(b);
-            }
-            b.Add(e);
-        }
-        return builders.Select(b => new ServerTimingGroup(
-            b.First,
-            b.Count,
-            b.LastLine,
-            b.Duration,
-            b.Cpu,
-            b.Wait,
-            b.Max)).ToList();
-    }
+    public int Partitions { get; init; }
+    public int ScanLine { get; init; }
+    public bool Server { get; init; }
+    public double WaitMs { get; init; }
+    public string? Id { get; init; }
+    // What the event belongs to: the engine's job, the operation and step, and the object it worked on.
+    public string? Job { get; init; }
+    public string? Operation { get; init; }
+    public string? Step { get; init; }
+    public string? ObjectType { get; init; }
+    public string? ObjectName { get; init; }
+    public double Parallelism => DurationMs <= 0 ? 0 : CpuMs / DurationMs;
+}
 
-    private sealed partial class Builder
-    {
-        public ServerTimingEvent First = null!;
-        public int Count;
-        public int LastLine;
-        public double Duration;
-        public double Cpu;
-        public double Wait;
-        public double Max;
+/// <summary>The machine the profile ran on: CPU, instruction sets, memory and the engine's footprint.</summary>
+public sealed record MachineInfo(
+    string Computer,
+    string Cpu,
+    int Cores,
+    int Logical,
+    IReadOnlyList<string> Instructions,
+    string SimdPath,
+    string SimdBest,
+    string SimdLoweredBy)
+{
+    public long MemoryInstalled { get; init; }
+    public long MemoryTotal { get; init; }
+    public long MemoryInUse { get; init; }
+    public long CommitLimit { get; init; }
+    public long CommitInUse { get; init; }
+    public long EnginePrivate { get; init; }
+    public MachineLive? Live { get; init; }
 
-        public void Add(ServerTimingEvent e)
-        {
-            if (Count++ == 0) First = e;
-            LastLine = e.Line;
-            Duration += e.DurationMs;
-            Cpu += e.CpuMs;
-            Wait += e.WaitMs;
-            Max = Math.Max(Max, e.DurationMs);
-        }
-    }
+    /// <summary>The engine's connectors: progressive detection, the optional drivers and each driver's state.</summary>
+    public MachineInfo(bool progressiveConnectors, IReadOnlyList<OptionalDriverDefinition> optional, IReadOnlyList<DriverState> drivers)
+        : this("", "", 0, 0, [], "", "", "") => (ProgressiveConnectors, OptionalDrivers, Drivers) = (progressiveConnectors, optional, drivers);
+    public bool ProgressiveConnectors { get; }
+    public IReadOnlyList<OptionalDriverDefinition> OptionalDrivers { get; } = [];
+    public IReadOnlyList<DriverState> Drivers { get; } = [];
+}
+
+/// <summary>One engine process with its own footprint.</summary>
+public sealed record MachineLive(
+    string Source,
+    string Address,
+    string Server,
+    string Database,
+    string Kind,
+    bool Local)
+{
+    public string? ServerProcess { get; init; }
+    public long ServerPrivate { get; init; }
 }
