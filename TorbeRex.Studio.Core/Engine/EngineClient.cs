@@ -287,15 +287,15 @@ public sealed partial class EngineClient : IDisposable
         var optional = ReadOptionalDrivers(root);
         var drivers = new List<DriverState>();
         if (root.TryGetProperty("drivers", out var values) && values.ValueKind == JsonValueKind.Object)
-            foreach (var name in values.EnumerateObject())
+            foreach (var driver in values.EnumerateObject())
             {
-                var standardPlusDefinition = optional.FirstOrDefault(candidate =>
-                    candidate.Name.Equals(name.Name, StringComparison.OrdinalIgnoreCase));
-                drivers.Add(new DriverState(name.Name,
-                    name.Value.GetString() ?? "available for connector detection",
-                    standardPlusDefinition?.EnableLabel ?? "Enable and restart",
-                    standardPlusDefinition?.TechnicalExplanation ?? "",
-                    standardPlusDefinition?.RepairLabel ?? ""));
+                var definition = optional.FirstOrDefault(candidate =>
+                    candidate.Name.Equals(driver.Name, StringComparison.OrdinalIgnoreCase));
+                drivers.Add(new DriverState(driver.Name,
+                    driver.Value.GetString() ?? "available for connector detection",
+                    definition?.EnableLabel ?? "Enable and restart",
+                    definition?.TechnicalExplanation ?? "",
+                    definition?.RepairLabel ?? ""));
             }
         return new MachineInfo(
             root.TryGetProperty("progressiveConnectors", out var progressive) && progressive.GetBoolean(),
@@ -310,10 +310,10 @@ public sealed partial class EngineClient : IDisposable
         var result = new List<OptionalDriverDefinition>();
         foreach (var value in values.EnumerateArray())
         {
-            var statement = value.TryGetProperty("repairStatement", out var value0) ? value0.GetString() ?? "" : "";
-            if (value.TryGetProperty("repairStatements", out var values1) &&
-                values1.ValueKind == JsonValueKind.Array && values1.GetArrayLength() > 0)
-                statement = string.Join("; ", values1.EnumerateArray().Select(item => item.GetString())
+            var statement = value.TryGetProperty("repairStatement", out var single) ? single.GetString() ?? "" : "";
+            if (value.TryGetProperty("repairStatements", out var several) &&
+                several.ValueKind == JsonValueKind.Array && several.GetArrayLength() > 0)
+                statement = string.Join("; ", several.EnumerateArray().Select(item => item.GetString())
                     .Where(text => text is not null));
             if (string.IsNullOrWhiteSpace(statement))
                 continue;
