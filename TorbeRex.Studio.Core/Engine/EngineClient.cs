@@ -604,40 +604,40 @@ public sealed partial class EngineClient : IDisposable
             reloadBody["maxSourceIO"] = defaults.MaximumSourceIORows;
         using var doc = await PostAsync("/engine/reload", reloadBody, ct: ct).ConfigureAwait(false);
         var root = doc.RootElement;
-        var status = root.TryGetProperty("secure_data", out var value0) ? value0.GetString() : "";
-        var earlyCacheShare = root.TryGetProperty("catalog_early_cache_share", out var value1) ? value1.GetBoolean() : false;
-        var type = root.TryGetProperty("type", out var value2) ? value2.GetString() : "";
-        var timeout = root.TryGetProperty("login_timeout_seconds", out var value3) ? value3.GetString() ?? "" : "";
-        var paused = root.TryGetProperty("refresh_paused", out var value4) && value4.GetString() == "true";
-        var extensionInstalled = root.TryGetProperty("extensionInstalled", out var value5)
-            ? value5.GetBoolean()
+        var status = root.TryGetProperty("secure_data", out var secureData) ? secureData.GetString() : "";
+        var earlyCacheShare = root.TryGetProperty("catalog_early_cache_share", out var earlyCache) ? earlyCache.GetBoolean() : false;
+        var type = root.TryGetProperty("type", out var connection) ? connection.GetString() : "";
+        var timeout = root.TryGetProperty("login_timeout_seconds", out var loginTimeout) ? loginTimeout.GetString() ?? "" : "";
+        var paused = root.TryGetProperty("refresh_paused", out var refreshPaused) && refreshPaused.GetString() == "true";
+        var extensionInstalled = root.TryGetProperty("extensionInstalled", out var installed)
+            ? installed.GetBoolean()
             : true;
-        var extensionLoaded = root.TryGetProperty("extensionLoaded", out var value6) ? value6.GetBoolean() : true;
+        var extensionLoaded = root.TryGetProperty("extensionLoaded", out var loaded) ? loaded.GetBoolean() : true;
         var workspaceEpoch = root.TryGetProperty("workspaceEpoch", out var workspaceEpochValue)
             && workspaceEpochValue.ValueKind == JsonValueKind.Number
             ? checked((int)workspaceEpochValue.GetInt64())
             : 0;
-        var status1 = new DuckDbExtensionStatus(
+        var extension = new DuckDbExtensionStatus(
             extensionInstalled,
             extensionLoaded,
-            String.IsNullOrWhiteSpace((root.TryGetProperty("extensionMissingPath", out var v0) ? v0.GetString() : null))
+            String.IsNullOrWhiteSpace(root.TryGetProperty("extensionMissingPath", out var missingPath) ? missingPath.GetString() : null)
                 ? null
                 : root.GetProperty("extensionMissingPath").GetString()!,
-            String.IsNullOrWhiteSpace((root.TryGetProperty("extensionDiagnostic", out var v1) ? v1.GetString() : null))
+            String.IsNullOrWhiteSpace(root.TryGetProperty("extensionDiagnostic", out var diagnostic) ? diagnostic.GetString() : null)
                 ? null
                 : root.GetProperty("extensionDiagnostic").GetString()!,
-            String.IsNullOrWhiteSpace((root.TryGetProperty("extensionManualStep", out var v2) ? v2.GetString() : null))
+            String.IsNullOrWhiteSpace(root.TryGetProperty("extensionManualStep", out var manualStep) ? manualStep.GetString() : null)
                 ? null
                 : root.GetProperty("extensionManualStep").GetString()!,
-            String.IsNullOrWhiteSpace((root.TryGetProperty("extensionOldPath", out var v3) ? v3.GetString() : null))
+            String.IsNullOrWhiteSpace(root.TryGetProperty("extensionOldPath", out var oldPath) ? oldPath.GetString() : null)
                 ? null
                 : root.GetProperty("extensionOldPath").GetString()!,
-            String.IsNullOrWhiteSpace((root.TryGetProperty("extensionPrimaryRepairMode", out var v4) ? v4.GetString() : null))
+            String.IsNullOrWhiteSpace(root.TryGetProperty("extensionPrimaryRepairMode", out var primaryRepairMode) ? primaryRepairMode.GetString() : null)
                 ? null
                 : root.GetProperty("extensionPrimaryRepairMode").GetString()!);
         var result = new ReloadResult
         {
-            SourceIoBytes = root.TryGetProperty("sourceIO", out var value7) && value7.TryGetInt64(out var io) ? io : 0,
+            SourceIoBytes = root.TryGetProperty("sourceIO", out var sourceIO) && sourceIO.TryGetInt64(out var io) ? io : 0,
             Connected = status is "Ok" or null,
             Sources = [],
             SecureStatus = status,
@@ -646,12 +646,12 @@ public sealed partial class EngineClient : IDisposable
             LoginTimeoutSeconds = timeout,
             RefreshPaused = paused,
             WorkspaceEpoch = workspaceEpoch,
-            Duckling = status1,
+            Duckling = extension,
         };
-        if (root.TryGetProperty("statuses", out var value8) && value8.ValueKind == JsonValueKind.Array && value8.GetArrayLength() > 0)
+        if (root.TryGetProperty("statuses", out var statuses) && statuses.ValueKind == JsonValueKind.Array && statuses.GetArrayLength() > 0)
             result = result with
             {
-                Sources = [.. value8.EnumerateArray().Select(source => new SourceStatus(
+                Sources = [.. statuses.EnumerateArray().Select(source => new SourceStatus(
                     source.GetProperty("name").GetString() ?? "",
                     source.GetProperty("status").GetString() ?? "",
                     source.TryGetProperty("message", out var m) ? m.GetString() : null,
