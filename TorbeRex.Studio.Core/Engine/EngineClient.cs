@@ -646,7 +646,7 @@ public sealed partial class EngineClient : IDisposable
             LoginTimeoutSeconds = timeout,
             RefreshPaused = paused,
             WorkspaceEpoch = workspaceEpoch,
-            Duckling = extension,
+            DuckDbExtension = extension,
         };
         if (root.TryGetProperty("statuses", out var statuses) && statuses.ValueKind == JsonValueKind.Array && statuses.GetArrayLength() > 0)
             result = result with

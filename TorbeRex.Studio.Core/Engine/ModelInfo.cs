@@ -49,7 +49,7 @@ public sealed record ReloadResult(double Ms, IReadOnlyList<string> Failed, strin
     public string LoginTimeoutSeconds { get; init; } = "";
     public bool RefreshPaused { get; init; }
     public int WorkspaceEpoch { get; init; }
-    public DuckDbExtensionStatus? Duckling { get; init; }
+    public DuckDbExtensionStatus? DuckDbExtension { get; init; }
 }
 
 /// <summary>
