@@ -56,10 +56,10 @@ public sealed partial class ModelMetrics
         foreach (var t in Tables)
         {
             t.PercentModel = model > 0 ? (double)t.Total / model : 0;
-            var ct = Math.Max(1L, t.Total);
+            var tableTotal = Math.Max(1L, t.Total);
             foreach (var c in t.Columns)
             {
-                c.PercentTable = (double)c.Total / ct;
+                c.PercentTable = (double)c.Total / tableTotal;
                 c.PercentModel = model > 0 ? (double)c.Total / model : 0;
             }
         }
