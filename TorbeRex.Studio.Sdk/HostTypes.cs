@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace TorbeRex.Studio.Sdk;
 
