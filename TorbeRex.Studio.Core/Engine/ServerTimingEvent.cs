@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace TorbeRex.Studio.Core.Engine;
 
 /// <summary>One engine event from the server's timing payload, in milliseconds.</summary>
