@@ -53,12 +53,12 @@ public static partial class ScoresLink
     /// Pick the one model column: named in scores_table (exact, both cases), else covering every scored key.
     public static ScoresEntity? Resolve(ModelInfo model, string scoresTable, string key, string keyColumn, PredictionDefinition def, out string? why)
     {
-        why = null; var hits = model?.Tables ?? new List<TableInfo>();
+        why = null; var tables = model?.Tables ?? new List<TableInfo>();
         bool KeyOf(TableInfo m, ColumnInfo c) => c.IsKey || (m.IsFact && c.Name.Equals("id", StringComparison.OrdinalIgnoreCase));
         var scores = (scoresTable ?? "").Trim();
         if (scores.Length > 0)
         {
-            var hit = hits.SelectMany(m => m.Columns.Where(c => ScoresLink.Match(m, c, scores, key, keyColumn, def)).Select(c => (m, c)).Take(1)).Take(2).ToList();
+            var hit = tables.SelectMany(m => m.Columns.Where(c => Match(m, c, scores, key, keyColumn, def)).Select(c => (m, c)).Take(1)).Take(2).ToList();
             if (hit.Count == 1) return new ScoresEntity(hit[0].m.Name, hit[0].c.Name, "by scores_table");
             why = "prediction names scores_table '" + scores + "' that is not a key or id column on one model table";
             return null;
@@ -67,7 +67,7 @@ public static partial class ScoresLink
         // A key covers the scored if a sample confirms it, or, when the schema is unsampled, when its name holds
         // the column's name or the other way round: "material_id" for "material".
         bool Covers(TableInfo t, ColumnInfo c) => EntityCovers(t, c, key, wanted, model);
-        var cover = hits.SelectMany(m => m.Columns.Where(c => KeyOf(m, c)).Where(c => Covers(m, c)).Select(c => (m, c))).ToList();
+        var cover = tables.SelectMany(m => m.Columns.Where(c => KeyOf(m, c)).Where(c => Covers(m, c)).Select(c => (m, c))).ToList();
         if (cover.Count == 1) return new ScoresEntity(cover[0].m.Name, cover[0].c.Name, "covers the scored");
         why = cover.Count == 0
             ? "no key or id column spans every scored " + key + " value on one pass"
