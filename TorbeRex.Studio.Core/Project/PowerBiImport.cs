@@ -100,9 +100,9 @@ public static partial class PowerBiImport
     /// </summary>
     public static string? DefinitionFolder(string source)
     {
-        var output = new DirectoryInfo(source);
+        var folder = new DirectoryInfo(source);
 
-        var model = SemanticModelOf(output.FullName);
+        var model = SemanticModelOf(folder.FullName);
 
         var definition = model is null ? null : Path.Combine(model, "definition");
 
@@ -111,8 +111,8 @@ public static partial class PowerBiImport
             return definition;
         }
 
-        return string.Equals(output.Name, "definition", StringComparison.OrdinalIgnoreCase) && output.Exists
-               ? output.FullName
+        return string.Equals(folder.Name, "definition", StringComparison.OrdinalIgnoreCase) && folder.Exists
+               ? folder.FullName
                : null;
     }
 
@@ -228,7 +228,7 @@ public static partial class PowerBiImport
         string? reportFolder = null;
         string copyFrom;
         string origin;
-        string or;
+        string kind;
 
         if (tmsl is not null)
         {
@@ -244,7 +244,7 @@ public static partial class PowerBiImport
             copyFrom = tmsl;
 
             origin = source;
-            or = "model.tmsl";
+            kind = "model.tmsl";
         }
         else if (definition is not null)
         {
@@ -254,7 +254,7 @@ public static partial class PowerBiImport
             copyFrom = definition;
 
             origin = source;
-            or = ".pbip";
+            kind = ".pbip";
 
             // The report layout is in the folder the .pbip's report artifact points at.
             reportFolder = source.EndsWith(".pbip", StringComparison.OrdinalIgnoreCase) ? ReportFolderOf(source) : null;
@@ -283,12 +283,12 @@ public static partial class PowerBiImport
             summaries.Add(ImportModel(bim, parentFolder, name, source));
 
             origin = source;
-            or = pbit ? ".pbit" : ".pbix";
+            kind = pbit ? ".pbit" : ".pbix";
         }
 
         var project = from is null
                       ? summaries[0].Project
-                      : From(summaries[0].Project, definition, tmsl, tmslProject, origin, or, from, ref copyFrom);
+                      : From(summaries[0].Project, definition, tmsl, tmslProject, origin, kind, from, ref copyFrom);
 
         if (summaries[0].Project.Directory is not { } directory)
         {
@@ -347,27 +347,27 @@ public static partial class PowerBiImport
     private static StudioProject From(StudioProject project, string? definition, string? tmsl, string? tmslProject,
         string origin, string kind, ImportFrom from, ref string copyFrom)
     {
-        string or;
+        string originKey;
 
         if (tmsl is not null)
         {
-            or = tmslProject is null ? tmsl : SourceNames.ReportOf(tmslProject);
+            originKey = tmslProject is null ? tmsl : SourceNames.ReportOf(tmslProject);
 
-            if (or != tmsl)
+            if (originKey != tmsl)
             {
                 copyFrom = tmslProject!;
             }
         }
         else if (definition is not null)
         {
-            or = definition;
+            originKey = definition;
         }
         else
         {
             // Keyed on the SemanticModel folder the tables are under, not a single source file.
-            var layout = DefinitionFolder(copyFrom);
+            var definitionFolder = DefinitionFolder(copyFrom);
 
-            or = layout is null ? copyFrom : SourceNames.ReportOf(layout);
+            originKey = definitionFolder is null ? copyFrom : SourceNames.ReportOf(definitionFolder);
         }
 
         if (project.Directory is not { } folder)
@@ -377,11 +377,11 @@ public static partial class PowerBiImport
 
         ImportSources.TableSources(project, from.TableSources);
 
-        ImportSources.RowsFrom(project, folder, copyFrom, or);
+        ImportSources.RowsFrom(project, folder, copyFrom, originKey);
 
-        ImportSources.Rows(project, folder, or, from.Rows, kind == ".pbit");
+        ImportSources.Rows(project, folder, originKey, from.Rows, kind == ".pbit");
 
-        ImportSources.TableFiles(project, folder, or, from.Rows, kind == ".pbit");
+        ImportSources.TableFiles(project, folder, originKey, from.Rows, kind == ".pbit");
 
         ImportSources.Origin(project, from.Origin);
 
@@ -418,14 +418,14 @@ public static partial class PowerBiImport
         return File.Exists(report) ? ReportLayouts.Pages(File.ReadAllText(report)) : null;
     }
 
-    internal static void WriteReport(StudioProject project, DirectoryInfo committed, string source,
+    internal static void WriteReport(StudioProject project, DirectoryInfo projectFolder, string source,
         out string? reportFile, out int? reportPages)
     {
         reportFile = File.Exists(source) ? SourceFiles.Write(source, color: true).File : null;
 
         reportPages = reportFile is null ? null : ReportLayouts.Pages(File.ReadAllText(reportFile));
 
-        ReportBook.WriteFile(project, committed.FullName);
+        ReportBook.WriteFile(project, projectFolder.FullName);
     }
 
     /// <summary>
@@ -441,12 +441,12 @@ public static partial class PowerBiImport
 
         foreach (var pair in project.SourcesKeeping())
         {
-            var others = pair.Source.TrimEnd('\\', '/').Replace('\\', '/')
+            var own = pair.Source.TrimEnd('\\', '/').Replace('\\', '/')
                 .Split('/', StringSplitOptions.RemoveEmptyEntries)
                 .Any(part => part.Equals(DesktopCopy.ReportFile, StringComparison.OrdinalIgnoreCase))
                 || files.Any(file => pair.Source.TrimEnd('\\', '/').Equals(file, StringComparison.OrdinalIgnoreCase));
 
-            if (others)
+            if (own)
             {
                 continue;
             }
@@ -804,20 +804,20 @@ public static class ProjectShare
         _ = ProjectFolderIn(parent, manifest.Project)
             ?? throw new ArgumentException($"{file}'s {ManifestName} names a project outside {parent}.");
 
-        var layout = DesktopCopy.Extract(file, parent);
+        var item = DesktopCopy.Extract(file, parent);
 
-        if (layout is null)
+        if (item is null)
         {
             throw new ArgumentException($"{file} holds no .pbix: a .openbimodel is one, plus the manifest.");
         }
 
-        var project = PowerBiImport.Import(layout, parent).Project;
-        var shared = Path.GetDirectoryName(layout)!;
+        var project = PowerBiImport.Import(item, parent).Project;
+        var shared = Path.GetDirectoryName(item)!;
 
         PowerBiImport.WriteReport(
             project,
             new DirectoryInfo(project.Directory!),
-            layout,
+            item,
             out _,
             out _);
 
