@@ -69,7 +69,7 @@ public static partial class PowerBiImport
     /// </remarks>
     public static string PbixText(string file)
     {
-        using var archive = new System.IO.Compression.ZipArchive(File.OpenRead(file), System.IO.Compression.ZipArchiveMode.Read);
+        using var archive = new ZipArchive(File.OpenRead(file), ZipArchiveMode.Read);
 
         var layout = archive.GetEntry("Report/Layout")
                   ?? throw new ArgumentException($"{file} is not a Power BI file: its Report/Layout is not in it.");
@@ -236,7 +236,7 @@ public static partial class PowerBiImport
             // model it belongs to lives.
             tmslProject = SemanticModelOf(PbirName(PbirObject(Path.GetDirectoryName(tmsl)!, ".pbir")));
 
-            var schema = CatalogOfTmsl(File.ReadAllText(tmsl))
+            _ = CatalogOfTmsl(File.ReadAllText(tmsl))
                                           ?? throw new ArgumentException($"{tmsl} declares no model.");
 
             summaries.Add(ImportModel(tmsl, parentFolder, name));
