@@ -24,7 +24,7 @@ public static class PbitFile
             return archive.Entries
                 .FirstOrDefault(e => e.Name.EndsWith("DataModelSchema", StringComparison.Ordinal))
                 ?.Open()
-                .DecodeAsUtf16();
+                .DecodeText();
         }
         catch (Exception error) when (error is IOException or InvalidDataException) { return null; }
     }
@@ -40,17 +40,17 @@ public static class PbitFile
         try
         {
             using var archive = ZipFile.OpenRead(pbit);
-            if (archive.Entries.FirstOrDefault(e => e.FullName is "Report/Layout" || e.Name.EndsWith("report.json", StringComparison.Ordinal))?.Open().DecodeAsUtf16() is not { } bytes)
+            if (archive.Entries.FirstOrDefault(e => e.FullName is "Report/Layout" || e.Name.EndsWith("report.json", StringComparison.Ordinal))?.Open().DecodeText() is not { } text)
                 return null;
 
-            var pages = JsonNode.Parse(bytes)?["sections"];
+            var pages = JsonNode.Parse(text)?["sections"];
             return pages is JsonArray a ? a.Count(s => s is not null) : null;
         }
         catch (Exception error) when (error is IOException or InvalidDataException or JsonException) { return null; }
     }
 
     /// <summary>A package's text: UTF-16 LE where it holds NUL bytes, as its DataModelSchema and layout do, else UTF-8.</summary>
-    internal static string DecodeAsUtf16(this Stream s)
+    internal static string DecodeText(this Stream s)
     {
         using var raw = new MemoryStream();
         using (s) s.CopyTo(raw);
