@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace TorbeRex.Studio.Core.Lakes;
 
 /// <summary>An error with its code, message and fix.</summary>

@@ -1,5 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-
 namespace TorbeRex.Studio.Core.Lakes;
 
 /// <summary>A table in the lake, as the catalog knows it.</summary>

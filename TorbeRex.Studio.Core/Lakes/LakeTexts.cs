@@ -1,5 +1,4 @@
 using TorbeRex.Studio.Core.Init;
-using TorbeRex.Studio.Core.Queries;
 
 namespace TorbeRex.Studio.Core.Lakes;
 
