@@ -168,7 +168,7 @@ public static class LakeLoadWriter
                     // A lakeload that reads a source — a connection or a semantic model — has, by that,
                     // worked (or begun) its way against it once: the project knows enough to know what
                     // "finished" means, which is what Checked lets a blank project not have.
-                    Extending = new() { When = v.Was(StudioTrailV2.Extend), Checked = SourcesUsed(m, LakeRef(projectFolder)).Count > 0 },
+                    Extending = new() { When = v.Was(StudioTrailV2.Extend), Checked = SourcesUsed(m, LakeSources(projectFolder)).Count > 0 },
                 }.Product(projectFolder);
         }
         StudioProject.PutOneQuery(projectFolder, query);
@@ -177,7 +177,7 @@ public static class LakeLoadWriter
     }
 
     /// <summary>Every lake the project's groups declare, as a source a query could name.</summary>
-    private static IEnumerable<LakeLoadSource> LakeRef(string projectFolder)
+    private static IEnumerable<LakeLoadSource> LakeSources(string projectFolder)
     {
         foreach (LakeLoadItem li in LakeLoadItem.InProject(projectFolder))
             foreach (LakeRef l in li.Lakes)
@@ -356,7 +356,7 @@ public static class LakeLoadWriter
                     {
                         People = new() { v },
                     },
-                    Extending = new() { When = v.Was(StudioTrailV2.Extend), Checked = SourcesUsed(m, LakeRef(projectFolder)).Count > 0 },
+                    Extending = new() { When = v.Was(StudioTrailV2.Extend), Checked = SourcesUsed(m, LakeSources(projectFolder)).Count > 0 },
                 }.Product(projectFolder);
         }
         li.Save();
