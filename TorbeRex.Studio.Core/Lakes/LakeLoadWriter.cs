@@ -121,7 +121,7 @@ public static class LakeLoadWriter
         string? lakeName = li.Lakes.LastOrDefault(l => l.Url.Trim().TrimEnd('/') == lakeUrl.Trim().TrimEnd('/'))?.Name;
         LakeLoad.SendHere(m, destination, addressed ? Address.Parse(folder).Workspace! : "this", lakeName, otherQueries, query);
         // The «loads into» comment is a leaf's - a query on another leaf is a different hole.
-        if (LakeLoad.Leaf(m, query) != "" && MashupParser.LoadsInto(m, query) is { } stale)
+        if (LakeLoad.Leaf(m, query) != "" && MashupParser.LoadsInto(m, query) is not null)
             m = MashupParser.SetLoadsInto(m, query, null);
         File.WriteAllText(Path.Join(li.Folder,
             (li.Mashup.Member(query) is { } mem && mem.Shared ? mem.Name : query) + ".m"), m + "\n");
