@@ -66,7 +66,7 @@ public static partial class MashupParser
 
     /// <summary>The texts of the arguments of the call at <paramref name="at"/>, as written.</summary>
     public static IEnumerable<string?> ArgTextsOf(string m, int at) =>
-        Args(m, at).Select(p => (string?)m.Substring(p.Start, p.Length));
+        Args(m, at).Select(p => m.Substring(p.Start, p.Length));
 
     /// <summary>A part's value when it is a text literal; null for any other expression.</summary>
     public static string? Text(string m, MashupPart part)
