@@ -128,7 +128,7 @@ public static class LakeAddress
     /// <summary>
     /// The host names an address points at.
     /// </summary>
-    public static System.Collections.Generic.List<string> Hosts(string? url) =>
+    public static List<string> Hosts(string? url) =>
         [.. (Read(url) is { } p ? [p.Host, HostOf(p.Place), HostOf(p.Storage)] : new[] { HostOf(url) })
             .OfType<string>().Distinct(StringComparer.OrdinalIgnoreCase)];
 
@@ -212,7 +212,7 @@ public static class LakeAddress
     /// <summary>
     /// A free name for a wanted name that collides with one already taken.
     /// </summary>
-    public static string? FreeName(string? wanted, System.Collections.Generic.IEnumerable<string?>? taken)
+    public static string? FreeName(string? wanted, IEnumerable<string?>? taken)
     {
         if (wanted is null) return null;
         HashSet<string?> used = new(taken ?? [], StringComparer.OrdinalIgnoreCase);
