@@ -52,12 +52,12 @@ public sealed partial class LakeLoadItem
     public static List<LakeLoadItem> InProject(string projectFolder)
     {
         List<LakeLoadItem> groups = new();
-        string tables = Path.GetDirectoryName(Home(projectFolder, true))!, pitem = Home(projectFolder, false);
+        string tables = Path.GetDirectoryName(Home(projectFolder, true))!, plainHome = Home(projectFolder, false);
         // A Power BI project's groups, the home one too, are the folders NAME.json in its tables/ with an item.json.
         foreach (string dir in Directory.Exists(tables) ? Directory.GetDirectories(tables, "*.json") : [])
             if (File.Exists(Path.Join(dir, "item.json"))) groups.Add(new(dir, Path.GetFileNameWithoutExtension(dir), true));
-        if (File.Exists(pitem))
-            groups.Add(new(Path.GetDirectoryName(pitem)!, Path.GetFileNameWithoutExtension(pitem), false));
+        if (File.Exists(plainHome))
+            groups.Add(new(Path.GetDirectoryName(plainHome)!, Path.GetFileNameWithoutExtension(plainHome), false));
         foreach (string dir in Directory.GetDirectories(projectFolder))
         {
             if (!dir.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase)) continue;
