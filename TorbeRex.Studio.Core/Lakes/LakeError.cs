@@ -1,10 +1,12 @@
+using System.Text.Json.Nodes;
+
 namespace TorbeRex.Studio.Core.Lakes;
 
 /// <summary>An error with its code, message and fix.</summary>
 public sealed record LakeError(string? Code, string? Message, string? Fix)
 {
     /// <summary>The error as a JSON object: code, message, fix.</summary>
-    public System.Text.Json.Nodes.JsonObject? ToJson() => new() { ["code"] = Code, ["message"] = Message, ["fix"] = Fix };
+    public JsonObject? ToJson() => new() { ["code"] = Code, ["message"] = Message, ["fix"] = Fix };
 }
 
 /// <summary>A failure the user can act on: carries what to do about it when one exists.</summary>

@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace TorbeRex.Studio.Core.Lakes;
@@ -163,7 +164,7 @@ public sealed partial class LakeLoadItem
     /// <summary>Save the group back onto its files.</summary>
     public void Save()
     {
-        using (System.Text.Json.JsonDocument item = System.Text.Json.JsonDocument.Parse(ItemJson()))
+        using (JsonDocument item = JsonDocument.Parse(ItemJson()))
             TeIo.WriteJson(Path.Join(Folder, "item.json"), item.RootElement);
         // A group advanced after being imported has no folder structure; the code goes next to its item.
         foreach (KeyValuePair<string, string> q in LoadCatalog.GroupQueries(Folder))

@@ -1,4 +1,5 @@
 using System.IO.Compression;
+using System.Text;
 
 namespace TorbeRex.Studio.Core.Pdf;
 
@@ -24,7 +25,7 @@ public sealed class PngPixels
         for (var at = 8; at + 8 <= png.Length;)
         {
             var length = Int(png, at);
-            var kind = System.Text.Encoding.ASCII.GetString(png, at + 4, 4);
+            var kind = Encoding.ASCII.GetString(png, at + 4, 4);
             if (kind == "IHDR")
             {
                 (width, height, type) = (Int(png, at + 8), Int(png, at + 12), png[at + 17]);
@@ -79,7 +80,7 @@ public sealed class PngPixels
         png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
         foreach (var (kind, data) in new[] { ("IHDR", head), ("IDAT", raw.ToArray()), ("IEND", Array.Empty<byte>()) })
         {
-            var chunk = System.Text.Encoding.ASCII.GetBytes(kind).Concat(data).ToArray();
+            var chunk = Encoding.ASCII.GetBytes(kind).Concat(data).ToArray();
             png.Write(BigEndian(data.Length));
             png.Write(chunk);
             png.Write(BigEndian((int)Crc(chunk)));
