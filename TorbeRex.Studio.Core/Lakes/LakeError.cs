@@ -1,4 +1,4 @@
-using System.Diagnostics.CodeAnalysis;
+using System.Text.Json.Nodes;
 
 namespace TorbeRex.Studio.Core.Lakes;
 
@@ -6,7 +6,7 @@ namespace TorbeRex.Studio.Core.Lakes;
 public sealed record LakeError(string? Code, string? Message, string? Fix)
 {
     /// <summary>The error as a JSON object: code, message, fix.</summary>
-    public System.Text.Json.Nodes.JsonObject? ToJson() => new() { ["code"] = Code, ["message"] = Message, ["fix"] = Fix };
+    public JsonObject? ToJson() => new() { ["code"] = Code, ["message"] = Message, ["fix"] = Fix };
 }
 
 /// <summary>A failure the user can act on: carries what to do about it when one exists.</summary>

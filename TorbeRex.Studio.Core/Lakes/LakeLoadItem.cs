@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace TorbeRex.Studio.Core.Lakes;
@@ -52,12 +53,12 @@ public sealed partial class LakeLoadItem
     public static List<LakeLoadItem> InProject(string projectFolder)
     {
         List<LakeLoadItem> groups = new();
-        string tables = Path.GetDirectoryName(Home(projectFolder, true))!, pitem = Home(projectFolder, false);
+        string tables = Path.GetDirectoryName(Home(projectFolder, true))!, plainHome = Home(projectFolder, false);
         // A Power BI project's groups, the home one too, are the folders NAME.json in its tables/ with an item.json.
         foreach (string dir in Directory.Exists(tables) ? Directory.GetDirectories(tables, "*.json") : [])
             if (File.Exists(Path.Join(dir, "item.json"))) groups.Add(new(dir, Path.GetFileNameWithoutExtension(dir), true));
-        if (File.Exists(pitem))
-            groups.Add(new(Path.GetDirectoryName(pitem)!, Path.GetFileNameWithoutExtension(pitem), false));
+        if (File.Exists(plainHome))
+            groups.Add(new(Path.GetDirectoryName(plainHome)!, Path.GetFileNameWithoutExtension(plainHome), false));
         foreach (string dir in Directory.GetDirectories(projectFolder))
         {
             if (!dir.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase)) continue;
@@ -163,7 +164,7 @@ public sealed partial class LakeLoadItem
     /// <summary>Save the group back onto its files.</summary>
     public void Save()
     {
-        using (System.Text.Json.JsonDocument item = System.Text.Json.JsonDocument.Parse(ItemJson()))
+        using (JsonDocument item = JsonDocument.Parse(ItemJson()))
             TeIo.WriteJson(Path.Join(Folder, "item.json"), item.RootElement);
         // A group advanced after being imported has no folder structure; the code goes next to its item.
         foreach (KeyValuePair<string, string> q in LoadCatalog.GroupQueries(Folder))
