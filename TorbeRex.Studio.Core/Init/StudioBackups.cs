@@ -20,7 +20,7 @@ public static class StudioBackups
 public static class Windows
 {
     /// <summary>The Windows time zone a schedule ("02:00 Europe/Berlin") names, "" for none.</summary>
-    public static string Long(string time)
+    public static string TimeZone(string time)
     {
         string zone = time.Trim() is var t && t.IndexOf(' ') is var at and > 0 ? t[(at + 1)..].Trim() : "";
         return TimeZoneInfo.TryConvertIanaIdToWindowsId(zone, out string? id) ? id : zone;

@@ -19,7 +19,7 @@ public sealed record StudioBackup(string Lake, string LakeUrl, string Name, stri
         Time == "" ? "no schedule" : "daily at " + Time + (Tz() is { } z ? " (" + z + ")" : "");
     private string? Tz()
     {
-        string o = Windows.Long(Time);
+        string o = Windows.TimeZone(Time);
         return o == "" ? null : TimeZoneInfo.TryFindSystemTimeZoneById(o, out TimeZoneInfo? z) ? z.Id : null;
     }
 }
