@@ -43,7 +43,7 @@ public static class StudioTrail
     internal static string FileIn(string folder, string name) => Path.Join(folder, TorbeRexProject.FileName, name);
 
     internal static JsonObject Read(string folder) =>
-        File.Exists(FileIn(folder, "trail.json")) ? TeIo.ReadJson(FileIn(folder, "trail.json")) : new JsonObject();
+        File.Exists(FileIn(folder, "trail.json")) ? JsonFiles.ReadJson(FileIn(folder, "trail.json")) : new JsonObject();
 
     /// <summary>Add an entry (stamped with the time) to one of the trail's lists.</summary>
     internal static void Append(string folder, string list, params JsonObject[] entries)
@@ -56,7 +56,7 @@ public static class StudioTrail
             to.Add(e);
         }
         Directory.CreateDirectory(Path.GetDirectoryName(FileIn(folder, "trail.json"))!);
-        File.WriteAllText(FileIn(folder, "trail.json"), trail.ToJsonString(TeIo.WriteOpts) + "\n");
+        File.WriteAllText(FileIn(folder, "trail.json"), trail.ToJsonString(JsonFiles.WriteOpts) + "\n");
     }
 
     internal static IEnumerable<JsonObject> List(JsonObject trail, string list) => (trail[list] as JsonArray ?? new()).OfType<JsonObject>();
@@ -105,7 +105,7 @@ public static class StudioTrail
     public static void Place(string projectFolder, Address at, Model project)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(FileIn(projectFolder, "model.json"))!);
-        File.WriteAllText(FileIn(projectFolder, "model.json"), JsonSerializer.Serialize(new Note(at, project, false), TeIo.WriteOpts));
+        File.WriteAllText(FileIn(projectFolder, "model.json"), JsonSerializer.Serialize(new Note(at, project, false), JsonFiles.WriteOpts));
     }
 
     /// <summary>Whether the trail at <paramref name="at"/> is fewer than <paramref name="depth"/> steps deep.</summary>

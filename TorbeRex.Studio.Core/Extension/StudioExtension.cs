@@ -15,7 +15,7 @@ public static class StudioExtension
 {
     /// <summary>The project's extension note; null when it has none.</summary>
     public static JsonObject? Read(string projectFolder) =>
-        Path.Join(projectFolder, TorbeRexProject.FileName, "extension.json") is var f && File.Exists(f) ? TeIo.ReadJson(f) : null;
+        Path.Join(projectFolder, TorbeRexProject.FileName, "extension.json") is var f && File.Exists(f) ? JsonFiles.ReadJson(f) : null;
 
     /// <summary>Whether the note holds any query.</summary>
     public static bool HasContent(JsonObject? note) => note?["queries"] is JsonObject q && q.Count > 0;

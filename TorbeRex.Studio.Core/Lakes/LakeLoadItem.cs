@@ -75,7 +75,7 @@ public sealed partial class LakeLoadItem
         bool advanced = File.Exists(Path.Join(folder, "item.json"));
         string item = advanced ? Path.Join(folder, "item.json")
             : Path.Join(folder, Path.GetFileName(folder) + ".json");
-        JsonObject j = TeIo.ReadJson(item);
+        JsonObject j = JsonFiles.ReadJson(item);
         string group = advanced ? Path.GetFileName(folder) : Path.GetFileNameWithoutExtension(item);
         // A plain project's group folder carries the suffix; the group's name does not (as InProject and New).
         LakeLoadItem li = new(folder, group.EndsWith(Suffix, StringComparison.OrdinalIgnoreCase) ? group[..^Suffix.Length] : group);
@@ -158,14 +158,14 @@ public sealed partial class LakeLoadItem
         j["dataSources"] = DataSources.DeepClone();
         foreach (KeyValuePair<string, JsonNode?> kv in Other) j[kv.Key] = kv.Value?.DeepClone();
         j["this"] = Mashup.ToJson();
-        return j.ToJsonString(TeIo.WriteOpts);
+        return j.ToJsonString(JsonFiles.WriteOpts);
     }
 
     /// <summary>Save the group back onto its files.</summary>
     public void Save()
     {
         using (JsonDocument item = JsonDocument.Parse(ItemJson()))
-            TeIo.WriteJson(Path.Join(Folder, "item.json"), item.RootElement);
+            JsonFiles.WriteJson(Path.Join(Folder, "item.json"), item.RootElement);
         // A group advanced after being imported has no folder structure; the code goes next to its item.
         foreach (KeyValuePair<string, string> q in LoadCatalog.GroupQueries(Folder))
         {

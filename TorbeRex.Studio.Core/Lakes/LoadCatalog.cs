@@ -23,7 +23,7 @@ public static class LoadCatalog
     public static IReadOnlyDictionary<string, string> GroupQueries(string folder)
     {
         Dictionary<string, string> all = ReadQueries(folder).Keys.ToDictionary(q => q, q => q, StringComparer.OrdinalIgnoreCase);
-        if (File.Exists(Path.Join(folder, "item.json")) && TeIo.ReadJson(Path.Join(folder, "item.json"))["this"] is JsonObject weave)
+        if (File.Exists(Path.Join(folder, "item.json")) && JsonFiles.ReadJson(Path.Join(folder, "item.json"))["this"] is JsonObject weave)
             foreach (KeyValuePair<string, JsonNode?> m in weave) all.TryAdd(m.Key, m.Key);
         return all;
     }
@@ -35,7 +35,7 @@ public static class LoadCatalog
 }
 
 /// <summary>Reading and writing a group's JSON.</summary>
-public static class TeIo
+public static class JsonFiles
 {
     public static readonly JsonSerializerOptions WriteOpts = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
