@@ -162,7 +162,6 @@ public sealed class QueryDefinition
     {
         var def = new QueryDefinition { Name = name };
         var lines = sql.Replace("\r\n", "\n").Split('\n');
-        var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         string? mainCte = null;
         int i = 0;
         for (; i < lines.Length; i++)
@@ -179,7 +178,6 @@ public sealed class QueryDefinition
             {
                 def.AddStep(StepOps.Source, (JsonObject)JsonNode.Parse(m.Groups["json"].Value)!, named ?? FirstStepName);
                 mainCte = (def.Steps[0].Args!["name"] as JsonValue)?.GetValue<string>()?.Trim('[', ']', '"', '`', ' ') ?? FirstStepName;
-                used.Add(mainCte);
                 continue;
             }
             var op = m.Groups["op"].Value;
@@ -188,7 +186,6 @@ public sealed class QueryDefinition
             var stepName = named ?? def.UniqueName((args["columnName"] as JsonValue)?.GetValue<string>() is { } c
                 ? StudioPaths.GeneratedIdentifier(c) : FirstStepName);
             def.AddStep(op, args, stepName);
-            used.Add(stepName);
         }
         // optional derived-column tail
         if (i < lines.Length && Regex.IsMatch(lines[i], @"^\s*derived\s*$", RegexOptions.IgnoreCase))
