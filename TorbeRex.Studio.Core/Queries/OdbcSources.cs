@@ -227,5 +227,3 @@ internal static class UnixOdbc
         return sections;
     }
 }
-
-#pragma warning restore CA1416
