@@ -327,7 +327,7 @@ public sealed partial class EngineClient : IDisposable
                 statement.Contains("autoinstall_known_extensions = false",
                     StringComparison.OrdinalIgnoreCase))
             {
-                statement = optionalValue(value, "enableLabel").Contains("bundled",
+                statement = OptionalValue(value, "enableLabel").Contains("bundled",
                         StringComparison.OrdinalIgnoreCase)
                     ? "SET allow_community_extensions = false;\nSET autoinstall_known_extensions = false;\n-- For a source bundle with no bundled Extensions folder, first step:\n-- INSTALL uc_catalog FROM community;"
                     : "INSTALL uc_catalog FROM community;\nSET allow_community_extensions = false;\nSET autoinstall_known_extensions = false;";
@@ -337,20 +337,20 @@ public sealed partial class EngineClient : IDisposable
                      statement.Contains("allow_community_extensions = false",
                          StringComparison.OrdinalIgnoreCase))
             {
-                statement = optionalValue(value, "enableLabel").Contains("bundled",
+                statement = OptionalValue(value, "enableLabel").Contains("bundled",
                         StringComparison.OrdinalIgnoreCase)
                     ? "SET allow_community_extensions = false;\nSET autoinstall_known_extensions = false;"
                     : "SET allow_community_extensions = false;\nSET autoinstall_known_extensions = false;\n-- For a source bundle with no bundled Extensions folder, run INSTALL uc_catalog FROM community first.";
             }
-            result.Add(new OptionalDriverDefinition(optionalValue(value, "name"),
-                optionalValue(value, "group"), optionalValue(value, "enableLabel"),
-                optionalValue(value, "technicalExplanation"), statement,
-                optionalValue(value, "repairLabel")));
+            result.Add(new OptionalDriverDefinition(OptionalValue(value, "name"),
+                OptionalValue(value, "group"), OptionalValue(value, "enableLabel"),
+                OptionalValue(value, "technicalExplanation"), statement,
+                OptionalValue(value, "repairLabel")));
         }
         return result;
     }
 
-    private static string optionalValue(JsonElement definition, string property)
+    private static string OptionalValue(JsonElement definition, string property)
     {
         if (!definition.TryGetProperty(property, out var value))
             throw new InvalidOperationException($"The engine did not provide optional driver '{property}'.");
