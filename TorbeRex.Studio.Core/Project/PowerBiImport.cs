@@ -666,11 +666,11 @@ public static class ProjectShare
     /// <summary>What Share can send of <paramref name="p"/>.</summary>
     public static IReadOnlyList<ShareItem> Items(StudioProject p)
     {
-        string? entries = p.Files.Any(f => f.Group is "data" && f.Name.EndsWith(".parquet", StringComparison.OrdinalIgnoreCase))
-                          ? ParquetReader.RowStrings()
+        string? rowsLabel = p.Files.Any(f => f.Group is "data" && f.Name.EndsWith(".parquet", StringComparison.OrdinalIgnoreCase))
+                          ? ParquetReader.RowsLabel()
                           : null;
 
-        return p.BinaryWrite(entries, DesktopCopy.Exclude).Shared;
+        return p.BinaryWrite(rowsLabel, DesktopCopy.Exclude).Shared;
     }
 
     /// <summary>A note on the data a .openbimodel carries, when the project holds a snapshot of its rows.</summary>

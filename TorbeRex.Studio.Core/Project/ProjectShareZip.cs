@@ -17,9 +17,9 @@ public sealed partial class StudioProject
 {
     /// <summary>
     /// The items of the project folder's top, each with its files but <paramref name="exclude"/>'s; a data
-    /// folder is labelled by <paramref name="entries"/> (<see cref="ParquetReader.RowStrings"/>) with its parquet rows.
+    /// folder is labelled by <paramref name="rowsLabel"/> (<see cref="ParquetReader.RowsLabel"/>) with its parquet rows.
     /// </summary>
-    public ProjectBinary BinaryWrite(string? entries, IReadOnlyCollection<string> exclude)
+    public ProjectBinary BinaryWrite(string? rowsLabel, IReadOnlyCollection<string> exclude)
     {
         var items = new List<ShareItem>();
 
@@ -34,8 +34,8 @@ public sealed partial class StudioProject
 
             var files = FilesOf(entry);
             var kind = KindOf(name);
-            var label = kind is ShareKind.Analytics && entries is not null
-                ? string.Format(entries, name, files.Where(f => f.EndsWith(".parquet", StringComparison.OrdinalIgnoreCase)).Sum(ParquetReader.Rows))
+            var label = kind is ShareKind.Analytics && rowsLabel is not null
+                ? string.Format(rowsLabel, name, files.Where(f => f.EndsWith(".parquet", StringComparison.OrdinalIgnoreCase)).Sum(ParquetReader.Rows))
                 : name;
 
             // The model goes always, and the .pbip, or the .pbix or .pbit with its .pbir, that opens it.

@@ -4,7 +4,7 @@ namespace TorbeRex.Storage;
 public static class ParquetReader
 {
     /// <summary>How a data item is labelled with its rows: <c>{0}</c> the item, <c>{1}</c> the rows its parquet files hold.</summary>
-    public static string? RowStrings() => "{0} ({1:N0} rows)";
+    public static string? RowsLabel() => "{0} ({1:N0} rows)";
 
     /// <summary>The rows <paramref name="file"/> holds, from its footer.</summary>
     public static long Rows(string file) => RowsAsync(file).GetAwaiter().GetResult();
